@@ -1,0 +1,10 @@
+using System;
+
+namespace Jaldevo.GmailReceiver.Common
+{
+    public class MailLoginFailException : AuthenticationException
+    {
+        public MailLoginFailException(string message) : base(message) { }
+        public MailLoginFailException(Exception exception) : base(exception.Message, exception.ExceptionExtraDataFilteredMessage()) { }
+    }
+}

@@ -1,0 +1,85 @@
+using System;
+using Google.Apis.Gmail.v1.Data;
+using MailBee.Mime;
+using Jaldevo.GmailReceiver.Record;
+
+namespace Jaldevo.GmailReceiver
+{
+    public static class GmailExtensions
+    {
+        public static GmailFolderRecord ToFolderRecord(this Label label)
+        {
+            var result = new GmailFolderRecord();
+
+            result.FolderId = label.Id;
+            result.FolderName = label.Name;
+            result.FolderType = label.Type;
+
+            return result;
+        }
+
+        public static GmailMessageRecord ToMessageRecord(this Message message, DateTime? created = null)
+        {
+            MailMessage mailMessage = new MailMessage();
+            // Gmail sends the raw message as URL-safe base64, so '-' and '_' are mapped back to
+            // '+' and '/' before decoding.
+            mailMessage.LoadMessage(Convert.FromBase64String(message.Raw.Replace("-", "+").Replace("_", "/")));
+            // Turning off HTML-to-plain conversion keeps Text as the sender's own plain part,
+            // which may be empty for HTML-only mail.
+            mailMessage.Parser.HtmlToPlainMode = HtmlToPlainAutoConvert.Never;
+            mailMessage.Builder.HtmlToPlainMode = HtmlToPlainAutoConvert.Never;
+
+            var result = new GmailMessageRecord();
+
+            result.MessageId = message.Id;
+
+            result.Subject = mailMessage.Subject;
+            result.Text = mailMessage.BodyPlainText;
+            result.From = mailMessage.From.AsString;
+            result.To = mailMessage.To.AsString;
+            result.Cc = mailMessage.Cc.AsString;
+            result.Bcc = mailMessage.Bcc.AsString;
+            result.ReplyTo = mailMessage.ReplyTo.AsString;
+            result.HTML = mailMessage.BodyHtmlText;
+            result.Raw = mailMessage.GetMessageRawData();
+            result.Date = ToUnixTimestamp();
+
+            var _dateReceived = mailMessage.DateReceived;
+            // All timestamps are stored as Unix milliseconds in UTC.
+            result.DateReceived = _dateReceived.ToUniversalTime().ToUnixMilliSeconds();
+
+            result.MessageSize = mailMessage.GetMessageRawData().LongLength;
+
+            // When no creation time is given, the current UTC time is used.
+            result.Created = (created ?? DateTime.UtcNow).ToUnixMilliSeconds();
+
+            return result;
+
+            long ToUnixTimestamp()
+            {
+                var dateCreated = mailMessage.Date;
+                // A message with no Date header falls back to its received date.
+                if (dateCreated == default(DateTime))
+                {
+                    dateCreated = mailMessage.DateReceived;
+                }
+
+                return dateCreated.ToUniversalTime().ToUnixMilliSeconds();
+            }
+        }
+
+        /// <summary>
+        /// Any label whose type is not "system", ignoring case, counts as a user label.
+        /// </summary>
+        public static bool IsUserLabel(this Label label) => label.Type.NotEqualsCustom("system", StringComparison.OrdinalIgnoreCase);
+
+        public static bool IsLabelListVisible(this Label label)
+        {
+            var labelListVisibility = label.LabelListVisibility;
+            // A label with no visibility set is treated as hidden.
+            if (labelListVisibility == null)
+                return false;
+            return labelListVisibility.Equals("labelShow", StringComparison.OrdinalIgnoreCase);
+        }
+    }
+}

@@ -1,0 +1,204 @@
+using Jaldevo.GmailReceiver.Database;
+using Jaldevo.GmailReceiver.Ini;
+using Jaldevo.GmailReceiver.Record;
+using Jaldevo.GmailReceiver.Types;
+using Jaldevo.GmailReceiver.Utils;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Type = Jaldevo.GmailReceiver.Types;
+
+namespace Jaldevo.GmailReceiver
+{
+    /// <summary>
+    /// Gmail同期処理スレッド クラス
+    /// </summary>
+    public class GmailMessageSynchronizer
+    {
+        #region 静的メンバ
+
+        /// <summary>
+        /// 同期処理中のメールアカウント管理用リスト エイリアス
+        /// </summary>
+        /// <remarks>
+        /// キー：メールアカウントキー（メールアドレス＋ユーザーID）
+        /// </remarks>
+        private static readonly Dictionary<string, GmailMessageSynchronizer>
+            s_synchronizerList = new();
+
+        /// <summary>
+        /// 同期処理オブジェクトを取得
+        /// </summary>
+        /// <param name="email">メールアドレス</param>
+        /// <param name="jaldevoId">ユーザーID</param>
+        /// <returns>同期処理オブジェクト</returns>
+        /// <remarks>
+        /// 同期処理オブジェクトがなければ、新しい同期処理オブジェクトを作成する。
+        /// </remarks>
+        public static GmailMessageSynchronizer? GetSynchronizer(string email, string jaldevoId)
+        {
+            // Returns null when either the address or the user ID is empty, and never caches
+            // anything for that input. Otherwise it returns the one cached synchronizer for that
+            // account key, creating it on first use.
+            GmailMessageSynchronizer? synchronizer;
+
+            // The key is built before the empty check. That is harmless, because the key is not
+            // used when the method returns null.
+            var accountKey = AccountUtils.GetAccountKey(email, jaldevoId);
+
+            // The lookup and the insert run under one lock. Without it, two callers could both
+            // miss the key, and Dictionary.Add would throw for the second one.
+            lock (s_synchronizerList)
+            {
+                if (string.IsNullOrEmpty(email) || string.IsNullOrEmpty(jaldevoId))
+                    return null;
+
+                if (!s_synchronizerList.TryGetValue(accountKey, out synchronizer))
+                {
+                    synchronizer = new GmailMessageSynchronizer(email, jaldevoId);
+                    s_synchronizerList.Add(accountKey, synchronizer);
+                }
+
+                return synchronizer;
+            }
+        }
+
+        /// <summary>
+        /// 同期処理オブジェクトを削除
+        /// </summary>
+        /// <param name="email">メールアドレス</param>
+        /// <param name="jaldevoId">ユーザーID</param>
+        /// <remarks>
+        /// ゴースト同期を防ぐため、古い同期処理オブジェクトを停止して削除する。
+        /// </remarks>
+        public static void RemoveSynchronizer(string email, string jaldevoId)
+        {
+            var accountKey = AccountUtils.GetAccountKey(email, jaldevoId);
+
+            lock (s_synchronizerList)
+            {
+                if (s_synchronizerList.TryGetValue(accountKey, out GmailMessageSynchronizer? synchronizer))
+                {
+                    // Stops the synchronizer before dropping it, so its pending work sees
+                    // cancellation and it no longer updates the account status once it leaves the
+                    // list.
+                    synchronizer.StopSynchronize();
+                    s_synchronizerList.Remove(accountKey);
+                }
+            }
+        }
+
+        /// <summary>
+        /// すべて同期処理オブジェクトを停止
+        /// </summary>
+        public static void StopAllSynchronizer()
+        {
+            // Iterates the shared dictionary without taking the lock that GetSynchronizer and
+            // RemoveSynchronizer use.
+            foreach (GmailMessageSynchronizer synchronizer in s_synchronizerList.Values)
+            {
+                synchronizer.StopSynchronize();
+            }
+        }
+
+        #endregion
+
+        #region フィールド
+
+        private Type.MailAccount _account;
+
+        /// <summary>
+        /// Gmailメールデータベース
+        /// </summary>
+        private GmailDatabase _database;
+
+        /// <summary>
+        /// メインデータベースインスタンス
+        /// </summary>
+        private MainDatabase _mainDatabase => IniUtils.GetMainDatabaseInstance();
+
+        /// <summary>
+        /// 非同期処理中断用トークンソース
+        /// </summary>
+        private CancellationTokenSource? _cancellationTokenSource = null;
+
+        const string kLastPageToken = "PageToken";
+
+        #endregion
+
+        #region コンストラクタ
+
+        /// <summary>
+        /// コンストラクタ
+        /// </summary>
+        /// <param name="email">メールアドレス</param>
+        /// <param name="jaldevoId">ユーザーID</param>
+        private GmailMessageSynchronizer(string email, string jaldevoId)
+        {
+
+            // Both the account and its Gmail database are resolved once, here, so every later sync
+            // of this object uses the same account record.
+            _account = Type::MailAccount.Create(_mainDatabase, email, jaldevoId);
+            _database = GmailDatabase.GetGmailDatabaseInstance(_account);
+        }
+        #endregion
+
+        #region 関数
+
+        #region 共通
+
+        /// <summary>
+        /// 同期処理を開始
+        /// </summary>
+        public void StartSynchronize()
+        {
+            // Cancels any earlier run before the source is replaced, so calling this twice leaves
+            // only the newest token live.
+            _cancellationTokenSource?.Cancel();
+            _cancellationTokenSource = new();
+
+            // The window is measured back from local now. For example, a setting of 30 days with
+            // now at 10 June gives 11 May at the same clock time.
+            var startTime = DateTime.Now.AddDays(-IniUtils.GetSettingInstance().SyncDays);
+
+            // Fire-and-forget. Exceptions from the database work are not observed by the caller,
+            // and the new token is not passed to this task.
+            _ = Task.Run(() =>
+            {
+                // Reading the row and then inserting or updating it happens inside one
+                // transaction, so the check and the write see the same state.
+                _database.RunInTransaction((conn) =>
+                {
+                    // The "PageToken" property row holds the sync start time as Unix-time text. It
+                    // is written once on first start and overwritten on every later start.
+                    var pageTokenStr = conn.Table<GmailPropertyRecord>().Where((prop) => prop.Name == kLastPageToken).FirstOrDefault();
+                    if (pageTokenStr == null)
+                        conn.Execute("INSERT INTO GmailPropertyRecord (Name, Value) VALUES (?, ?);", kLastPageToken, Utility.Text.NumberUtils.ToString(DateUtils.ToUnixTime(startTime)));
+                    else
+                        conn.Execute("UPDATE GmailPropertyRecord SET Value = ? WHERE Name = ?;", Utility.Text.NumberUtils.ToString(DateUtils.ToUnixTime(startTime)), kLastPageToken);
+                });
+            });
+        }
+
+        /// <summary>
+        /// 同期処理を中断
+        /// </summary>
+        public void StopSynchronize()
+        {
+            // Cancelling is a no-op when StartSynchronize was never called.
+            _cancellationTokenSource?.Cancel();
+
+            // 現在の状態が「無効」でなければ、ステータスを正常にする
+            if (_mainDatabase.GetAccountStatus(_account.Email, _account.JaldevoId) != AccountStatus.Inactive)
+            {
+                _mainDatabase.UpdateAccountStatus(_account.Email, _account.JaldevoId, AccountStatus.Normarized, "");
+            }
+        }
+
+        #endregion
+
+        #endregion
+    }
+}

@@ -1,0 +1,362 @@
+using Google.Apis.Gmail.v1;
+using MailBee.Mime;
+using Microsoft.Web.WebView2.Wpf;
+using Jaldevo.GmailReceiver;
+using Jaldevo.GmailReceiver.App;
+using Jaldevo.GmailReceiver.Convert;
+using Jaldevo.GmailReceiver.Database;
+using Jaldevo.GmailReceiver.Model;
+using Jaldevo.GmailReceiver.OAuth;
+using Jaldevo.GmailReceiver.Record;
+using Jaldevo.GmailReceiver.Types;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Timers;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+
+namespace MeltaTix
+{
+    /// <summary>
+    /// MainWindow.xaml に対するインタラクション ロジック
+    /// </summary>
+    public partial class MainWindow : Window
+    {
+        private bool isRealClose;
+        private bool webviewInitialized;
+        private (string, string)? currentTask;
+        private Timer processCheckTimer;
+
+        private MainDatabase MainDatabase => MainDatabase.Instance;
+
+        public MainWindow()
+        {
+            InitializeComponent();
+
+            processCheckTimer = new Timer(1000);
+            processCheckTimer.Elapsed += ProcessCheckTimer_Elapsed;
+            processCheckTimer.Enabled = true;
+        }
+
+        /// <summary>
+        /// Watchdog: once no process named Jaldevo.GmailReceiver exists in this user's session,
+        /// this helper shuts itself down. Filtering by SessionId keeps another logged-on user's
+        /// instance from keeping this one alive.
+        /// </summary>
+        private void ProcessCheckTimer_Elapsed(object sender, ElapsedEventArgs e)
+        {
+            var sessionId = Process.GetCurrentProcess().SessionId;
+            var parentProcess = Process.GetProcessesByName("Jaldevo.GmailReceiver").Any(p => p.SessionId == sessionId);
+            if (!parentProcess)
+            {
+                // Stopped before exiting so later ticks, which run on thread-pool threads, do not
+                // queue Exit again.
+                processCheckTimer.Stop();
+                // Elapsed fires off the UI thread, so Exit, which touches the window, is
+                // marshalled to the dispatcher.
+                AppDispatcher.InvokeAsync(() => Exit(), DispatcherPriority.Send);
+            }
+        }
+
+        public async Task CreateAccount(string email, string jaldevoId, string taskId)
+        {
+            try
+            {
+                await ExecuteTask(email, jaldevoId, taskId, async () =>
+                {
+                    this.TbProgress.Visibility = System.Windows.Visibility.Hidden;
+                    this.oauthWebBrowser.Visibility = System.Windows.Visibility.Visible;
+
+                    var gmailAccount = await AddNewAccount(email, jaldevoId);
+
+                    this.oauthWebBrowser.Visibility = System.Windows.Visibility.Hidden;
+                    this.TbProgress.Visibility = System.Windows.Visibility.Visible;
+                    this.TbProgress.Text = "フォルダを同期しています...";
+
+                    await Task.Run(() =>
+                    {
+                        var gmailFolders = GmailFolderClient.Get(GmailApiAccess.GetGmailApi(), gmailAccount);
+                        var gmailMain = GmailMessageDatabase.Create(gmailAccount);
+                        GmailFolderAccess.Add(gmailMain, gmailFolders.Select(l => l.ToGmailFolderRecord()).ToList());
+                        GmailAccountInfoAccess.UpdateStatus(MainDatabase, gmailAccount.Setting.EmailAddress, jaldevoId, AccountStatus.Normal, "");
+                    });
+
+                    this.TbProgress.Text = "アカウントの登録が完了しました。";
+                });
+            }
+            finally
+            {
+                // Clears the sign-in page whether or not registration succeeded, so a later task
+                // does not start on a stale or half-finished consent screen.
+                this.oauthWebBrowser.Source = new Uri("about:blank");
+                Close();
+            }
+        }
+
+        private async Task<MailAccount> AddNewAccount(string email, string jaldevoId)
+        {
+            var api = GmailApiAccess.GetGmailApi();
+            var gmailAccount = await Task.Run(() =>
+            {
+                // Duplicate check runs before the sign-in flow so the user is not asked to
+                // authorize an address that would be rejected anyway.
+                if (GmailAccountInfoAccess.Get(MainDatabase, email, jaldevoId) != null)
+                    throw new Exception("このメールアドレスは既に登録されています。");
+
+                var account = api.CreateNewAccount(email, jaldevoId, requestUrl =>
+                {
+                    // The callback runs on the worker thread inside Task.Run, so navigation is
+                    // posted to the UI thread.
+                    AppDispatcher.InvokeAsync(() => this.oauthWebBrowser.Source = new Uri(requestUrl), DispatcherPriority.Send);
+                }, null);
+
+                // The authorized Google account may differ from the requested address; rejecting
+                // it here keeps records keyed by the requested email. The comparison is ordinal
+                // and case-sensitive.
+                if (!string.Equals(email, account.Setting.EmailAddress))
+                    throw new Exception("認証されたメールアドレスが指定されたメールアドレスと一致しません。");
+
+                var gmailMain = GmailMessageDatabase.Create(email, jaldevoId);
+                // The message store's id is copied onto the account before insertion so the stored
+                // account record points to its store.
+                account.MailAccountId = gmailMain.MailAccountId;
+                GmailAccountInfoAccess.Insert(MainDatabase, account.ToGmailAccountInfoRecord());
+                return account;
+            });
+
+            return gmailAccount;
+        }
+
+        public async Task DeleteAccount(string email, string jaldevoId, string taskId)
+        {
+            await ExecuteTask(email, jaldevoId, taskId, async () =>
+            {
+                await Task.Run(() =>
+                {
+                    // Synchronization stops before the store is deleted so no synchronizer writes
+                    // to a removed database.
+                    GmailMessageSynchronizerManager.StopSynchronization(email, jaldevoId);
+                    GmailMessageDatabase.Delete(email, jaldevoId);
+
+                    var gmailAccountInfo = GmailAccountInfoAccess.Get(MainDatabase, email, jaldevoId);
+                    var account = gmailAccountInfo != null ? gmailAccountInfo.ToMailAccount() : null;
+
+                    // Tokens are revoked only when an account record exists; the record is removed
+                    // afterwards either way.
+                    if (account != null)
+                        GmailApiAccess.GetGmailApi().RevokeToken(account);
+
+                    GmailAccountInfoAccess.Remove(MainDatabase, email, jaldevoId);
+                });
+            });
+        }
+
+        public async Task SelectReceivableFolders(string email, string jaldevoId, string folderIdCommaString)
+        {
+            // Entries that are not integers throw before any work; an empty list returns early,
+            // leaving the current receive targets unchanged rather than clearing all of them.
+            var folderIdList = folderIdCommaString.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(c => Convert.ToInt32(c.Trim())).ToList();
+            if (!folderIdList.Any()) return;
+
+            await Task.Run(() =>
+            {
+                var gmailMain = GmailMessageDatabase.Create(GmailAccountInfoAccess.Get(MainDatabase, email, jaldevoId).ToMailAccount());
+                var gmailFolders = GmailFolderAccess.GetGmailFolderRecordList(gmailMain);
+                // Every folder is rewritten: listed ids become receive targets and all others stop
+                // being targets.
+                gmailFolders.ForEach(f => f.ReceiveTarget = folderIdList.Contains(f.FolderId));
+                GmailFolderAccess.Update(gmailMain, gmailFolders);
+            });
+        }
+
+        public async Task RefreshGmailToken(string email, string jaldevoId, string taskId)
+        {
+            // Reception stops before the old token is revoked, and restarts only if the refresh
+            // task succeeded.
+            GmailMessageSynchronizerManager.StopSynchronization(email, jaldevoId);
+            try
+            {
+                var result = await ExecuteTask(email, jaldevoId, taskId, async () =>
+                {
+                    this.TbProgress.Visibility = System.Windows.Visibility.Hidden;
+                    this.oauthWebBrowser.Visibility = System.Windows.Visibility.Visible;
+
+                    await Task.Run(() =>
+                    {
+                        var api = GmailApiAccess.GetGmailApi();
+                        var gmailAccountInfo = GmailAccountInfoAccess.Get(MainDatabase, email, jaldevoId);
+                        var gmailAccount = gmailAccountInfo.ToMailAccount();
+                        api.RevokeToken(gmailAccount);
+
+                        gmailAccount = api.CreateNewAccount(email, jaldevoId, requestUrl =>
+                        {
+                            AppDispatcher.InvokeAsync(() => this.oauthWebBrowser.Source = new Uri(requestUrl), DispatcherPriority.Send);
+                        }, null);
+
+                        gmailAccount.MailAccountId = gmailAccountInfo.MailAccountId;
+                        var newAccountInfo = gmailAccount.ToGmailAccountInfoRecord();
+                        // The previous status is kept, because the new record built from the
+                        // re-authorized account would otherwise replace it.
+                        newAccountInfo.Status = gmailAccountInfo.Status;
+                        GmailAccountInfoAccess.Update(MainDatabase, newAccountInfo);
+                    });
+
+                    this.TbProgress.Visibility = System.Windows.Visibility.Visible;
+                    this.oauthWebBrowser.Visibility = System.Windows.Visibility.Hidden;
+                });
+
+                if (result)
+                    StartReceiving(email, jaldevoId);
+            }
+            finally
+            {
+                this.oauthWebBrowser.Source = new Uri("about:blank");
+                Close();
+            }
+        }
+
+        public async Task SynchronizeFolderList(string email, string jaldevoId, string taskId)
+        {
+            await ExecuteTask(email, jaldevoId, taskId, async () =>
+            {
+                await Task.Run(() =>
+                {
+                    var gmailAccount = GmailAccountInfoAccess.Get(MainDatabase, email, jaldevoId).ToMailAccount();
+                    var gmailMain = GmailMessageDatabase.Create(gmailAccount);
+                    var gmailFolders = GmailFolderClient.Get(GmailApiAccess.GetGmailApi(), gmailAccount);
+                    GmailFolderAccess.Insert(gmailMain, gmailFolders.Select(l => l.ToGmailFolderRecord()).ToList());
+                }
+                );
+            });
+        }
+
+        public void StopReceiving(string email, string jaldevoId)
+        {
+            var receiver = GmailMessageSynchronizerManager.GetSynchronizer(email, jaldevoId);
+            // No synchronizer for this account means nothing to stop; the call is a no-op.
+            if (receiver == null) return;
+            receiver.StopSynchronize();
+        }
+
+        public void StartReceiving(string email, string jaldevoId)
+        {
+            var receiver = GmailMessageSynchronizerManager.GetSynchronizer(email, jaldevoId);
+            if (receiver == null) return;
+            receiver.StartSynchronize();
+        }
+
+        public async Task FillJaldevoId(string emailCommaString, string jaldevoId, string taskId)
+        {
+            // The comma-separated list is stored as the task's email, so the completion record
+            // carries the whole list.
+            await ExecuteTask(emailCommaString, jaldevoId, taskId, async () =>
+            {
+                await Task.Run(() =>
+                {
+                    // StringSplitOptions.None keeps empty entries, so "a,,b" yields three items,
+                    // one of them empty.
+                    var emailList = emailCommaString.Split(new[] { ',' }, StringSplitOptions.None);
+                    GmailAccountInfoAccess.UpdateJaldevoId(MainDatabase, emailList, jaldevoId);
+                });
+            });
+        }
+
+        public void Exit()
+        {
+            GmailMessageSynchronizerManager.StopAllSynchronization();
+            isRealClose = true;
+            Close();
+        }
+
+        private async void Window_Closing(object? sender, CancelEventArgs e)
+        {
+            // Unless Exit set isRealClose, closing only hides the window so it can be reused for
+            // later tasks; the process keeps running until the watchdog or Exit ends it.
+            if (!isRealClose)
+            {
+                e.Cancel = true;
+                Hide();
+            }
+
+            if (currentTask != null)
+            {
+                // Runs on every close attempt, including the hide path, so an in-flight task
+                // interrupted by the user is recorded as an error rather than left without an
+                // outcome; currentTask is cleared in ExecuteTask's finally, so a finished task is
+                // not reported twice.
+                await SetCompletedTask(currentTask.Value.Item1, currentTask.Value.Item2, TaskResult.Error, "MeltaTixがユーザー操作によって終了されました。");
+            }
+        }
+
+        private async void Window_ContentRendered(object sender, EventArgs e)
+        {
+            // WebView2 core initialization must finish before Source can be set; the flag keeps it
+            // to one run.
+            if (!webviewInitialized)
+            {
+                await oauthWebBrowser.EnsureCoreWebView2Async();
+                webviewInitialized = true;
+            }
+        }
+
+        /// <summary>
+        /// Runs one task and records its outcome exactly once: Done on success, Error with the
+        /// exception message otherwise. Exceptions are swallowed here; the return value tells
+        /// callers whether to continue, as RefreshGmailToken does before restarting reception.
+        /// </summary>
+        private async Task<bool> ExecuteTask(string email, string jaldevoId, string taskId, Func<Task> taskAction)
+        {
+            // Remembered so Window_Closing can report this task if the window closes mid-task.
+            this.currentTask = (email, taskId);
+            try
+            {
+                await taskAction();
+                await SetCompletedTask(email, taskId, TaskResult.Done);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                // Restores the progress view in case the failure happened while the sign-in
+                // browser was showing.
+                this.TbProgress.Visibility = System.Windows.Visibility.Visible;
+                this.oauthWebBrowser.Visibility = System.Windows.Visibility.Hidden;
+                await SetCompletedTask(email, taskId, TaskResult.Error, ex.Message);
+            }
+            finally
+            {
+                this.currentTask = null;
+            }
+            return false;
+        }
+
+        enum TaskResult { Done, Error }
+
+        private async Task SetCompletedTask(string email, string taskId, TaskResult result, string message = "")
+        {
+            await Task.Run(() =>
+            {
+                StartTaskAccess.SetCompleted(MainDatabase, taskId, email, result.ToString().ToLower(), message);
+            });
+        }
+
+        private async Task DeleteOverDateTask()
+        {
+            try
+            {
+                await Task.Run(() =>
+                {
+                    StartTaskAccess.RemoveOverDateTasks(MainDatabase);
+                });
+            }
+            catch
+            {
+                Logger.Error("MainWindow", "DeleteOverDateTask", "期限切れタスクの削除に失敗しました。");
+            }
+        }
+    }
+}
