@@ -29,7 +29,7 @@ public sealed class ByteCodec
         }
 
         // High word holds ah and low word holds bl, byte order reversed before output.
-        return ((ah << 16) | bl).ToBytes().Reverse().ToArray();
+        return BitConverter.GetBytes((ah << 16) | bl).Reverse().ToArray();
     }
 
     public static byte[] ZlibCompress(byte[] buffer, bool appendHash = false, int? capacity = null)

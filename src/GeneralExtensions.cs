@@ -58,6 +58,15 @@ public static class GeneralExtensions
             objetoGuardado.RemoveAt(n);
     }
 
+    /// <summary>
+    /// Adds the item unless it is null.
+    /// </summary>
+    public static void AddNotNull<T>(this IList<T> list, T? item)
+    {
+        if (item != null)
+            list.Add(item);
+    }
+
     public static void AddRange<T>(this ObservableCollection<T> lista, IEnumerable<T> nuevosValores)
     {
         foreach (var p in nuevosValores)
@@ -77,7 +86,7 @@ public static class GeneralExtensions
 
     public static DateTime TruncateToSeconds(this DateTime d)
     {
-        return new DateTime(d.Year, d.Month, d.Day, d.Hour, d.Minute, 0);
+        return new DateTime(d.Year, d.Month, d.Day, d.Hour, d.Minute, d.Second, d.Kind);
     }
 
     public static DateTime WithKind(this DateTime fecha)
@@ -361,6 +370,14 @@ public static class GeneralExtensions
     public static string ToStringInvariant(this string s)
     {
         return s.ToString(ci);
+    }
+
+    /// <summary>
+    /// Full-width letters, digits and symbols become their half-width forms (NFKC).
+    /// </summary>
+    public static string NormalizeHalfwidth(this string s)
+    {
+        return s.Normalize(System.Text.NormalizationForm.FormKC);
     }
 
     public static char ToUpperInvariant(this char c)

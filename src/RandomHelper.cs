@@ -12,7 +12,7 @@ public static class RandomHelper
     /// </summary>
     public static int NextInt(int minValue = Int32.MinValue, int maxValue = Int32.MaxValue)
     {
-        if (minValue >= maxValue) throw new ReceivingException("minValue 必须小于 maxValue。");
+        if (minValue >= maxValue) throw new ReceiverException("minValue 必须小于 maxValue。");
 
         // Widened to long so the span of the full Int32 range, 2^32, does not overflow; e.g. 1..6
         // gives 6.

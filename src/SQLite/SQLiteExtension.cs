@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Jaldevo.GmailReceiver.Database;
 using SQLite;
-using SQLite.Helpers;
 
 namespace SQLite
 {
@@ -12,6 +11,11 @@ namespace SQLite
     /// </summary>
     public static class SQLiteExtension
     {
+        /// <summary>
+        /// Values bound by one IN statement; SQLite allows a few hundred variables at least.
+        /// </summary>
+        const int InConditionBatchSize = 500;
+
         /// <summary>
         /// Returns the number of rows written; a null object writes nothing and returns 0.
         /// </summary>
@@ -32,13 +36,13 @@ namespace SQLite
                 int result;
                 try
                 {
-                    result = objType == null ? con.Insert(obj) : con.InsertWithPk(obj, objType);
+                    result = objType == null ? con.Insert(obj) : con.Insert(obj, objType);
                 }
                 catch
                 {
                     // Any exception from the insert leads here, not only constraint failures, and
                     // if the replace throws too that exception reaches the caller.
-                    result = objType == null ? con.InsertOrReplace(obj) : con.InsertOrReplaceWithPk(obj, objType);
+                    result = objType == null ? con.InsertOrReplace(obj) : con.InsertOrReplace(obj, objType);
                 }
                 return result;
             }
@@ -48,11 +52,11 @@ namespace SQLite
                 // on the primary key constraint.
                 if (con.Find(pkVal, map) != null)
                 {
-                    return objType == null ? con.InsertOrReplace(obj) : con.InsertOrReplaceWithPk(obj, objType);
+                    return objType == null ? con.InsertOrReplace(obj) : con.InsertOrReplace(obj, objType);
                 }
                 else
                 {
-                    return objType == null ? con.Insert(obj) : con.InsertWithPk(obj, objType);
+                    return objType == null ? con.Insert(obj) : con.Insert(obj, objType);
                 }
             }
 
@@ -100,7 +104,7 @@ namespace SQLite
             }
             try
             {
-                return con.InsertWithPk(obj, objType);
+                return con.Insert(obj, objType);
             }
             catch (SQLiteException)
             {
@@ -130,19 +134,19 @@ namespace SQLite
 
         public static IEnumerable<T> DeferredQuery<T>(this SQLiteConnection con, QueryBuilder queryBuilder) where T : new()
         {
-            return con.DeferredQuery<T>(queryBuilder.GetQueryString(), queryBuilder.GetParameterList());
+            return con.DeferredQuery<T>(queryBuilder.GetStatement(), queryBuilder.GetParams());
         }
         public static List<T> Query<T>(this SQLiteConnection con, QueryBuilder queryBuilder) where T : new()
         {
-            return con.Query<T>(queryBuilder.GetQueryString(), queryBuilder.GetParameterList());
+            return con.Query<T>(queryBuilder.GetStatement(), queryBuilder.GetParams());
         }
         public static T ExecuteScalar<T>(this SQLiteConnection con, QueryBuilder queryBuilder)
         {
-            return con.ExecuteScalar<T>(queryBuilder.GetQueryString(), queryBuilder.GetParameterList());
+            return con.ExecuteScalar<T>(queryBuilder.GetStatement(), queryBuilder.GetParams());
         }
         public static int ExecuteQueryBuilder(this SQLiteConnection con, BaseQueryBuilder queryBuilder)
         {
-            return con.Execute(queryBuilder.GetQueryString(), queryBuilder.GetParameterList());
+            return con.Execute(queryBuilder.GetStatement(), queryBuilder.GetParams());
         }
 
         /// <summary>
@@ -154,9 +158,9 @@ namespace SQLite
         {
             // Values are sent in batches, each becoming its own DELETE, so a long list does not
             // end up in one oversized IN clause; an empty list runs no statement.
-            foreach (IList<T> fieldValueListAsList in fieldValueList.Batch())
+            foreach (IList<T> fieldValueListAsList in fieldValueList.Batch(InConditionBatchSize))
             {
-                var query = tableName.CreateDelete();
+                var query = new DeleteQueryBuilder(tableName);
 
                 // Extra conditions are added before the IN condition, so the caller's filter is
                 // part of every batch.
@@ -174,12 +178,12 @@ namespace SQLite
         {
             // One UPDATE per batch; the batches do not share a transaction, so a failure partway
             // leaves the earlier batches applied.
-            foreach (IList<T> fieldValueListAsList in fieldValueList.Batch())
+            foreach (IList<T> fieldValueListAsList in fieldValueList.Batch(InConditionBatchSize))
             {
-                var query = tableName.CreateUpdate();
+                var query = new UpdateQueryBuilder(tableName);
 
                 addConditionAction?.Invoke(query);
-                query.SetUpdateStatement(updateStatement);
+                query.AddUpdateStatement(updateStatement);
                 query.AddInCondition(fieldName, fieldValueListAsList);
 
                 con.ExecuteQueryBuilder(query);
@@ -192,9 +196,9 @@ namespace SQLite
         {
             // Same batching as above, with the column and its value given separately instead of as
             // a statement.
-            foreach (IList<T> fieldValueListAsList in fieldValueList.Batch())
+            foreach (IList<T> fieldValueListAsList in fieldValueList.Batch(InConditionBatchSize))
             {
-                var query = tableName.CreateUpdate(updateField, updateParam);
+                var query = new UpdateQueryBuilder(tableName, updateField, updateParam);
 
                 addConditionAction?.Invoke(query);
                 query.AddInCondition(fieldName, fieldValueListAsList);

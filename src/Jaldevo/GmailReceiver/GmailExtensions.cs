@@ -1,7 +1,9 @@
 using System;
 using Google.Apis.Gmail.v1.Data;
 using MailBee.Mime;
+using Jaldevo.GmailReceiver.App.Util;
 using Jaldevo.GmailReceiver.Record;
+using Jaldevo.GmailReceiver.Utils;
 
 namespace Jaldevo.GmailReceiver
 {
@@ -11,9 +13,9 @@ namespace Jaldevo.GmailReceiver
         {
             var result = new GmailFolderRecord();
 
-            result.FolderId = label.Id;
-            result.FolderName = label.Name;
-            result.FolderType = label.Type;
+            result.ServerSid = label.Id;
+            result.Name = label.Name;
+            result.Type = label.Type;
 
             return result;
         }
@@ -31,27 +33,28 @@ namespace Jaldevo.GmailReceiver
 
             var result = new GmailMessageRecord();
 
-            result.MessageId = message.Id;
+            result.ServerSid = message.Id;
+            result.MessageId = mailMessage.MessageID;
 
             result.Subject = mailMessage.Subject;
-            result.Text = mailMessage.BodyPlainText;
+            result.PlainText = mailMessage.BodyPlainText;
             result.From = mailMessage.From.AsString;
             result.To = mailMessage.To.AsString;
             result.Cc = mailMessage.Cc.AsString;
             result.Bcc = mailMessage.Bcc.AsString;
             result.ReplyTo = mailMessage.ReplyTo.AsString;
             result.HTML = mailMessage.BodyHtmlText;
-            result.Raw = mailMessage.GetMessageRawData();
-            result.Date = ToUnixTimestamp();
+            result.Raw = mailMessage.GetRawData();
+            result.SendDate = ToUnixTimestamp();
 
             var _dateReceived = mailMessage.DateReceived;
             // All timestamps are stored as Unix milliseconds in UTC.
-            result.DateReceived = _dateReceived.ToUniversalTime().ToUnixMilliSeconds();
+            result.ReceivedDate = TimeConversions.UtcTimeToUnix(_dateReceived.ToUniversalTime());
 
-            result.MessageSize = mailMessage.GetMessageRawData().LongLength;
+            result.Size = mailMessage.GetRawData().Length;
 
             // When no creation time is given, the current UTC time is used.
-            result.Created = (created ?? DateTime.UtcNow).ToUnixMilliSeconds();
+            result.Created = TimeConversions.UtcTimeToUnix(created ?? DateTime.UtcNow);
 
             return result;
 
@@ -64,7 +67,7 @@ namespace Jaldevo.GmailReceiver
                     dateCreated = mailMessage.DateReceived;
                 }
 
-                return dateCreated.ToUniversalTime().ToUnixMilliSeconds();
+                return TimeConversions.UtcTimeToUnix(dateCreated.ToUniversalTime());
             }
         }
 

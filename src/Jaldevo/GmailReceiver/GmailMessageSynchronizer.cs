@@ -117,7 +117,7 @@ namespace Jaldevo.GmailReceiver
         /// <summary>
         /// メインデータベースインスタンス
         /// </summary>
-        private MainDatabase _mainDatabase => IniUtils.GetMainDatabaseInstance();
+        private MainDatabase _mainDatabase => MainDatabase.GetInstance();
 
         /// <summary>
         /// 非同期処理中断用トークンソース
@@ -140,8 +140,8 @@ namespace Jaldevo.GmailReceiver
 
             // Both the account and its Gmail database are resolved once, here, so every later sync
             // of this object uses the same account record.
-            _account = Type::MailAccount.Create(_mainDatabase, email, jaldevoId);
-            _database = GmailDatabase.GetGmailDatabaseInstance(_account);
+            _account = _mainDatabase.GetAccountRecord(email, jaldevoId).ToMailAccount();
+            _database = GmailDatabase.GetDatabase(_account);
         }
         #endregion
 
@@ -175,9 +175,9 @@ namespace Jaldevo.GmailReceiver
                     // is written once on first start and overwritten on every later start.
                     var pageTokenStr = conn.Table<GmailPropertyRecord>().Where((prop) => prop.Name == kLastPageToken).FirstOrDefault();
                     if (pageTokenStr == null)
-                        conn.Execute("INSERT INTO GmailPropertyRecord (Name, Value) VALUES (?, ?);", kLastPageToken, Utility.Text.NumberUtils.ToString(DateUtils.ToUnixTime(startTime)));
+                        conn.Execute("INSERT INTO GmailPropertyRecord (Name, Value) VALUES (?, ?);", kLastPageToken, TimeConversions.UtcTimeToUnix(startTime.ToUniversalTime()).Int64ToString());
                     else
-                        conn.Execute("UPDATE GmailPropertyRecord SET Value = ? WHERE Name = ?;", Utility.Text.NumberUtils.ToString(DateUtils.ToUnixTime(startTime)), kLastPageToken);
+                        conn.Execute("UPDATE GmailPropertyRecord SET Value = ? WHERE Name = ?;", TimeConversions.UtcTimeToUnix(startTime.ToUniversalTime()).Int64ToString(), kLastPageToken);
                 });
             });
         }
@@ -193,7 +193,7 @@ namespace Jaldevo.GmailReceiver
             // 現在の状態が「無効」でなければ、ステータスを正常にする
             if (_mainDatabase.GetAccountStatus(_account.Email, _account.JaldevoId) != AccountStatus.Inactive)
             {
-                _mainDatabase.UpdateAccountStatus(_account.Email, _account.JaldevoId, AccountStatus.Normarized, "");
+                _mainDatabase.UpdateAccountStatus(_account.Email, _account.JaldevoId, AccountStatus.Idle, "");
             }
         }
 

@@ -100,7 +100,7 @@ namespace Jaldevo.GmailReceiver.App
         /// </summary>
         public void LogMessage(string message, Exception? exception = null, string? filePath = null, string? memberName = null)
         {
-            if (!_allowedLogLevels.HasFlag(JaldevoLogLevel.Information))
+            if (!_allowedLogLevels.HasFlag(JaldevoLogLevel.Info))
             {
                 return;
             }
@@ -110,7 +110,7 @@ namespace Jaldevo.GmailReceiver.App
 
         public void LogWarning(string message, Exception? exception = null, string? filePath = null, string? memberName = null)
         {
-            if (!_allowedLogLevels.HasFlag(JaldevoLogLevel.Warning))
+            if (!_allowedLogLevels.HasFlag(JaldevoLogLevel.Warn))
             {
                 return;
             }

@@ -17,4 +17,6 @@ public enum JaldevoLogLevel : int
 	Error = 8,
 	Debug = 16,
 	Profile = 32,
+	Fatal = 64,
+	All = ~0,
 }

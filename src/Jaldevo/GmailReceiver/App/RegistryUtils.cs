@@ -194,7 +194,7 @@ namespace Jaldevo.GmailReceiver.App
             if (!string.IsNullOrEmpty(s))
             {
                 var encrypted = Convert.FromBase64String(s);
-                var decrypted = Encryptor.Decrypt(encrypted, false);
+                var decrypted = CryptoHelper.Decrypt(encrypted, false);
                 return System.Text.Encoding.UTF8.GetString(decrypted);
             }
             else
@@ -208,7 +208,7 @@ namespace Jaldevo.GmailReceiver.App
             // Null is written as an encrypted empty string, not deleted, so the value still exists
             // afterwards.
             var v = System.Text.Encoding.UTF8.GetBytes(value == null ? string.Empty : value);
-            var encrypted = Encryptor.Encrypt(v, false);
+            var encrypted = CryptoHelper.Encrypt(v, false);
             var base64 = Convert.ToBase64String(encrypted);
 
             key.SetValue(name, base64);

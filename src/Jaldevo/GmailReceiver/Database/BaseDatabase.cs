@@ -23,7 +23,7 @@ namespace Jaldevo.GmailReceiver.Database
         public BaseDatabase(string dataFilePath, int? cacheSize = null)
         {
             this.DataFilePath = dataFilePath;
-            this.connector = new DatabaseConnector(this.DataFilePath, cacheSize);
+            this.connector = DatabaseConnector.Get(this.DataFilePath, cacheSize);
         }
 
         // Opens and creates .sqlite file and tables if needed.
@@ -37,7 +37,7 @@ namespace Jaldevo.GmailReceiver.Database
             bool exists = System.IO.File.Exists(this.DataFilePath);
             if (!exists && !createIfNotExists)
             {
-                throw new InvalidOperationException("Specified path not exists.");
+                throw new DatabaseFileNotExistsException();
             }
 
             // SQLite creates the file but not its folder, so the folder must exist before
@@ -60,7 +60,7 @@ namespace Jaldevo.GmailReceiver.Database
 
                 //fileVersionを取得.
                 int? fileVersion = null;
-                using (var con = this.connector.ReadConnection)
+                using (var con = this.connector.WaitForConnection())
                 {
                     fileVersion = this.GetFileVersion(con);
                 }
@@ -74,7 +74,7 @@ namespace Jaldevo.GmailReceiver.Database
             {
                 // Any failure while reading the version is logged and reported as "not lower"
                 // instead of being thrown.
-                App.WriteLog(ex, args: "Database", parameter: "IsLowerVersion");
+                Logger.Error(ex, "Database", "IsLowerVersion");
                 return false;
             }
         }
@@ -114,9 +114,9 @@ END";
         {
             // The connector is unloaded first, and VACUUM then runs on its own write connection
             // outside any transaction, which SQLite requires for VACUUM.
-            this.connector.Unload();
+            this.connector.DisconnectReadConnections();
 
-            using (var con = this.connector.WriteConnection)
+            using (var con = this.connector.AcquireWriteConnection())
             {
                 // Shrink database; SQLite will not shrink database size when you delete a lot records.
                 con.ExecuteScalar<string>("VACUUM");
@@ -148,7 +148,7 @@ END";
         // Get connection to be writable and run action(), then close the connection.
         private void ExecuteConnection(Action<SQLiteConnection> action)
         {
-            using (var con = this.connector.WriteConnection)
+            using (var con = this.connector.AcquireWriteConnection())
             {
                 action(con);
             }
@@ -169,12 +169,12 @@ END";
           => this.ExecuteAsReadOnlyConnection(con => con.Query<T>(queryBuilder));
 
         // Returns connection that can only read.
-        public SQLiteConnection GetReadConnection() => this.connector.ReadConnection;
+        public SQLiteConnection GetReadConnection() => this.connector.WaitForConnection();
         // Returns connection that can only read.
         //
         // Returns: Return false if loaded database is writable; in that case connection set to null.
         //          Otherwise return true; then connection is always not null.
-        public bool TryGetReadConnection(out SQLiteConnection con) => this.connector.TryGetReadConnection(out con);
+        public bool TryGetReadConnection(out SQLiteConnection con) => this.connector.TryGetConnection(out con);
 
         // - You can open multiple connections; this can be called multiple times, in parallel.
         // - IMPORTANT: Can not write data.
@@ -191,19 +191,20 @@ END";
             int currentVersion = this.GetVersion();
 
             // A file written by a newer schema is refused before Initialize() runs, so it is never
-            // altered. The exception message carries only the file's version number.
+            // altered. The exception carries the file's version number.
             if (fileVersion.HasValue && fileVersion.Value > currentVersion)
             {
-                throw new InvalidOperationException(fileVersion.ToString());
+                throw new UpperVersionDatabaseException(fileVersion.Value);
             }
 
             Initialize(con, fileVersion);
 
             // The stored version is written only after Initialize() returns, so a failed upgrade
-            // keeps the old number and is retried on the next Load().
+            // keeps the old number and is retried on the next Load(). A new file gets its row here.
+            con.Execute("INSERT INTO Version (version) SELECT ? WHERE NOT EXISTS (SELECT 1 FROM Version)", currentVersion);
             con.Execute("UPDATE Version SET version=" + this.GetVersion());
-            this.connector.Load();
-            // Loaded becomes true only after table setup, the version write and connector.Load()
+            this.connector.PrepareReadConnections();
+            // Loaded becomes true only after table setup, the version write and the read pool
             // have all succeeded.
             this.Loaded = true;
         }

@@ -24,6 +24,11 @@ public class DatabaseConnector
     private readonly Stack<ReadConnection> _connectionStack = new();
     #endregion FIELDS
 
+    /// <summary>
+    /// When true, every connection handed out traces its SQL to Logger.Debug.
+    /// </summary>
+    internal bool TraceSql { get; set; }
+
     private static readonly ConcurrentDictionary<string, DatabaseConnector> _connectors = new();
 
     /// <summary>
@@ -39,10 +44,10 @@ public class DatabaseConnector
         if (string.Equals(Path.GetExtension(dataFilePath)?.ToLowerInvariant(), "ENCRYPTED_FILE_EXTENSION"))
             key = "DATABASE_ENCRYPTION_KEY";
 
-        // Connectors are keyed by directory, not by file, so two data files in one folder share
-        // the first connector created. The new connector is built on every call even when an
-        // existing one is returned.
-        return _connectors.GetOrAdd(Path.GetDirectoryName(dataFilePath) ?? "", new DatabaseConnector(dataFilePath, cacheSize, key));
+        // Connectors are keyed by file, so each data file has its own connector even when files
+        // share a folder. The new connector is built on every call even when an existing one is
+        // returned.
+        return _connectors.GetOrAdd(dataFilePath ?? "", new DatabaseConnector(dataFilePath, cacheSize, key));
     }
 
     #region CONSTRUCTOR
@@ -134,14 +139,14 @@ public class DatabaseConnector
             if (!_connectionStack.TryPop(out var cn))
                 cn = new ReadConnection(this, _cacheSize, _key);
 
-            connection = cn;
+            connection = Traced(cn);
 
             return true;
         }
     }
 
     internal SQLiteConnection OpenConnection()
-        => new SQLiteConnection(_dataFilePath, _key, SQLiteOpenFlags.ReadOnly, true);
+        => new SQLiteConnection(new SQLiteConnectionString(_dataFilePath, SQLiteOpenFlags.ReadOnly, true, _key));
 
     private void Enqueue(ReadConnection connection)
     {
@@ -169,7 +174,7 @@ public class DatabaseConnector
 
         try
         {
-            return new ExpiringConnection(this, _cacheSize, _key);
+            return Traced(new ExpiringConnection(this, _cacheSize, _key));
         }
         catch
         {
@@ -178,6 +183,13 @@ public class DatabaseConnector
             Monitor.Exit(WriteConnectionLocker);
             throw;
         }
+    }
+
+    private SQLiteConnection Traced(SQLiteConnection connection)
+    {
+        connection.Trace = TraceSql;
+        connection.Tracer = sql => Logger.Debug(sql);
+        return connection;
     }
 
     private void ReleaseWriteConnection(ExpiringConnection connection)
@@ -206,7 +218,7 @@ public class DatabaseConnector
 
         #region CONSTRUCTOR
         internal ReadConnection(DatabaseConnector dbConnector, int? cacheSize = null, string key = null)
-            : base(dbConnector._dataFilePath, key, SQLiteOpenFlags.ReadOnly, true)
+            : base(new SQLiteConnectionString(dbConnector._dataFilePath, SQLiteOpenFlags.ReadOnly, true, key))
         {
             _dbConnector = dbConnector;
 
@@ -252,7 +264,7 @@ public class DatabaseConnector
         /// Unlike ReadConnection this uses the default open flags, so it can write.
         /// </summary>
         internal ExpiringConnection(DatabaseConnector dbConnector, int? cacheSize = null, string key = null)
-            : base(dbConnector._dataFilePath, key, true)
+            : base(new SQLiteConnectionString(dbConnector._dataFilePath, true, key))
         {
             _dbConnector = dbConnector;
 

@@ -1,5 +1,7 @@
+using Jaldevo.GmailReceiver.App;
 using Jaldevo.GmailReceiver.Record;
 using Jaldevo.GmailReceiver.Types;
+using Jaldevo.GmailReceiver.Utils;
 using SQLite;
 
 namespace Jaldevo.GmailReceiver.Database;
@@ -10,20 +12,21 @@ public class GmailDatabase : BaseDatabase
 
     public static GmailDatabase CreateDatabase(string email, string jaldevoId)
     {
-        var filename = DatabaseHelper.GetGmailDatabaseFileName(email, jaldevoId);
+        var filename = AccountUtils.GetAccountKey(email, jaldevoId);
 
-        // The cache is keyed by the file name from DatabaseHelper, not by the built path. A second
+        // The cache is keyed by the account key, not by the built path. A second
         // create for the same account throws even when its file was removed.
         lock (_databases)
         {
             if (_databases.TryGetValue(filename, out var database))
             {
-                throw new ReceivingException("database already exists");
+                throw new ReceiverException("database already exists");
             }
 
             database = new GmailDatabase(BuildDatabasePath());
             _databases[filename] = database;
             database.LogForDebug(true);
+            database.Load();
             return database;
         }
 
@@ -31,7 +34,7 @@ public class GmailDatabase : BaseDatabase
         {
             var extension = "";
             var fileName = string.Concat(email, "", extension);
-            var path = Path.Combine(DatabaseHelper.GetDatabaseDirectory(), fileName);
+            var path = Path.Combine(FileUtils.GetJaldevoAppDataDirectory(), fileName);
             var index = 1;
 
             // Appends an increasing index until the path is free, so an existing file is never
@@ -39,7 +42,7 @@ public class GmailDatabase : BaseDatabase
             while (File.Exists(path))
             {
                 fileName = email + "" + index + "" + extension;
-                path = Path.Combine(DatabaseHelper.GetDatabaseDirectory(), fileName);
+                path = Path.Combine(FileUtils.GetJaldevoAppDataDirectory(), fileName);
                 index++;
             }
 
@@ -49,17 +52,18 @@ public class GmailDatabase : BaseDatabase
 
     public static GmailDatabase GetDatabase(MailAccount mailAccount)
     {
-        var email = mailAccount.GetEmail();
-        var jaldevoId = mailAccount.GetJaldevoId();
-        var filename = DatabaseHelper.GetGmailDatabaseFileName(email, jaldevoId);
+        var email = mailAccount.Email;
+        var jaldevoId = mailAccount.JaldevoId;
+        var filename = AccountUtils.GetAccountKey(email, jaldevoId);
 
         lock (_databases)
         {
             if (!_databases.TryGetValue(filename, out var database))
             {
-                database = new GmailDatabase(mailAccount.GetDatabasePath());
+                database = new GmailDatabase(mailAccount.DataFilePath);
                 _databases[filename] = database;
                 database.LogForDebug(true);
+                database.Load();
             }
 
             return database;
@@ -68,17 +72,17 @@ public class GmailDatabase : BaseDatabase
 
     public static void RemoveDatabase(string email, string jaldevoId)
     {
-        var filename = DatabaseHelper.GetGmailDatabaseFileName(email, jaldevoId);
+        var filename = AccountUtils.GetAccountKey(email, jaldevoId);
 
         lock (_databases)
         {
-            // The entry is removed even if Dispose throws, so the next GetDatabase opens a fresh
+            // The entry is removed even if Unload throws, so the next GetDatabase opens a fresh
             // instance.
             if (_databases.TryGetValue(filename, out var database))
             {
                 try
                 {
-                    database.Dispose(); // to close db connection.
+                    database.Unload(); // to close db connection.
                 }
                 finally
                 {
@@ -101,6 +105,7 @@ public class GmailDatabase : BaseDatabase
     {
         connection.CreateTable<GmailFolderRecord>();
         connection.CreateTable<GmailMessageRecord>();
+        connection.CreateTable<GmailPropertyRecord>();
 
         // A null file version means no earlier file existed, so there is nothing to upgrade.
         if (fileVersion != null)
@@ -118,9 +123,10 @@ public class GmailDatabase : BaseDatabase
     {
         if (version < 7)
         {
-            // Drops only the message table. CreateTable has already run above, so the table is
-            // missing until the next Initialize recreates it.
+            // Drops only the message table and creates it anew at the current layout, since
+            // CreateTable has already run above.
             conn.Execute("drop table GmailMessageRecord", typeof(GmailMessageRecord).Name);
+            conn.CreateTable<GmailMessageRecord>();
         }
     }
 
@@ -131,7 +137,7 @@ public class GmailDatabase : BaseDatabase
 
     public void UpdateFolders(List<GmailFolderRecord> folderRecords)
     {
-        ExecuteAsTransaction(connection => connection.InsertOrReplaceAll(folderRecords));
+        RunInTransaction(connection => connection.InsertAll(folderRecords, "OR REPLACE"));
     }
 
     public List<GmailMessageRecord> GetAllMessages()
@@ -141,7 +147,7 @@ public class GmailDatabase : BaseDatabase
 
     public void InsertFolders(List<GmailFolderRecord> folderRecords)
     {
-        ExecuteAsTransaction(connection => connection.InsertAll(folderRecords));
+        RunInTransaction(connection => connection.InsertAll(folderRecords));
     }
 
     /// <summary>
@@ -150,7 +156,7 @@ public class GmailDatabase : BaseDatabase
     /// <param name="downloadedFolderRecords"></param>
     public void SyncFolders(List<GmailFolderRecord> downloadedFolderRecords)
     {
-        ExecuteAsTransaction(connection =>
+        RunInTransaction(connection =>
         {
             // The vanished and new record queries below are lazy and read this snapshot. They are
             // enumerated only after the updates, but since they compare labels against this list,
@@ -161,13 +167,13 @@ public class GmailDatabase : BaseDatabase
             // ネットワーク障害でないので不整合のない情報が通る前提。
             var notInDownloadedFolderRecords = dbFolderRecords.Where(
                 // ReSharper disable once SimplifyLinqExpressionUseAll
-                d => !downloadedFolderRecords.Any(dl => string.Equals(dl.Label, d.Label, StringComparison.OrdinalIgnoreCase)));
+                d => !downloadedFolderRecords.Any(dl => string.Equals(dl.ServerSid, d.ServerSid, StringComparison.OrdinalIgnoreCase)));
             // Labels are compared ignoring case, so a downloaded label differing only in case from
             // a stored one is neither added nor deleted. If IsEqualFolder rejects it too, that
             // stored record stays unchanged.
             var newFolderRecords = downloadedFolderRecords.Where(
                 // ReSharper disable once SimplifyLinqExpressionUseAll
-                dl => !dbFolderRecords.Any(d => string.Equals(d.Label, dl.Label, StringComparison.OrdinalIgnoreCase)));
+                dl => !dbFolderRecords.Any(d => string.Equals(d.ServerSid, dl.ServerSid, StringComparison.OrdinalIgnoreCase)));
             var currentDatabaseFolderRecords = new List<GmailFolderRecord>();
 
             // Updates only records whose label matches exactly (case-sensitive) and whose folder
@@ -179,14 +185,14 @@ public class GmailDatabase : BaseDatabase
 
                 if (downloadedRecord != null)
                 {
-                    dbRecord.SetFolderName(downloadedRecord.GetFolderName());
+                    dbRecord.Name = downloadedRecord.Name;
                     currentDatabaseFolderRecords.Add(dbRecord);
                 }
             }
 
             // Runs before the deletes and inserts so that all three steps sit inside one
             // transaction. A failure at any step rolls back the whole sync.
-            connection.InsertOrReplaceAll(currentDatabaseFolderRecords);
+            connection.InsertAll(currentDatabaseFolderRecords, "OR REPLACE");
 
             foreach (var d in notInDownloadedFolderRecords)
             {
@@ -197,9 +203,9 @@ public class GmailDatabase : BaseDatabase
 
             static bool IsEqualFolder(GmailFolderRecord a, GmailFolderRecord b)
             {
-                if (a.Label == b.Label)
+                if (a.ServerSid == b.ServerSid)
                 {
-                    return PathUtil.IsSame(a.GetFolderName(), b.GetFolderName());
+                    return PathUtil.IsSame(a.Name, b.Name);
                 }
 
                 return false;

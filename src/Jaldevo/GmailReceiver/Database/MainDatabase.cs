@@ -1,4 +1,5 @@
 using Google.Apis.Util.Store;
+using Jaldevo.GmailReceiver.App;
 using Jaldevo.GmailReceiver.OAuth;
 using Jaldevo.GmailReceiver.Record;
 using Jaldevo.GmailReceiver.Types;
@@ -19,6 +20,11 @@ namespace Jaldevo.GmailReceiver.Database
 
         private static MainDatabase? _previousInstance;
         protected override int GetVersion() => 2;
+
+        // Name of the main database, also its file name in the data folder.
+        private const string MainDatabaseString = "Main";
+
+        private static string DatabaseFilePath => System.IO.Path.Combine(FileUtils.GetJaldevoAppDataDirectory(), MainDatabaseString);
 
         public static MainDatabase GetInstance()
         {
@@ -46,7 +52,7 @@ namespace Jaldevo.GmailReceiver.Database
 
             // A known file version means an existing database file, which is backed up; a new file
             // has no version and is not.
-            if (!fileVersion.IsNull())
+            if (fileVersion != null)
                 BackupDB.StartFileBackup(this, con, fileVersion.Value);
         }
         #endregion
@@ -56,13 +62,13 @@ namespace Jaldevo.GmailReceiver.Database
         public void InitAllAccountStatus()
         {
             // Any account left as Receiving, for example after the program stopped mid-job, is
-            // reset to Ready. Statuses are stored as the enum member names.
+            // reset to Idle. Statuses are stored as the enum member names.
             ExecuteAsync(con =>
                 con.Execute(
                     // 주의사항 : 여기서는 "="의 왼쪽은 DB의 PROPERTY 오른쪽은 ENUM의 VALUE의 STRING을 넣는다.
                     $"UPDATE {nameof(GmailAccountInfoRecord)} " +
                      "     SET Status = ? " +
-                     "   WHERE Status = ?", nameof(AccountStatus.Ready), nameof(AccountStatus.Receiving)));
+                     "   WHERE Status = ?", nameof(AccountStatus.Idle), nameof(AccountStatus.Receiving)));
         }
         public List<GmailAccountInfoRecord> GetAllAccounts()
         {
@@ -131,19 +137,19 @@ namespace Jaldevo.GmailReceiver.Database
                     Email = email,
                     Result = result,
                     Message = message,
-                    CreatedAt = DateTime.UtcNow
+                    Created = DateTime.UtcNow
                 })
             );
         }
         public void DeleteOverDateTask()
         {
-            // Task rows are kept for one day, compared in UTC because CreatedAt is written with
+            // Task rows are kept for one day, compared in UTC because Created is written with
             // DateTime.UtcNow.
             var cutoff = DateTime.UtcNow.AddDays(-1);
             ExecuteAsync(con =>
                 con.Execute(
                     $" DELETE FROM {nameof(CompletedTaskRecord)} " +
-                     "  WHERE CreatedAt < ? ", cutoff)
+                     "  WHERE Created < ? ", cutoff)
             );
         }
         public void FillJaldevoId(string[] emails, string jaldevoId)
@@ -197,12 +203,12 @@ namespace Jaldevo.GmailReceiver.Database
             if (string.IsNullOrEmpty(key))
                 throw new ArgumentException("Key MUST have a value");
 
-            // This read goes through the read-only connection, so a StoreAsync or DeleteAsync
-            // queued just before may not be visible yet.
+            // This read goes through the read-only connection after the writes queued before it,
+            // so a StoreAsync or DeleteAsync queued just before is visible.
             var record = ExecuteAsReadOnlyConnection(con => con.Find<GmailOAuthRecord>(key));
             // Tokens are stored as JSON text, so T must round-trip through the same JSON helper
             // used in StoreAsync. A missing key returns default rather than throwing.
-            return Task.FromResult(record == null ? default : JsonHelper.DeserializeFromString<T>(record.Data));
+            return Task.FromResult(record == null ? default : JsonHelper.DeserializeFromString<T>(record.Value));
         }
 
         public Task StoreAsync<T>(string key, T value)
@@ -213,7 +219,7 @@ namespace Jaldevo.GmailReceiver.Database
             var record = new GmailOAuthRecord
             {
                 Key = key,
-                Data = value.ToJsonString()
+                Value = JsonHelper.SerializeToString(value)
             };
 
             // InsertOrReplace keeps one row per key, so storing a token again overwrites the

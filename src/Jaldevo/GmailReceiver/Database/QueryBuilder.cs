@@ -198,12 +198,12 @@ public abstract class BaseQueryBuilder
             // The opening "(" is part of this condition text rather than a group marker, so the
             // "?" after it is joined with its own AndOr.
             this.whereList.Add(WhereItem.CreateCondition($"{fieldName} in (", andOr));
-            // Adds one parameter per element in enumeration order. Example: [3, 7] adds two "?"
-            // items binding 3 then 7.
+            // Adds one parameter per element in enumeration order, joined by ",". Example: [3, 7]
+            // adds "? , ?" binding 3 then 7.
             this.whereList.Add(WhereItem.CreateConditionWithParam("?", paramList.First()!, ""));
             // The sequence is enumerated more than once (Any, First, Skip), so a lazy source must
             // give the same elements each time.
-            this.whereList.AddRange(paramList.Skip(1).Select(a => WhereItem.CreateConditionWithParam("?", a!, "")));
+            this.whereList.AddRange(paramList.Skip(1).Select(a => WhereItem.CreateConditionWithParam("?", a!, ",")));
             this.whereList.Add(WhereItem.CreateWord(")"));
         }
     }

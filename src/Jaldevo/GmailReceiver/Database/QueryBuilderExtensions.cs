@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Data;
+using Jaldevo.GmailReceiver.App.Util;
 
 namespace Jaldevo.GmailReceiver.Database
 {
@@ -103,9 +104,9 @@ namespace Jaldevo.GmailReceiver.Database
                 return false;
 
             if (!StringUtils.IsEmpty(alias))
-                queryBuilder.SetSelectTerm($"{selectField} as {alias}");
+                queryBuilder.SetSelectList($"{selectField} as {alias}");
             else
-                queryBuilder.SetSelectTerm(selectField);
+                queryBuilder.SetSelectList(selectField);
 
             return true;
         }
@@ -128,7 +129,7 @@ namespace Jaldevo.GmailReceiver.Database
 
             // The condition text holds one "?" placeholder, and param is bound to it rather than
             // pasted into the text.
-            queryBuilder.AddCondition(condition, param, andOr);
+            queryBuilder.AddConditionWithParam(condition, param, andOr);
 
             return true;
         }
@@ -503,7 +504,7 @@ namespace Jaldevo.GmailReceiver.Database
                 return false;
 
             // Replaces any order terms added before, while AddOrderTerm appends to them.
-            queryBuilder.SetOrderTerm($"{orderField} {orderDirection}");
+            queryBuilder.SetOrderList($"{orderField} {orderDirection}");
 
             return true;
         }
@@ -518,7 +519,7 @@ namespace Jaldevo.GmailReceiver.Database
         {
             // Page numbers start at 1: page 3 with 20 rows gives offset 40 and count 20. Page 0 or
             // below gives a negative offset, and nothing here checks the range.
-            queryBuilder.SetLimitTerm((pageNumber - 1) * fetchCount, fetchCount);
+            queryBuilder.SetLimit((pageNumber - 1) * fetchCount, fetchCount);
         }
 
         /// <summary>
@@ -532,7 +533,7 @@ namespace Jaldevo.GmailReceiver.Database
         public static void LeftJoin(this QueryBuilder queryBuilder, string joinTableName, string joinTableFieldName, string tableName, string tableFieldName)
         {
             // The join kind is passed as a word to the builder; this form joins without an alias.
-            queryBuilder.Join("left", joinTableName, joinTableFieldName, tableName, tableFieldName);
+            queryBuilder.AddJoin("left", joinTableName, joinTableFieldName, tableName, tableFieldName);
         }
 
         /// <summary>
@@ -547,7 +548,7 @@ namespace Jaldevo.GmailReceiver.Database
         public static void LeftJoin(this QueryBuilder queryBuilder, string joinTableName, string joinTableAlias, string joinTableFieldName, string tableName, string tableFieldName)
         {
             // The alias form lets the same table be joined more than once.
-            queryBuilder.JoinAS("left", joinTableName, joinTableAlias, joinTableFieldName, tableName, tableFieldName);
+            queryBuilder.AddJoin("left", joinTableName, joinTableAlias, joinTableFieldName, tableName, tableFieldName);
         }
 
         /// <summary>
@@ -560,7 +561,7 @@ namespace Jaldevo.GmailReceiver.Database
         /// <param name="tableFieldName">Table field name</param>
         public static void RightJoin(this QueryBuilder queryBuilder, string joinTableName, string joinTableFieldName, string tableName, string tableFieldName)
         {
-            queryBuilder.Join("right", joinTableName, joinTableFieldName, tableName, tableFieldName);
+            queryBuilder.AddJoin("right", joinTableName, joinTableFieldName, tableName, tableFieldName);
         }
 
         /// <summary>
@@ -574,7 +575,7 @@ namespace Jaldevo.GmailReceiver.Database
         /// <param name="tableFieldName">Table field name</param>
         public static void RightJoin(this QueryBuilder queryBuilder, string joinTableName, string joinTableAlias, string joinTableFieldName, string tableName, string tableFieldName)
         {
-            queryBuilder.JoinAS("right", joinTableName, joinTableAlias, joinTableFieldName, tableName, tableFieldName);
+            queryBuilder.AddJoin("right", joinTableName, joinTableAlias, joinTableFieldName, tableName, tableFieldName);
         }
 
         /// <summary>
@@ -587,7 +588,7 @@ namespace Jaldevo.GmailReceiver.Database
         /// <param name="tableFieldName">Table field name</param>
         public static void InnerJoin(this QueryBuilder queryBuilder, string joinTableName, string joinTableFieldName, string tableName, string tableFieldName)
         {
-            queryBuilder.Join("inner", joinTableName, joinTableFieldName, tableName, tableFieldName);
+            queryBuilder.AddJoin("inner", joinTableName, joinTableFieldName, tableName, tableFieldName);
         }
 
         /// <summary>
@@ -601,7 +602,7 @@ namespace Jaldevo.GmailReceiver.Database
         /// <param name="tableFieldName">Table field name</param>
         public static void InnerJoin(this QueryBuilder queryBuilder, string joinTableName, string joinTableAlias, string joinTableFieldName, string tableName, string tableFieldName)
         {
-            queryBuilder.JoinAS("inner", joinTableName, joinTableAlias, joinTableFieldName, tableName, tableFieldName);
+            queryBuilder.AddJoin("inner", joinTableName, joinTableAlias, joinTableFieldName, tableName, tableFieldName);
         }
 
         #endregion

@@ -50,11 +50,8 @@ namespace Jaldevo.GmailReceiver.OAuth
             MailAccount result = baseMailAccount == null ? new MailAccount() : (MailAccount)baseMailAccount.Clone();
 
             result.JaldevoId = jaldevoId;
-            result.MailAccountType = MailAccountType.Oauth2;
-            result.MailAddress = oauthUserInfo.Email;
-
-            result.AccessToken = credential.Token.AccessToken;
-            result.RefreshToken = credential.Token.RefreshToken;
+            result.AccountType = MailAccountType.Gmail;
+            result.Email = oauthUserInfo.Email;
 
             CheckToken(result);
 
@@ -83,13 +80,13 @@ namespace Jaldevo.GmailReceiver.OAuth
 
         protected UserCredential LoadAndGetCredential(MailAccount accountData)
         {
-            var flow = GetFlow(accountData.MailAddress);
-            var credTask = flow.LoadTokenAsync(accountData.MailAddress, CancellationToken.None);
+            var flow = GetFlow(accountData.Email);
+            var credTask = flow.LoadTokenAsync(accountData.Email, CancellationToken.None);
             if (credTask.Result == null)
-                throw new MailLoginFailException(accountData.MailAddress);
+                throw new MailLoginFailException(accountData.Email);
 
             var credToken = credTask.Result;
-            return new UserCredential(flow, accountData.MailAddress, credToken);
+            return new UserCredential(flow, accountData.Email, credToken);
         }
 
         public void RevokeToken(MailAccount accountData)
@@ -98,11 +95,11 @@ namespace Jaldevo.GmailReceiver.OAuth
             {
                 var task = LoadAndGetCredential(accountData).RevokeTokenAsync(CancellationToken.None);
                 if (!task.Result)
-                    AccountDataCache.AddCache($"{accountData.MailAddress}のGoogleへのOAuth認証の取消", "ユーザーによるbeatWallからの認可の取消", "開発者向け：メールアカウント削除時にGoogleへの認証の取消に失敗しているが、ツール側でのアカウント削除は成功しているので、特に支障はない");
+                    Logger.Warn($"{accountData.Email}のGoogleへのOAuth認証の取消", "ユーザーによるbeatWallからの認可の取消", "開発者向け：メールアカウント削除時にGoogleへの認証の取消に失敗しているが、ツール側でのアカウント削除は成功しているので、特に支障はない");
             }
             catch
             {
-                AccountDataCache.AddCache($"{accountData.MailAddress}のGoogleへのOAuth認証の取消", "ユーザーによるbeatWallからの認可の取消", "開発者向け：メールアカウント削除時にGoogleへの認証の取消に失敗しているが、ツール側でのアカウント削除は成功しているので、特に支障はない");
+                Logger.Warn($"{accountData.Email}のGoogleへのOAuth認証の取消", "ユーザーによるbeatWallからの認可の取消", "開発者向け：メールアカウント削除時にGoogleへの認証の取消に失敗しているが、ツール側でのアカウント削除は成功しているので、特に支障はない");
             }            
         }
 
@@ -113,7 +110,7 @@ namespace Jaldevo.GmailReceiver.OAuth
             var credential = LoadAndGetCredential(accountData);
 
             var service = new GmailService(new BaseClientService.Initializer { HttpClientInitializer = credential });
-            var request = service.Users.Labels.List(accountData.MailAddress);
+            var request = service.Users.Labels.List(accountData.Email);
 
             return request.Execute().Labels;
         }
@@ -124,7 +121,7 @@ namespace Jaldevo.GmailReceiver.OAuth
             var credential = LoadAndGetCredential(accountData);
 
             var service = new GmailService(new BaseClientService.Initializer { HttpClientInitializer = credential });
-            var request = service.Users.Messages.List(accountData.MailAddress);
+            var request = service.Users.Messages.List(accountData.Email);
             request.LabelIds = folderServerId;
             request.IncludeSpamTrash = false;
             request.PageToken = pageToken;
@@ -139,7 +136,7 @@ namespace Jaldevo.GmailReceiver.OAuth
 
             foreach (var serverMessageId in listMessageResponse.Messages.Where(a => !excludeServerMessageIdList.Contains(a.Id)).Select(a => a.Id))
             {                
-                var getRequest = service.Users.Messages.Get(accountData.MailAddress, serverMessageId);
+                var getRequest = service.Users.Messages.Get(accountData.Email, serverMessageId);
                 getRequest.Format = UsersResource.MessagesResource.GetRequest.FormatEnum.Raw;
 
                 result.Add(getRequest.Execute());
@@ -162,9 +159,9 @@ namespace Jaldevo.GmailReceiver.OAuth
             {
                 if ((ex is GoogleApiException gex && gex.HttpStatusCode == HttpStatusCode.Forbidden)
                     || ex is TokenResponseException || ex is MailLoginFailException)
-                    throw new MailLoginFailException(accountData.MailAddress);
+                    throw new MailLoginFailException(accountData.Email);
                 else if (ex is GoogleApiException gex2)
-                    throw new ReceivingException(gex2.Error.Message);
+                    throw new ReceivingException(accountData, gex2.Error.Message);
                 else
                     throw;
             }

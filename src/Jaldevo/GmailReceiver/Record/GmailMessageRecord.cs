@@ -33,6 +33,13 @@ namespace Jaldevo.GmailReceiver.Record
 
         public string PlainText { get; set; } = null!;
 
+        public string? HTML { get; set; }
+
+        /// <summary>
+        /// The whole message as RFC 822 bytes.
+        /// </summary>
+        public byte[]? Raw { get; set; }
+
         /// <summary>
         /// The date fields are stored as long numbers, not DateTime; the shown code does not fix
         /// their unit.

@@ -13,4 +13,5 @@ public enum AccountStatus : int
 	Error = 2,
 	Expired = 3,
 	Synchronizing = 4,
+	Inactive = 5,
 }

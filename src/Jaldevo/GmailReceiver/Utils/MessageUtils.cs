@@ -252,10 +252,10 @@ namespace Jaldevo.GmailReceiver.Utils
         public static SslStartupMode BuildSmtpSslMode(Type::MailServer outgoingServer)
         {
             // When both kinds are available, an implicit SSL connection wins over STARTTLS.
-            if (outgoingServer.AvailableSslTechnologies.IsSsl())
+            if (outgoingServer.IsSslConnection)
                 return SslStartupMode.OnConnect;
 
-            if (outgoingServer.AvailableSslTechnologies.IsStartTls())
+            if (outgoingServer.UseStartTlsIfSupported)
                 return SslStartupMode.UseStartTlsIfSupported;
 
             return SslStartupMode.Manual;

@@ -41,7 +41,7 @@ namespace Jaldevo.GmailReceiver.Utils
             }
             catch (Exception exc)
             {
-                LogUtils.Error(exc, "Failed to apply thread core limit.", "Ignore. This may not be important.");
+                Logger.Error("Failed to apply thread core limit.", exc, "Ignore. This may not be important.");
             }
 
             nint BuildAffinityMask()

@@ -1,0 +1,10 @@
+/// <summary>
+/// Kind of failure carried by a <see cref="ReceiverException"/>.
+/// </summary>
+public enum ErrorCode
+{
+    Validation,
+    Connection,
+    Authentication,
+    Parse,
+}

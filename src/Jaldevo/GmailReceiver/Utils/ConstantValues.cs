@@ -1,0 +1,7 @@
+namespace Jaldevo.GmailReceiver.Utils
+{
+    public static class ConstantValues
+    {
+        public const string kHeaderReferences = "References";
+    }
+}
