@@ -9,15 +9,10 @@ using System.Text.Json;
 using System.Windows;
 
 using Jaldevo.App;
-using Jaldevo.App.Log;
-using Jaldevo.App.Setting;
-using Jaldevo.Database;
-using Jaldevo.GmailDriverInterface;
 using Jaldevo.GmailReceiver.Database;
-using Jaldevo.GmailReceiver.Json;
+using Jaldevo.GmailReceiver.App;
 using Jaldevo.GmailReceiver.Record;
 using Jaldevo.GmailReceiver.Types;
-using Jaldevo.GmailReceiver.Window;
 
 using System;
 using System.Collections.Generic;
@@ -34,24 +29,24 @@ public partial class App : Application {
 	#region Initialization
 
 	private void Application_Startup(object sender, StartupEventArgs e) {
-		ApplicationTools.Initialize(Assembly.GetExecutingAssembly(), "", ApplicationString.Product, null, ApplicationString.Edition, null);
+		JaldevoApp.Initialize(Assembly.GetExecutingAssembly(), "", ApplicationString.Product);
 
 		try {
 			// The pipe listener is set up first, because it is what raises LockException when
 			// another instance already owns it. Nothing else has started yet, so a second instance
 			// exits before logging or touching the databases.
-			CommandPipe.Listen(ReceiveProcessMessage);
+			JaldevoApp.Lock(ReceiveProcessMessage);
 
 			InitializeLog();
 			Config();
 			ExtractSqliteDll();
 
-			ApplicationCommands.SetCacheSetting(ApplicationCommands.GetMainDatabase());
-			ApplicationCommands.InitializeDatabase(ApplicationCommands.GetMainDatabase(), false);
+			MainDatabase.GetInstance().Load();
+			MainDatabase.GetInstance().InitAllAccountStatus();
 			DeleteUnusedAccountDatabase();
 
 			mainWindow = new MainWindow();
-			ApplicationCommands.SetCommandLine(this, e.Args);
+			ReceiveProcessMessage(e.Args);
 
 			// Start Main Window
 			mainWindow.Closed += (object s, System.EventArgs ev) => {
@@ -60,9 +55,9 @@ public partial class App : Application {
 		} catch (LockException) {
 			try {
 				try {
-					CommandPipe.Send(e.Args.ToList());
+					JaldevoApp.SendMessageToLockedProcess(e.Args.ToList());
 				} catch {
-					MessageBox.Show(string.Concat(ApplicationTools.ApplicationName(), " ", ApplicationTools.ApplicationEdition(), " is running."), "MeltaTix", MessageBoxButton.OK, MessageBoxImage.Information);
+					MessageBox.Show(string.Concat(JaldevoApp.AppName, " ", ApplicationString.Edition, " is running."), "MeltaTix", MessageBoxButton.OK, MessageBoxImage.Information);
 				}
 			} finally {
 				Shutdown();
@@ -74,7 +69,7 @@ public partial class App : Application {
 	/// Receive process message
 	/// </summary>
 	private async void ReceiveProcessMessage(IEnumerable<string> receivedStrings) {
-		Log.Trace(MessageString.ReceivedCommand + string.Join(", ", receivedStrings), MessageString.Application, MessageString.CommandPipe);
+		Logger.Trace(MessageString.ReceivedCommand + string.Join(", ", receivedStrings), MessageString.Application, MessageString.CommandPipe);
 
 		// Every non-empty entry is run as a command, and each one gets the whole list minus its
 		// first entry as parameters. Only the first entry lines up with those parameters, so a
@@ -97,7 +92,7 @@ public partial class App : Application {
 		// OpenMainWindow is checked before the parameter guard, so it also works when no
 		// parameters follow it.
 		if (string.Equals(Environment.ExpandEnvironmentVariables(commandString), Jaldevo.App.CommandString.OpenMainWindow)) {
-			ApplicationCommands.OpenMainWindow(mainWindow);
+			BringToFront();
 		}
 
 		// BreakLock is never dispatched here, and no command runs without parameters. Each case
@@ -108,38 +103,38 @@ public partial class App : Application {
 			string? command = Environment.ExpandEnvironmentVariables(commandString);
 			if (command != null) {
 				switch (command) {
-					case Jaldevo.App.CommandString.CreateNewMessage: {
+					case Jaldevo.App.CommandString.CreateAccount: {
 							BringToFront();
-							await mainWindow.CreateNewMessage(commandParams[0], Environment.ExpandEnvironmentVariables(commandParams[1]), commandParams.ElementAtOrDefault(2) ?? string.Empty);
+							await mainWindow.CreateAccount(commandParams[0], Environment.ExpandEnvironmentVariables(commandParams[1]), commandParams.ElementAtOrDefault(2) ?? string.Empty);
 							break;
 						}
-					case Jaldevo.App.CommandString.Forward: {
-							await mainWindow.Forward(commandParams[0], Environment.ExpandEnvironmentVariables(commandParams[1]), commandParams.ElementAtOrDefault(2) ?? string.Empty);
+					case Jaldevo.App.CommandString.DeleteAccount: {
+							await mainWindow.DeleteAccount(commandParams[0], Environment.ExpandEnvironmentVariables(commandParams[1]), commandParams.ElementAtOrDefault(2) ?? string.Empty);
 							break;
 						}
-					case Jaldevo.App.CommandString.Reply: {
-							await mainWindow.Reply(commandParams[0], Environment.ExpandEnvironmentVariables(commandParams[1]), commandParams.ElementAtOrDefault(2) ?? string.Empty);
+					case Jaldevo.App.CommandString.SelectReceivableFolders: {
+							await mainWindow.SelectReceivableFolders(commandParams[0], Environment.ExpandEnvironmentVariables(commandParams[1]), commandParams.ElementAtOrDefault(2) ?? string.Empty);
 							break;
 						}
-					case Jaldevo.App.CommandString.Login: {
+					case Jaldevo.App.CommandString.RefreshGmailToken: {
 							BringToFront();
-							await mainWindow.Login(commandParams[0], Environment.ExpandEnvironmentVariables(commandParams[1]), commandParams.ElementAtOrDefault(2) ?? string.Empty);
+							await mainWindow.RefreshGmailToken(commandParams[0], Environment.ExpandEnvironmentVariables(commandParams[1]), commandParams.ElementAtOrDefault(2) ?? string.Empty);
 							break;
 						}
-					case Jaldevo.App.CommandString.ReplyAll: {
-							await mainWindow.ReplyAll(commandParams[0], Environment.ExpandEnvironmentVariables(commandParams[1]), commandParams.ElementAtOrDefault(2) ?? string.Empty);
+					case Jaldevo.App.CommandString.SynchronizeFolderList: {
+							await mainWindow.SynchronizeFolderList(commandParams[0], Environment.ExpandEnvironmentVariables(commandParams[1]), commandParams.ElementAtOrDefault(2) ?? string.Empty);
 							break;
 						}
-					case Jaldevo.App.CommandString.NotifyNewMessage: {
-							mainWindow.NotifyNewMessage(commandParams[0], Environment.ExpandEnvironmentVariables(commandParams[1]));
+					case Jaldevo.App.CommandString.StopReceiving: {
+							mainWindow.StopReceiving(commandParams[0], Environment.ExpandEnvironmentVariables(commandParams[1]));
 							break;
 						}
-					case Jaldevo.App.CommandString.SwitchMessageList: {
-							mainWindow.SwitchMessageList(commandParams[0], Environment.ExpandEnvironmentVariables(commandParams[1]));
+					case Jaldevo.App.CommandString.StartReceiving: {
+							mainWindow.StartReceiving(commandParams[0], Environment.ExpandEnvironmentVariables(commandParams[1]));
 							break;
 						}
-					case Jaldevo.App.CommandString.Correspond: {
-							await mainWindow.Correspond(commandParams[0], Environment.ExpandEnvironmentVariables(commandParams[1]), commandParams.ElementAtOrDefault(2) ?? string.Empty);
+					case Jaldevo.App.CommandString.FillJaldevoId: {
+							await mainWindow.FillJaldevoId(commandParams[0], Environment.ExpandEnvironmentVariables(commandParams[1]), commandParams.ElementAtOrDefault(2) ?? string.Empty);
 							break;
 						}
 				}
@@ -153,7 +148,9 @@ public partial class App : Application {
 	private void BringToFront() {
 		// Setting Topmost and then clearing it in finally brings the window above other
 		// applications without leaving it always on top. A maximized window is kept maximized; any
-		// other state, including minimized, is restored to Normal.
+		// other state, including minimized, is restored to Normal. The window is shown first,
+		// since it starts hidden and carries the sign-in browser.
+		mainWindow.Show();
 		mainWindow.Topmost = true;
 		try {
 			mainWindow.Activate();
@@ -169,15 +166,16 @@ public partial class App : Application {
 
 	#region Log
 	private void InitializeLog() {
-		if (ApplicationTools.IsJaldevoLogRequired()) {
-			Jaldevo.GmailReceiver.App.JaldevoLog log = ApplicationTools.CreateLogMain();
-			string logFilePath = Path.Combine(AppSetting.LocalDataFilePath(true), AppSetting.DataFolderName(), JaldevoConst.Folder.Log, AppSetting.DataFolderName() + JaldevoConst.File.LogExtension);
+		if (!Logger.IsConfigured) {
+			Jaldevo.GmailReceiver.App.JaldevoLog log = JaldevoLog.GetInstance();
+			string logFilePath = Path.Combine(FileUtils.GetJaldevoAppDataDirectory(true), Consts.Folder.Log, Consts.AppName + Consts.File.LogExtension);
 			log.Start(logFilePath);
+			Logger.SetLogger(log);
 		}
 
 		// IntPtr.Size tells a 32-bit process (4 bytes) from a 64-bit one for the startup log line.
-		string message = $"MeltaTix {ApplicationTools.ApplicationVersion()} {ApplicationTools.ApplicationName()} ({(IntPtr.Size == 4 ? "x86" : "x64")})";
-		Log.Information(message, MessageString.Application, MessageString.ApplicationStart);
+		string message = $"MeltaTix {JaldevoApp.ProductVersion} {JaldevoApp.AppName} ({(IntPtr.Size == 4 ? "x86" : "x64")})";
+		Logger.Info(message, MessageString.Application, MessageString.ApplicationStart);
 	}
 	#endregion
 
@@ -192,7 +190,7 @@ public partial class App : Application {
 
 	#region Application Level Operation
 	private void Application_Exit(object sender, ExitEventArgs e) {
-		Log.Information(MessageString.ApplicationExit, MessageString.Application, MessageString.Exit);
+		Logger.Info(MessageString.ApplicationExit, MessageString.Application, MessageString.Exit);
 	}
 
 	private void Application_DispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e) {
@@ -202,19 +200,19 @@ public partial class App : Application {
 		try {
 			var unauthorizedException = e.Exception as Jaldevo.GmailReceiver.UnauthorizedException;
 			if (unauthorizedException != null) {
-				Log.DebugException(e.Exception, MessageString.ApplicationError, MessageString.UnexpectedError);
-				AccountManager.UpdateAccountStatus(ApplicationCommands.GetMainDatabase(), unauthorizedException.AccountEmail(), unauthorizedException.AccountName(), Jaldevo.GmailReceiver.Types.AccountStatus.Unauthorized, string.Empty);
+				Logger.Debug(e.Exception, MessageString.ApplicationError, MessageString.UnexpectedError);
+				MainDatabase.GetInstance().UpdateAccountStatus(unauthorizedException.MailAccount.Email, unauthorizedException.MailAccount.JaldevoId, Jaldevo.GmailReceiver.Types.AccountStatus.Expired, string.Empty);
 				return;
 			}
 
 			Jaldevo.GmailReceiver.AccountException? accountException = e.Exception as Jaldevo.GmailReceiver.AccountException;
 			if (accountException != null) {
-				Log.DebugException(e.Exception, MessageString.ApplicationError, MessageString.UnexpectedError);
-				AccountManager.UpdateAccountStatus(ApplicationCommands.GetMainDatabase(), accountException.AccountEmail(), accountException.AccountName(), Jaldevo.GmailReceiver.Types.AccountStatus.Error, accountException.Message);
+				Logger.Debug(e.Exception, MessageString.ApplicationError, MessageString.UnexpectedError);
+				MainDatabase.GetInstance().UpdateAccountStatus(accountException.MailAccount.Email, accountException.MailAccount.JaldevoId, Jaldevo.GmailReceiver.Types.AccountStatus.Error, accountException.Message);
 				return;
 			}
 
-			Log.FatalException(e.Exception, MessageString.ApplicationError, MessageString.UnexpectedError);
+			Logger.Error(e.Exception, MessageString.ApplicationError, MessageString.UnexpectedError);
 		} finally {
 			e.Handled = true;
 		}
@@ -223,7 +221,7 @@ public partial class App : Application {
 	private void AppDomain_UnhandledExceptionEventHandler(object sender, UnhandledExceptionEventArgs e) {
 		Exception? exception = e.ExceptionObject as Exception;
 		if (exception != null) {
-			Log.Error("Unhandled exception", exception, "A serious problem occurred.", "Please check log.");
+			Logger.Error("Unhandled exception", exception, "A serious problem occurred.", "Please check log.");
 		}
 	}
 	#endregion
@@ -240,7 +238,7 @@ public partial class App : Application {
 		// This stream is null when no resource with this name is embedded, and CopyTo then throws.
 		using var res = asm.GetManifestResourceStream(resourceName);
 
-		string appFolder = ApplicationTools.JaldevoPath();
+		string appFolder = JaldevoApp.GetDefaultInstallationDirectoryPath();
 		string destPath = Path.Combine(appFolder, bundleProvider);
 
 		// An existing DLL is never overwritten, so a stale or partial file from an earlier run
@@ -260,16 +258,16 @@ public partial class App : Application {
 
 	#region Delete Unused Account Database
 	private void DeleteUnusedAccountDatabase() {
-		MainDatabase mainDatabase = ApplicationCommands.GetMainDatabase();
+		MainDatabase mainDatabase = MainDatabase.GetInstance();
 
 		// Notification account
-		List<string> notificationEmails = AccountManager.GetAccountsInfosRecords(mainDatabase).Select(a => NotificationDatabase.RecordJson(a)).ToList();
+		List<string> notificationEmails = mainDatabase.GetAllAccounts().Select(a => a.DbFilePath).ToList();
 
 		// Notification database
-		foreach (string file in System.IO.Directory.GetFiles(Path.Combine(AppSetting.LocalDataFilePath(false), AppSetting.DataFolderName()), "*")
-			.Where(f => f.EndsWith(JaldevoConst.File.NotificationDatabase, StringComparison.OrdinalIgnoreCase))) {
+		foreach (string file in System.IO.Directory.GetFiles(FileUtils.GetJaldevoAppDataDirectory(false), "*")
+			.Where(f => f.EndsWith(Consts.File.NotificationDatabase, StringComparison.OrdinalIgnoreCase))) {
 			// Exist notification database which doesn't exist MeltaTix account.
-			if (!string.Equals(file, mainDatabase.FilePath) && !notificationEmails.Contains(file)) {
+			if (!string.Equals(file, mainDatabase.DataFilePath) && !notificationEmails.Contains(file)) {
 				RemoveStaleFile(file);
 			}
 		}
@@ -278,9 +276,9 @@ public partial class App : Application {
 
 	#region Static Helpers
 	internal static bool IsStartupEnabled() {
-		using RegistryKey? key = Registry.CurrentUser.OpenSubKey(AppSetting.RegistryPath());
+		using RegistryKey? key = Registry.CurrentUser.OpenSubKey(JaldevoApp.ProductRegKey);
 		// A missing key or value counts as false.
-		bool? startup = key.GetNullableBool(RegistryString.Startup);
+		bool? startup = key?.GetBooleanValue(RegistryString.Startup);
 		return startup.GetValueOrDefault();
 	}
 
@@ -298,14 +296,14 @@ public partial class App : Application {
 			// The WAL and SHM side files are removed after the main file, so the side files are
 			// only deleted if deleting the main file succeeded. Any failure is logged as a warning
 			// and not rethrown.
-			if (File.Exists(file + JaldevoConst.File.WalSuffix)) {
-				File.Delete(file + JaldevoConst.File.WalSuffix);
+			if (File.Exists(file + Consts.File.WalSuffix)) {
+				File.Delete(file + Consts.File.WalSuffix);
 			}
-			if (File.Exists(file + JaldevoConst.File.ShmSuffix)) {
-				File.Delete(file + JaldevoConst.File.ShmSuffix);
+			if (File.Exists(file + Consts.File.ShmSuffix)) {
+				File.Delete(file + Consts.File.ShmSuffix);
 			}
 		} catch {
-			Log.Warning(MessageString.FileDeleteFailed + file, MessageString.Application, MessageString.FileDeleteFailed);
+			Logger.Warn(MessageString.FileDeleteFailed + file, MessageString.Application, MessageString.FileDeleteFailed);
 		}
 	}
 	#endregion

@@ -3,9 +3,7 @@ using MailBee.Mime;
 using Microsoft.Web.WebView2.Wpf;
 using Jaldevo.GmailReceiver;
 using Jaldevo.GmailReceiver.App;
-using Jaldevo.GmailReceiver.Convert;
 using Jaldevo.GmailReceiver.Database;
-using Jaldevo.GmailReceiver.Model;
 using Jaldevo.GmailReceiver.OAuth;
 using Jaldevo.GmailReceiver.Record;
 using Jaldevo.GmailReceiver.Types;
@@ -32,7 +30,7 @@ namespace MeltaTix
         private (string, string)? currentTask;
         private Timer processCheckTimer;
 
-        private MainDatabase MainDatabase => MainDatabase.Instance;
+        private MainDatabase MainDatabase => MainDatabase.GetInstance();
 
         public MainWindow()
         {
@@ -41,6 +39,8 @@ namespace MeltaTix
             processCheckTimer = new Timer(1000);
             processCheckTimer.Elapsed += ProcessCheckTimer_Elapsed;
             processCheckTimer.Enabled = true;
+
+            _ = DeleteOverDateTask();
         }
 
         /// <summary>
@@ -80,10 +80,10 @@ namespace MeltaTix
 
                     await Task.Run(() =>
                     {
-                        var gmailFolders = GmailFolderClient.Get(GmailApiAccess.GetGmailApi(), gmailAccount);
-                        var gmailMain = GmailMessageDatabase.Create(gmailAccount);
-                        GmailFolderAccess.Add(gmailMain, gmailFolders.Select(l => l.ToGmailFolderRecord()).ToList());
-                        GmailAccountInfoAccess.UpdateStatus(MainDatabase, gmailAccount.Setting.EmailAddress, jaldevoId, AccountStatus.Normal, "");
+                        var gmailFolders = new GmailApi().GetLabels(gmailAccount);
+                        var gmailMain = GmailDatabase.GetDatabase(gmailAccount);
+                        gmailMain.InsertFolders(gmailFolders.Select(l => l.ToFolderRecord()).ToList());
+                        MainDatabase.UpdateAccountStatus(gmailAccount.Email, jaldevoId, AccountStatus.Idle, "");
                     });
 
                     this.TbProgress.Text = "アカウントの登録が完了しました。";
@@ -100,15 +100,15 @@ namespace MeltaTix
 
         private async Task<MailAccount> AddNewAccount(string email, string jaldevoId)
         {
-            var api = GmailApiAccess.GetGmailApi();
+            var api = new GmailApi();
             var gmailAccount = await Task.Run(() =>
             {
                 // Duplicate check runs before the sign-in flow so the user is not asked to
                 // authorize an address that would be rejected anyway.
-                if (GmailAccountInfoAccess.Get(MainDatabase, email, jaldevoId) != null)
+                if (MainDatabase.GetAccountRecord(email, jaldevoId) != null)
                     throw new Exception("このメールアドレスは既に登録されています。");
 
-                var account = api.CreateNewAccount(email, jaldevoId, requestUrl =>
+                var account = api.Authorize(email, jaldevoId, requestUrl =>
                 {
                     // The callback runs on the worker thread inside Task.Run, so navigation is
                     // posted to the UI thread.
@@ -118,14 +118,14 @@ namespace MeltaTix
                 // The authorized Google account may differ from the requested address; rejecting
                 // it here keeps records keyed by the requested email. The comparison is ordinal
                 // and case-sensitive.
-                if (!string.Equals(email, account.Setting.EmailAddress))
+                if (!string.Equals(email, account.Email))
                     throw new Exception("認証されたメールアドレスが指定されたメールアドレスと一致しません。");
 
-                var gmailMain = GmailMessageDatabase.Create(email, jaldevoId);
-                // The message store's id is copied onto the account before insertion so the stored
+                var gmailMain = GmailDatabase.CreateDatabase(email, jaldevoId);
+                // The message store's path is copied onto the account before insertion so the stored
                 // account record points to its store.
-                account.MailAccountId = gmailMain.MailAccountId;
-                GmailAccountInfoAccess.Insert(MainDatabase, account.ToGmailAccountInfoRecord());
+                account.DataFilePath = gmailMain.DataFilePath;
+                MainDatabase.InsertAccountRecord(account.ToRecord());
                 return account;
             });
 
@@ -140,18 +140,18 @@ namespace MeltaTix
                 {
                     // Synchronization stops before the store is deleted so no synchronizer writes
                     // to a removed database.
-                    GmailMessageSynchronizerManager.StopSynchronization(email, jaldevoId);
-                    GmailMessageDatabase.Delete(email, jaldevoId);
+                    GmailMessageSynchronizer.RemoveSynchronizer(email, jaldevoId);
+                    GmailDatabase.RemoveDatabase(email, jaldevoId);
 
-                    var gmailAccountInfo = GmailAccountInfoAccess.Get(MainDatabase, email, jaldevoId);
+                    var gmailAccountInfo = MainDatabase.GetAccountRecord(email, jaldevoId);
                     var account = gmailAccountInfo != null ? gmailAccountInfo.ToMailAccount() : null;
 
                     // Tokens are revoked only when an account record exists; the record is removed
                     // afterwards either way.
                     if (account != null)
-                        GmailApiAccess.GetGmailApi().RevokeToken(account);
+                        new GmailApi().RevokeToken(account);
 
-                    GmailAccountInfoAccess.Remove(MainDatabase, email, jaldevoId);
+                    MainDatabase.DeleteAccount(email, jaldevoId);
                 });
             });
         }
@@ -165,12 +165,12 @@ namespace MeltaTix
 
             await Task.Run(() =>
             {
-                var gmailMain = GmailMessageDatabase.Create(GmailAccountInfoAccess.Get(MainDatabase, email, jaldevoId).ToMailAccount());
-                var gmailFolders = GmailFolderAccess.GetGmailFolderRecordList(gmailMain);
+                var gmailMain = GmailDatabase.GetDatabase(MainDatabase.GetAccountRecord(email, jaldevoId).ToMailAccount());
+                var gmailFolders = gmailMain.GetFolderRecords();
                 // Every folder is rewritten: listed ids become receive targets and all others stop
                 // being targets.
-                gmailFolders.ForEach(f => f.ReceiveTarget = folderIdList.Contains(f.FolderId));
-                GmailFolderAccess.Update(gmailMain, gmailFolders);
+                gmailFolders.ForEach(f => f.Receivable = folderIdList.Contains(f.RecordId));
+                gmailMain.UpdateFolders(gmailFolders);
             });
         }
 
@@ -178,7 +178,7 @@ namespace MeltaTix
         {
             // Reception stops before the old token is revoked, and restarts only if the refresh
             // task succeeded.
-            GmailMessageSynchronizerManager.StopSynchronization(email, jaldevoId);
+            GmailMessageSynchronizer.RemoveSynchronizer(email, jaldevoId);
             try
             {
                 var result = await ExecuteTask(email, jaldevoId, taskId, async () =>
@@ -188,22 +188,23 @@ namespace MeltaTix
 
                     await Task.Run(() =>
                     {
-                        var api = GmailApiAccess.GetGmailApi();
-                        var gmailAccountInfo = GmailAccountInfoAccess.Get(MainDatabase, email, jaldevoId);
+                        var api = new GmailApi();
+                        var gmailAccountInfo = MainDatabase.GetAccountRecord(email, jaldevoId);
                         var gmailAccount = gmailAccountInfo.ToMailAccount();
                         api.RevokeToken(gmailAccount);
 
-                        gmailAccount = api.CreateNewAccount(email, jaldevoId, requestUrl =>
+                        gmailAccount = api.Authorize(email, jaldevoId, requestUrl =>
                         {
                             AppDispatcher.InvokeAsync(() => this.oauthWebBrowser.Source = new Uri(requestUrl), DispatcherPriority.Send);
                         }, null);
 
-                        gmailAccount.MailAccountId = gmailAccountInfo.MailAccountId;
-                        var newAccountInfo = gmailAccount.ToGmailAccountInfoRecord();
-                        // The previous status is kept, because the new record built from the
-                        // re-authorized account would otherwise replace it.
+                        gmailAccount.DataFilePath = gmailAccountInfo.DbFilePath;
+                        var newAccountInfo = gmailAccount.ToRecord();
+                        // The previous row and status are kept, because the new record built from
+                        // the re-authorized account would otherwise replace them.
+                        newAccountInfo.RecordId = gmailAccountInfo.RecordId;
                         newAccountInfo.Status = gmailAccountInfo.Status;
-                        GmailAccountInfoAccess.Update(MainDatabase, newAccountInfo);
+                        MainDatabase.UpdataAccountRecord(newAccountInfo);
                     });
 
                     this.TbProgress.Visibility = System.Windows.Visibility.Visible;
@@ -226,10 +227,10 @@ namespace MeltaTix
             {
                 await Task.Run(() =>
                 {
-                    var gmailAccount = GmailAccountInfoAccess.Get(MainDatabase, email, jaldevoId).ToMailAccount();
-                    var gmailMain = GmailMessageDatabase.Create(gmailAccount);
-                    var gmailFolders = GmailFolderClient.Get(GmailApiAccess.GetGmailApi(), gmailAccount);
-                    GmailFolderAccess.Insert(gmailMain, gmailFolders.Select(l => l.ToGmailFolderRecord()).ToList());
+                    var gmailAccount = MainDatabase.GetAccountRecord(email, jaldevoId).ToMailAccount();
+                    var gmailMain = GmailDatabase.GetDatabase(gmailAccount);
+                    var gmailFolders = new GmailApi().GetLabels(gmailAccount);
+                    gmailMain.SyncFolders(gmailFolders.Select(l => l.ToFolderRecord()).ToList());
                 }
                 );
             });
@@ -237,7 +238,7 @@ namespace MeltaTix
 
         public void StopReceiving(string email, string jaldevoId)
         {
-            var receiver = GmailMessageSynchronizerManager.GetSynchronizer(email, jaldevoId);
+            var receiver = GmailMessageSynchronizer.GetSynchronizer(email, jaldevoId);
             // No synchronizer for this account means nothing to stop; the call is a no-op.
             if (receiver == null) return;
             receiver.StopSynchronize();
@@ -245,7 +246,7 @@ namespace MeltaTix
 
         public void StartReceiving(string email, string jaldevoId)
         {
-            var receiver = GmailMessageSynchronizerManager.GetSynchronizer(email, jaldevoId);
+            var receiver = GmailMessageSynchronizer.GetSynchronizer(email, jaldevoId);
             if (receiver == null) return;
             receiver.StartSynchronize();
         }
@@ -261,14 +262,14 @@ namespace MeltaTix
                     // StringSplitOptions.None keeps empty entries, so "a,,b" yields three items,
                     // one of them empty.
                     var emailList = emailCommaString.Split(new[] { ',' }, StringSplitOptions.None);
-                    GmailAccountInfoAccess.UpdateJaldevoId(MainDatabase, emailList, jaldevoId);
+                    MainDatabase.FillJaldevoId(emailList, jaldevoId);
                 });
             });
         }
 
         public void Exit()
         {
-            GmailMessageSynchronizerManager.StopAllSynchronization();
+            GmailMessageSynchronizer.StopAllSynchronizer();
             isRealClose = true;
             Close();
         }
@@ -299,7 +300,7 @@ namespace MeltaTix
             // to one run.
             if (!webviewInitialized)
             {
-                await oauthWebBrowser.EnsureCoreWebView2Async();
+                await oauthWebBrowser.Initialize();
                 webviewInitialized = true;
             }
         }
@@ -340,7 +341,7 @@ namespace MeltaTix
         {
             await Task.Run(() =>
             {
-                StartTaskAccess.SetCompleted(MainDatabase, taskId, email, result.ToString().ToLower(), message);
+                MainDatabase.InsertCompletedTask(taskId, email, result.ToString().ToLower(), message);
             });
         }
 
@@ -350,7 +351,7 @@ namespace MeltaTix
             {
                 await Task.Run(() =>
                 {
-                    StartTaskAccess.RemoveOverDateTasks(MainDatabase);
+                    MainDatabase.DeleteOverDateTask();
                 });
             }
             catch

@@ -4,7 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using Microsoft.Win32;
-using MSInternal;
+using Jaldevo.GmailReceiver.App;
 using Jaldevo.Shell;
 
 namespace Jaldevo.App
@@ -48,7 +48,7 @@ namespace Jaldevo.App
         /// <summary>
         /// Uses the folder of the running executable as the install directory.
         /// </summary>
-        static string GetDefaultInstallationDirectoryPath() => Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
+        internal static string GetDefaultInstallationDirectoryPath() => Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
 
         /// <summary>
         /// Only sets the properties; unlike the overload below it does not touch the registry.
@@ -96,7 +96,7 @@ namespace Jaldevo.App
                 if (createdNew)
                 {
                     if (receiveMessage != null)
-                        Utils.ReceiveMessage(ProcessMutex, receiveMessage);
+                        IpcUtils.OpenServer(ProcessMutex, receiveMessage);
                 }
                 else
                 {
@@ -109,7 +109,7 @@ namespace Jaldevo.App
             {
                 // Any failure while taking the lock is rethrown as a LockException, keeping the
                 // original exception as its inner exception.
-                Utils.ReleaseMutex();
+                Unlock();
 
                 throw new LockException(ex.Message, ex);
             }
@@ -120,7 +120,7 @@ namespace Jaldevo.App
 
         public static void Unlock()
         {
-            Utils.DeleteMessage(ProcessMutex);
+            IpcUtils.CloseServer(ProcessMutex);
 
             // A local copy is used so the null check and the release act on the same reference.
             Mutex lockMutexTemp = lockMutex;
@@ -136,7 +136,7 @@ namespace Jaldevo.App
 
         public static void SendMessageToLockedProcess(IEnumerable<string> messages)
         {
-            Utils.SendMessage(ProcessMutex, messages);
+            IpcUtils.SendMessage(ProcessMutex, messages);
         }
 
         public static object GetCustomData(string key, object defaultValue = null)

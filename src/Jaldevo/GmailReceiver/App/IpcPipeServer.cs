@@ -41,7 +41,7 @@ namespace Jaldevo.GmailReceiver.App
                 // Only one client can be connected at a time; the next wait starts only after the
                 // current client is read and disconnected.
                 _pipeServer = new NamedPipeServerStream(
-                    Path.Combine(Path.GetTempPath(), _pipeName),
+                    Consts.Pipe.PIPE_HEADER_NAME + _pipeName,
                     PipeDirection.InOut,
                     1,
                     PipeTransmissionMode.Byte,

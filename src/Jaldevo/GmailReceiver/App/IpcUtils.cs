@@ -13,7 +13,7 @@ namespace Jaldevo.GmailReceiver.App
         public static void OpenServer(string pipeName, Action<IEnumerable<string>> receiveMessage)
         {
             var pipe = new IpcPipeServer(pipeName, receiveMessage);
-            pipe.Start();
+            pipe.Open();
             // Replaces any earlier entry under the same name without disposing it.
             PipeServers[pipeName] = pipe;
         }
@@ -22,9 +22,9 @@ namespace Jaldevo.GmailReceiver.App
         {
             if (!PipeServers.TryGetValue(pipeName, out var pipe)) return;
 
-            // Disposed before removal so the stopped server never stays reachable through the
+            // Closed before removal so the stopped server never stays reachable through the
             // dictionary.
-            pipe.Dispose();
+            pipe.Close();
             PipeServers.Remove(pipeName);
         }
 
@@ -52,9 +52,8 @@ namespace Jaldevo.GmailReceiver.App
             var sw = new StreamWriter(pipe);
             foreach (var text in messages)
             {
-                // Messages are written back to back with no separator, so the receiver cannot
-                // split them by this format alone.
-                sw.Write(text);
+                // One message a line, as the server reads them.
+                sw.WriteLine(text);
             }
 
             sw.Flush();

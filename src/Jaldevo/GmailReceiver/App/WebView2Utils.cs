@@ -48,7 +48,7 @@ namespace Jaldevo.GmailReceiver.App
             }
             catch (Exception ex)
             {
-                LogFactory.GetLogger(MethodBase.GetCurrentMethod()!.DeclaringType).Error(ex);
+                LogManager.GetLogger(MethodBase.GetCurrentMethod()!.DeclaringType).Error(ex);
                 return string.Empty;
             }
         }
@@ -72,7 +72,7 @@ namespace Jaldevo.GmailReceiver.App
             }
             catch (Exception ex)
             {
-                LogFactory.GetLogger(MethodBase.GetCurrentMethod()!.DeclaringType).Error(ex);
+                LogManager.GetLogger(MethodBase.GetCurrentMethod()!.DeclaringType).Error(ex);
             }
 
             // The result is also false when the label is empty or cannot be parsed.
