@@ -9,6 +9,8 @@ using Google.Apis.Oauth2.v2.Data;
 using Google.Apis.Services;
 using Google.Apis.Util.Store;
 using Jaldevo.GmailReceiver.Common;
+using Jaldevo.GmailReceiver.Database;
+using Jaldevo.GmailReceiver.Ini;
 using Jaldevo.GmailReceiver.Types;
 using System;
 using System.Collections.Generic;
@@ -66,11 +68,11 @@ namespace Jaldevo.GmailReceiver.OAuth
                 ClientSecret = _clientSecret,
             };
 
-            var initializer = new GoogleAuthorizationCodeFlow.Initializer
+            var initializer = new FlowInitializer(IniUtils.GetSettingInstance().GoogleServerUrl)
             {
                 ClientSecrets = secrets,
                 Scopes = _scopes,
-                DataStore = new NullDataStore(),
+                DataStore = MainDatabase.GetInstance(),
                 LoginHint = loginHint,
                 Prompt = "consent",
             };
@@ -109,7 +111,7 @@ namespace Jaldevo.GmailReceiver.OAuth
 
             var credential = LoadAndGetCredential(accountData);
 
-            var service = new GmailService(new BaseClientService.Initializer { HttpClientInitializer = credential });
+            var service = new GmailService(CreateServiceInitializer(credential));
             var request = service.Users.Labels.List(accountData.Email);
 
             return request.Execute().Labels;
@@ -120,7 +122,7 @@ namespace Jaldevo.GmailReceiver.OAuth
 
             var credential = LoadAndGetCredential(accountData);
 
-            var service = new GmailService(new BaseClientService.Initializer { HttpClientInitializer = credential });
+            var service = new GmailService(CreateServiceInitializer(credential));
             var request = service.Users.Messages.List(accountData.Email);
             request.LabelIds = folderServerId;
             request.IncludeSpamTrash = false;
@@ -150,7 +152,7 @@ namespace Jaldevo.GmailReceiver.OAuth
             {
                 var credential = LoadAndGetCredential(accountData);
 
-                var service = new GmailService(new BaseClientService.Initializer { HttpClientInitializer = credential });
+                var service = new GmailService(CreateServiceInitializer(credential));
                 var request = service.Users.GetProfile("me");
 
                 request.Execute();
@@ -214,7 +216,8 @@ namespace Jaldevo.GmailReceiver.OAuth
 
         internal static UserCredential ExchangeCodeForCredential(GoogleAuthorizationCodeFlow flow, string authCode, string redirectUrl)
         {
-            var userId = Guid.NewGuid().ToString();
+            // The token is stored under the requested address, where LoadAndGetCredential finds it.
+            var userId = flow.LoginHint;
 
             var exchangeTask = flow.ExchangeCodeForTokenAsync(userId, authCode, redirectUrl, CancellationToken.None);
             if (exchangeTask.Result == null)
@@ -232,9 +235,27 @@ namespace Jaldevo.GmailReceiver.OAuth
 
         internal static Userinfo GetUserInfo(UserCredential credential)
         {
-            var service = new Oauth2Service(new BaseClientService.Initializer() { HttpClientInitializer = credential });
+            var service = new Oauth2Service(CreateServiceInitializer(credential));
 
             return service.Userinfo.Get().Execute();
+        }
+
+        // Service settings whose BaseUri is the GoogleServerUrl setting when set, else the service's own.
+        internal static BaseClientService.Initializer CreateServiceInitializer(UserCredential credential)
+        {
+            var serverUrl = IniUtils.GetSettingInstance().GoogleServerUrl;
+            return new BaseClientService.Initializer { HttpClientInitializer = credential, BaseUri = string.IsNullOrEmpty(serverUrl) ? null : serverUrl };
+        }
+
+        // Flow settings whose sign-in URLs point at the GoogleServerUrl setting when set, else at Google's own.
+        private sealed class FlowInitializer : GoogleAuthorizationCodeFlow.Initializer
+        {
+            public FlowInitializer(string serverUrl)
+                : base(string.IsNullOrEmpty(serverUrl) ? GoogleAuthConsts.OidcAuthorizationUrl : serverUrl + "o/oauth2/v2/auth",
+                       string.IsNullOrEmpty(serverUrl) ? GoogleAuthConsts.OidcTokenUrl : serverUrl + "token",
+                       string.IsNullOrEmpty(serverUrl) ? GoogleAuthConsts.RevokeTokenUrl : serverUrl + "revoke")
+            {
+            }
         }
 
         #endregion
