@@ -88,13 +88,13 @@ public class GmailApiTests : IDisposable
     }
 
     [Fact]
-    public void ATokenTheServerNoLongerTakesFailsToLogIn()
+    public async Task ATokenTheServerNoLongerTakesFailsToLogIn()
     {
         var account = mailbox.SignIn("expired@example.com", "u1");
+        var token = await MainDatabase.GetInstance().GetAsync<TokenResponse>("expired@example.com");
         using (var client = new HttpClient())
         {
-            var token = MainDatabase.GetInstance().GetAsync<TokenResponse>("expired@example.com").Result!;
-            client.PostAsync(mailbox.Server.Url + "revoke?token=" + Uri.EscapeDataString(token.RefreshToken), null).Result.EnsureSuccessStatusCode();
+            (await client.PostAsync(mailbox.Server.Url + "revoke?token=" + Uri.EscapeDataString(token!.RefreshToken), null)).EnsureSuccessStatusCode();
         }
 
         Assert.Throws<MailLoginFailException>(() => new GmailApi().GetLabels(account));

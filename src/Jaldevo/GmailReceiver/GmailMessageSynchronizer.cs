@@ -1,8 +1,11 @@
+using Jaldevo.GmailReceiver.Common;
 using Jaldevo.GmailReceiver.Database;
 using Jaldevo.GmailReceiver.Ini;
+using Jaldevo.GmailReceiver.OAuth;
 using Jaldevo.GmailReceiver.Record;
 using Jaldevo.GmailReceiver.Types;
 using Jaldevo.GmailReceiver.Utils;
+using SQLite;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -124,6 +127,11 @@ namespace Jaldevo.GmailReceiver
         /// </summary>
         private CancellationTokenSource? _cancellationTokenSource = null;
 
+        /// <summary>
+        /// 受信処理タスク
+        /// </summary>
+        internal Task? _receivingTask = null;
+
         const string kLastPageToken = "PageToken";
 
         #endregion
@@ -158,14 +166,15 @@ namespace Jaldevo.GmailReceiver
             // only the newest token live.
             _cancellationTokenSource?.Cancel();
             _cancellationTokenSource = new();
+            var token = _cancellationTokenSource.Token;
 
             // The window is measured back from local now. For example, a setting of 30 days with
             // now at 10 June gives 11 May at the same clock time.
             var startTime = DateTime.Now.AddDays(-IniUtils.GetSettingInstance().SyncDays);
 
-            // Fire-and-forget. Exceptions from the database work are not observed by the caller,
-            // and the new token is not passed to this task.
-            _ = Task.Run(() =>
+            // Fire-and-forget. Exceptions from the database work are not observed by the caller;
+            // after recording the start time the task receives until the new token is cancelled.
+            _receivingTask = Task.Run(() =>
             {
                 // Reading the row and then inserting or updating it happens inside one
                 // transaction, so the check and the write see the same state.
@@ -179,7 +188,55 @@ namespace Jaldevo.GmailReceiver
                     else
                         conn.Execute("UPDATE GmailPropertyRecord SET Value = ? WHERE Name = ?;", TimeConversions.UtcTimeToUnix(startTime.ToUniversalTime()).Int64ToString(), kLastPageToken);
                 });
+
+                Receive(startTime, token);
             });
+        }
+
+        /// <summary>
+        /// 受信処理: 受信対象フォルダのメールを開始時刻以降から受信し、間隔をおいて繰り返す
+        /// </summary>
+        private void Receive(DateTime startTime, CancellationToken token)
+        {
+            var api = new GmailApi();
+            do
+            {
+                try
+                {
+                    _mainDatabase.UpdateAccountStatus(_account.Email, _account.JaldevoId, AccountStatus.Receiving);
+                    foreach (var folder in _database.GetFolderRecords().Where(f => f.Receivable))
+                    {
+                        if (token.IsCancellationRequested)
+                            break;
+
+                        var storedIds = _database.QueryAsReadOnly<GmailMessageRecord>("SELECT ServerSid FROM GmailMessageRecord").Select(m => m.ServerSid).ToList();
+                        var (messages, nextPageToken) = api.GetMessages(_account, storedIds, folder.PageToken, folder.ServerSid, startTime);
+
+                        // The folder's next page is where the following pass goes on; after the
+                        // last page it starts again from the newest.
+                        _database.RunInTransaction(conn =>
+                        {
+                            foreach (var message in messages)
+                                conn.InsertOrIgnoreDuplication(message.ToMessageRecord());
+                            folder.PageToken = nextPageToken;
+                            conn.Update(folder);
+                        });
+                    }
+                    _mainDatabase.UpdateAccountStatus(_account.Email, _account.JaldevoId, AccountStatus.Idle);
+                }
+                catch (MailLoginFailException ex)
+                {
+                    Logger.Warn("Receiving stopped: sign-in expired.", ex);
+                    _mainDatabase.UpdateAccountStatus(_account.Email, _account.JaldevoId, AccountStatus.Expired);
+                    return;
+                }
+                catch (Exception ex)
+                {
+                    Logger.Error("Receiving failed.", ex);
+                    _mainDatabase.UpdateAccountStatus(_account.Email, _account.JaldevoId, AccountStatus.Error, ex.Message);
+                }
+            }
+            while (!token.Wait(TimeSpan.FromMinutes(_account.PollingIntervalMinutes)));
         }
 
         /// <summary>
