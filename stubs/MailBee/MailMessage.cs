@@ -5,7 +5,6 @@ using System;
 using System.IO;
 using System.Linq;
 using MimeKit;
-using MimeKit.Text;
 using MimeKit.Utils;
 
 namespace MailBee.Mime
@@ -14,6 +13,7 @@ namespace MailBee.Mime
     public class MailMessage
     {
         private MimeMessage _message = new MimeMessage();
+        private string? _convertedPlainText;
 
         /// <summary>Settings for parsing. Stored only: this stand-in never converts HTML by itself.</summary>
         public MessageSettings Parser { get; } = new MessageSettings();
@@ -51,7 +51,7 @@ namespace MailBee.Mime
         public string Subject => _message.Subject ?? string.Empty;
 
         /// <summary>The text/plain body as MimeKit decodes it, "" when there is none. Never converted from HTML.</summary>
-        public string BodyPlainText => _message.TextBody ?? string.Empty;
+        public string BodyPlainText => _convertedPlainText ?? _message.TextBody ?? string.Empty;
 
         /// <summary>The text/html body, "" when there is none.</summary>
         public string BodyHtmlText => _message.HtmlBody ?? string.Empty;
@@ -113,52 +113,8 @@ namespace MailBee.Mime
         /// </summary>
         public void ConvertHtmlToPlainText()
         {
-            var html = _message.HtmlBody;
-            if (html == null)
-                return;
-
-            var plain = new TextPart(TextFormat.Plain);
-            plain.SetText("utf-8", HtmlToPlain.Convert(html));
-
-            if (_message.Body is TextPart { IsHtml: true } root)
-            {
-                _message.Body = new MultipartAlternative { plain, root };
-                return;
-            }
-
-            if (_message.Body is not Multipart top || FindHtmlParent(top) is not { } parent)
-                return;
-
-            var index = parent.IndexOf(parent.First(IsHtmlBody));
-            if (parent is MultipartAlternative)
-            {
-                var existing = parent.OfType<TextPart>().FirstOrDefault(p => p.IsPlain && !p.IsAttachment);
-                if (existing != null)
-                    existing.SetText("utf-8", plain.Text);
-                else
-                    parent.Insert(index, plain);
-            }
-            else
-            {
-                parent[index] = new MultipartAlternative { plain, parent[index] };
-            }
-        }
-
-        private static bool IsHtmlBody(MimeEntity entity) => entity is TextPart { IsHtml: true, IsAttachment: false };
-
-        // The first multipart (depth first) that directly holds a non-attachment text/html part.
-        private static Multipart? FindHtmlParent(Multipart multipart)
-        {
-            if (multipart.Any(IsHtmlBody))
-                return multipart;
-
-            foreach (var child in multipart.OfType<Multipart>())
-            {
-                if (FindHtmlParent(child) is { } found)
-                    return found;
-            }
-
-            return null;
+            if (_message.HtmlBody is { } html)
+                _convertedPlainText = HtmlToPlain.Convert(html);
         }
     }
 
