@@ -11,9 +11,6 @@ namespace Google.Apis.Gmail.v1
     /// <summary>The Gmail service: entry point for the Gmail REST API v1.</summary>
     public class GmailService : BaseClientService
     {
-        /// <summary>The default root of the Gmail REST API.</summary>
-        public const string DefaultBaseUri = "https://gmail.googleapis.com/";
-
         /// <summary>Creates the service; <see cref="BaseClientService.Initializer.BaseUri"/> overrides the endpoint.</summary>
         public GmailService(BaseClientService.Initializer initializer) : base(initializer)
         {
@@ -30,7 +27,7 @@ namespace Google.Apis.Gmail.v1
         public override string Name => "gmail";
 
         /// <inheritdoc/>
-        public override string BaseUri => BaseUriOverride ?? DefaultBaseUri;
+        public override string BaseUri => BaseUriOverride ?? "https://gmail.googleapis.com/";
 
         /// <inheritdoc/>
         public override string BasePath => "";

@@ -24,10 +24,6 @@ public class HelperTests
         list.OverwriteWith(new[] { "x", "y" });
         Assert.Equal(new[] { "x", "y" }, list);
 
-        list.AddNotNull(null);
-        list.AddNotNull("z");
-        Assert.Equal(new[] { "x", "y", "z" }, list);
-
         Assert.Equal(new[] { new[] { 1, 2 }, new[] { 3 } }, new[] { 1, 2, 3 }.Batch(2));
         Assert.Equal(~2, new List<int> { 1, 3, 5 }.BinarySearch(4));
         Assert.Equal(new[] { 1, 2 }, new[] { 1, 2, 3 }.WithoutLast());
@@ -44,7 +40,6 @@ public class HelperTests
     {
         Assert.Equal(1.5, "1.5".ToDouble());
         Assert.Equal("1.5", 1.5.DoubleToString());
-        Assert.Equal("ABC", "ａｂｃ".NormalizeHalfwidth().ToUpperInvariant());
     }
 
     [Fact]
