@@ -32,14 +32,13 @@ namespace Google.Apis.Gmail.v1
         /// <param name="userId">The user's email address, or "me" for the authenticated user.</param>
         public virtual GetProfileRequest GetProfile(string userId) => new GetProfileRequest(service, userId);
 
-        /// <summary>GET gmail/v1/users/{userId}/profile</summary>
-        public class GetProfileRequest : ClientServiceRequest<Data.Profile>
+        /// <summary>A GET request under gmail/v1/users/{userId}.</summary>
+        public abstract class UserRequest<TResponse> : ClientServiceRequest<TResponse>
         {
-            /// <summary>Creates the request.</summary>
-            public GetProfileRequest(IClientService service, string userId) : base(service)
+            /// <summary>Creates the request; the subclass calls InitParameters once its own values are set.</summary>
+            protected UserRequest(IClientService service, string userId) : base(service)
             {
                 UserId = userId;
-                InitParameters();
             }
 
             /// <summary>The user's email address, or "me".</summary>
@@ -47,20 +46,38 @@ namespace Google.Apis.Gmail.v1
             public virtual string UserId { get; private set; }
 
             /// <inheritdoc/>
-            public override string MethodName => "getProfile";
-
-            /// <inheritdoc/>
             public override string HttpMethod => "GET";
-
-            /// <inheritdoc/>
-            public override string RestPath => "gmail/v1/users/{userId}/profile";
 
             /// <inheritdoc/>
             protected override void InitParameters()
             {
                 base.InitParameters();
-                RequestParameters.Add("userId", Params.Path("userId"));
+                RequestParameters.Add("userId", Parameter("userId", "path"));
             }
+
+            /// <summary>Describes a parameter as core's request builder requires.</summary>
+            protected static Parameter Parameter(string name, string type) => new Parameter
+            {
+                Name = name,
+                IsRequired = type == "path",
+                ParameterType = type,
+            };
+        }
+
+        /// <summary>GET gmail/v1/users/{userId}/profile</summary>
+        public class GetProfileRequest : UserRequest<Data.Profile>
+        {
+            /// <summary>Creates the request.</summary>
+            public GetProfileRequest(IClientService service, string userId) : base(service, userId)
+            {
+                InitParameters();
+            }
+
+            /// <inheritdoc/>
+            public override string MethodName => "getProfile";
+
+            /// <inheritdoc/>
+            public override string RestPath => "gmail/v1/users/{userId}/profile";
         }
 
         /// <summary>The "labels" collection of the "users" resource.</summary>
@@ -79,34 +96,19 @@ namespace Google.Apis.Gmail.v1
             public virtual ListRequest List(string userId) => new ListRequest(service, userId);
 
             /// <summary>GET gmail/v1/users/{userId}/labels</summary>
-            public class ListRequest : ClientServiceRequest<Data.ListLabelsResponse>
+            public class ListRequest : UserRequest<Data.ListLabelsResponse>
             {
                 /// <summary>Creates the request.</summary>
-                public ListRequest(IClientService service, string userId) : base(service)
+                public ListRequest(IClientService service, string userId) : base(service, userId)
                 {
-                    UserId = userId;
                     InitParameters();
                 }
-
-                /// <summary>The user's email address, or "me".</summary>
-                [RequestParameter("userId", RequestParameterType.Path)]
-                public virtual string UserId { get; private set; }
 
                 /// <inheritdoc/>
                 public override string MethodName => "list";
 
                 /// <inheritdoc/>
-                public override string HttpMethod => "GET";
-
-                /// <inheritdoc/>
                 public override string RestPath => "gmail/v1/users/{userId}/labels";
-
-                /// <inheritdoc/>
-                protected override void InitParameters()
-                {
-                    base.InitParameters();
-                    RequestParameters.Add("userId", Params.Path("userId"));
-                }
             }
         }
 
@@ -131,18 +133,13 @@ namespace Google.Apis.Gmail.v1
             public virtual GetRequest Get(string userId, string id) => new GetRequest(service, userId, id);
 
             /// <summary>GET gmail/v1/users/{userId}/messages</summary>
-            public class ListRequest : ClientServiceRequest<Data.ListMessagesResponse>
+            public class ListRequest : UserRequest<Data.ListMessagesResponse>
             {
                 /// <summary>Creates the request.</summary>
-                public ListRequest(IClientService service, string userId) : base(service)
+                public ListRequest(IClientService service, string userId) : base(service, userId)
                 {
-                    UserId = userId;
                     InitParameters();
                 }
-
-                /// <summary>The user's email address, or "me".</summary>
-                [RequestParameter("userId", RequestParameterType.Path)]
-                public virtual string UserId { get; private set; }
 
                 /// <summary>Only return messages with labels matching all of these label IDs.</summary>
                 [RequestParameter("labelIds", RequestParameterType.Query)]
@@ -168,38 +165,26 @@ namespace Google.Apis.Gmail.v1
                 public override string MethodName => "list";
 
                 /// <inheritdoc/>
-                public override string HttpMethod => "GET";
-
-                /// <inheritdoc/>
                 public override string RestPath => "gmail/v1/users/{userId}/messages";
 
                 /// <inheritdoc/>
                 protected override void InitParameters()
                 {
                     base.InitParameters();
-                    RequestParameters.Add("userId", Params.Path("userId"));
-                    RequestParameters.Add("labelIds", Params.Query("labelIds"));
-                    RequestParameters.Add("includeSpamTrash", Params.Query("includeSpamTrash"));
-                    RequestParameters.Add("pageToken", Params.Query("pageToken"));
-                    RequestParameters.Add("maxResults", Params.Query("maxResults"));
-                    RequestParameters.Add("q", Params.Query("q"));
+                    foreach (var name in new[] { "labelIds", "includeSpamTrash", "pageToken", "maxResults", "q" })
+                        RequestParameters.Add(name, Parameter(name, "query"));
                 }
             }
 
             /// <summary>GET gmail/v1/users/{userId}/messages/{id}</summary>
-            public class GetRequest : ClientServiceRequest<Data.Message>
+            public class GetRequest : UserRequest<Data.Message>
             {
                 /// <summary>Creates the request.</summary>
-                public GetRequest(IClientService service, string userId, string id) : base(service)
+                public GetRequest(IClientService service, string userId, string id) : base(service, userId)
                 {
-                    UserId = userId;
                     Id = id;
                     InitParameters();
                 }
-
-                /// <summary>The user's email address, or "me".</summary>
-                [RequestParameter("userId", RequestParameterType.Path)]
-                public virtual string UserId { get; private set; }
 
                 /// <summary>The ID of the message to retrieve.</summary>
                 [RequestParameter("id", RequestParameterType.Path)]
@@ -221,42 +206,16 @@ namespace Google.Apis.Gmail.v1
                 public override string MethodName => "get";
 
                 /// <inheritdoc/>
-                public override string HttpMethod => "GET";
-
-                /// <inheritdoc/>
                 public override string RestPath => "gmail/v1/users/{userId}/messages/{id}";
 
                 /// <inheritdoc/>
                 protected override void InitParameters()
                 {
                     base.InitParameters();
-                    RequestParameters.Add("userId", Params.Path("userId"));
-                    RequestParameters.Add("id", Params.Path("id"));
-                    RequestParameters.Add("format", Params.Query("format"));
+                    RequestParameters.Add("id", Parameter("id", "path"));
+                    RequestParameters.Add("format", Parameter("format", "query"));
                 }
             }
-        }
-
-        /// <summary>Builds the <see cref="Parameter"/> descriptions that core's request builder requires.</summary>
-        private static class Params
-        {
-            public static Parameter Path(string name) => new Parameter
-            {
-                Name = name,
-                IsRequired = true,
-                ParameterType = "path",
-                DefaultValue = null,
-                Pattern = null,
-            };
-
-            public static Parameter Query(string name) => new Parameter
-            {
-                Name = name,
-                IsRequired = false,
-                ParameterType = "query",
-                DefaultValue = null,
-                Pattern = null,
-            };
         }
     }
 }
