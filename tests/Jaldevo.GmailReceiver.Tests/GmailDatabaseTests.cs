@@ -9,6 +9,18 @@ namespace Jaldevo.GmailReceiver.Tests;
 
 public class GmailDatabaseTests
 {
+    // A database file in the data folder whose stored version is the given one.
+    private static string VersionedFile(string email, int version, params string[] statements)
+    {
+        var path = Path.Combine(FileUtils.GetJaldevoAppDataDirectory(), email);
+        using var con = new SQLiteConnection(path);
+        con.Execute("CREATE TABLE Version (version INTEGER PRIMARY KEY)");
+        con.Execute("INSERT INTO Version (version) VALUES (?)", version);
+        foreach (var statement in statements)
+            con.Execute(statement);
+        return path;
+    }
+
     private static GmailFolderRecord Folder(string id, string name) => new() { ServerSid = id, Name = name, Type = "user", PageToken = "" };
 
     [Fact]
@@ -80,17 +92,11 @@ public class GmailDatabaseTests
     [Fact]
     public void LoadRefusesANewerFileAndAMissingFileWhenNotCreating()
     {
-        var path = Path.Combine(FileUtils.GetJaldevoAppDataDirectory(), "newer@example.com");
-        using (var con = new SQLiteConnection(path))
-        {
-            con.Execute("CREATE TABLE Version (version INTEGER PRIMARY KEY)");
-            con.Execute("INSERT INTO Version (version) VALUES (99)");
-        }
+        var path = VersionedFile("newer@example.com", 99);
         var newer = Assert.Throws<UpperVersionDatabaseException>(() => GmailDatabase.GetDatabase(new MailAccount { Email = "newer@example.com", JaldevoId = "u1", DataFilePath = path }));
         Assert.Equal(99, newer.DatabaseVersion);
 
         var missing = Path.Combine(FileUtils.GetJaldevoAppDataDirectory(), "missing@example.com");
-        GmailDatabase.RemoveDatabase("missing@example.com", "u1");
         var database = typeof(GmailDatabase).GetConstructors(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)[0].Invoke(new object[] { missing });
         Assert.Throws<DatabaseFileNotExistsException>(() => ((BaseDatabase)database).Load(false));
         Assert.False(File.Exists(missing));
@@ -99,13 +105,7 @@ public class GmailDatabaseTests
     [Fact]
     public void AnOlderFileGetsItsMessageTableRecreated()
     {
-        var path = Path.Combine(FileUtils.GetJaldevoAppDataDirectory(), "older@example.com");
-        using (var con = new SQLiteConnection(path))
-        {
-            con.Execute("CREATE TABLE Version (version INTEGER PRIMARY KEY)");
-            con.Execute("INSERT INTO Version (version) VALUES (6)");
-            con.Execute("CREATE TABLE GmailMessageRecord (RecordId INTEGER PRIMARY KEY, ServerSid TEXT)");
-        }
+        var path = VersionedFile("older@example.com", 6, "CREATE TABLE GmailMessageRecord (RecordId INTEGER PRIMARY KEY, ServerSid TEXT)");
 
         var db = GmailDatabase.GetDatabase(new MailAccount { Email = "older@example.com", JaldevoId = "u1", DataFilePath = path });
 

@@ -51,7 +51,7 @@ namespace Jaldevo.GmailReceiver
             // All timestamps are stored as Unix milliseconds in UTC.
             result.ReceivedDate = TimeConversions.UtcTimeToUnix(_dateReceived.ToUniversalTime());
 
-            result.Size = mailMessage.GetRawData().Length;
+            result.Size = result.Raw.Length;
 
             // When no creation time is given, the current UTC time is used.
             result.Created = TimeConversions.UtcTimeToUnix(created ?? DateTime.UtcNow);
