@@ -27,6 +27,8 @@ namespace MeltaTix
     {
         private bool isRealClose;
         private bool webviewInitialized;
+        // The one WebView2 initialization, started by ContentRendered or the first navigation.
+        private Task webviewInitialization;
         private (string, string)? currentTask;
         private Timer processCheckTimer;
 
@@ -112,7 +114,7 @@ namespace MeltaTix
                 {
                     // The callback runs on the worker thread inside Task.Run, so navigation is
                     // posted to the UI thread.
-                    AppDispatcher.InvokeAsync(() => this.oauthWebBrowser.Source = new Uri(requestUrl), DispatcherPriority.Send);
+                    AppDispatcher.InvokeAsync(async () => { await InitializeWebView(); this.oauthWebBrowser.Source = new Uri(requestUrl); }, DispatcherPriority.Send);
                 }, null);
 
                 // The authorized Google account may differ from the requested address; rejecting
@@ -195,7 +197,7 @@ namespace MeltaTix
 
                         gmailAccount = api.Authorize(email, jaldevoId, requestUrl =>
                         {
-                            AppDispatcher.InvokeAsync(() => this.oauthWebBrowser.Source = new Uri(requestUrl), DispatcherPriority.Send);
+                            AppDispatcher.InvokeAsync(async () => { await InitializeWebView(); this.oauthWebBrowser.Source = new Uri(requestUrl); }, DispatcherPriority.Send);
                         }, null);
 
                         gmailAccount.DataFilePath = gmailAccountInfo.DbFilePath;
@@ -300,10 +302,13 @@ namespace MeltaTix
             // to one run.
             if (!webviewInitialized)
             {
-                await oauthWebBrowser.Initialize();
+                await InitializeWebView();
                 webviewInitialized = true;
             }
         }
+
+        // Setting Source before the initialization would start the control with another environment.
+        private Task InitializeWebView() => webviewInitialization ??= oauthWebBrowser.Initialize();
 
         /// <summary>
         /// Runs one task and records its outcome exactly once: Done on success, Error with the

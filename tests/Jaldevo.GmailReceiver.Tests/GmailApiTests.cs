@@ -23,6 +23,13 @@ public class GmailApiTests : IDisposable
         Assert.Equal(MailAccountType.Gmail, account.AccountType);
         var token = await MainDatabase.GetInstance().GetAsync<TokenResponse>("alice@example.com");
         Assert.False(string.IsNullOrEmpty(token!.RefreshToken));
+
+        // The browser signs another Google account in than the one requested.
+        var other = new GmailApi().Authorize("c@example.com", "u1", url => MailboxServer.Browse(url.Replace("c%40example.com", "other%40example.com")));
+
+        Assert.Equal("other@example.com", other.Email);
+        Assert.NotNull(await MainDatabase.GetInstance().GetAsync<TokenResponse>("other@example.com"));
+        Assert.Null(await MainDatabase.GetInstance().GetAsync<TokenResponse>("c@example.com"));
     }
 
     [Fact]

@@ -46,6 +46,17 @@ public class MainDatabaseTests
     }
 
     [Fact]
+    public void ASecondStartBacksTheFileUpIntoTheBackupFolder()
+    {
+        var db = Loaded();
+        var secondStart = (MainDatabase)typeof(MainDatabase).GetConstructors(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)[0].Invoke(null);
+
+        secondStart.Load();
+
+        Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(db.DataFilePath)!, "Backup", "Main.v2.bak")));
+    }
+
+    [Fact]
     public void FillJaldevoIdSetsTheIdOfEveryListedAddressOnly()
     {
         var db = Loaded();
@@ -57,6 +68,7 @@ public class MainDatabaseTests
 
         Assert.NotNull(db.GetAccountRecord("fill1@example.com", "filled"));
         Assert.NotNull(db.GetAccountRecord("fill2@example.com", "filled"));
+        Assert.Equal("filled", db.GetAccountRecord("fill1@example.com", "filled").ToMailAccount()!.JaldevoId);
         Assert.NotNull(db.GetAccountRecord("fill3@example.com", ""));
     }
 

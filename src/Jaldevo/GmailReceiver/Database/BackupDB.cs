@@ -6,11 +6,13 @@ namespace Jaldevo.GmailReceiver.Database
     public static class BackupDB
     {
         /// <summary>
-        /// Copies the database to a file beside it named with the version it had, e.g. "Main.v2.bak".
+        /// Copies the database into the "Backup" folder beside it, named with the version it had,
+        /// e.g. "Backup/Main.v2.bak".
         /// </summary>
         public static void StartFileBackup(BaseDatabase database, SQLiteConnection con, int version)
         {
-            con.Backup(Path.ChangeExtension(database.DataFilePath, null) + $".v{version}.bak");
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(database.DataFilePath)!, "Backup"));
+            con.Backup(Path.Combine(folder.FullName, Path.GetFileNameWithoutExtension(database.DataFilePath) + $".v{version}.bak"));
         }
     }
 }

@@ -55,6 +55,10 @@ namespace Jaldevo.GmailReceiver.OAuth
             result.AccountType = MailAccountType.Gmail;
             result.Email = oauthUserInfo.Email;
 
+            // The token moves from the temporary id to the address Google signed in.
+            authorizationCodeFlow.DataStore.StoreAsync(result.Email, credential.Token).Wait();
+            authorizationCodeFlow.DataStore.DeleteAsync<TokenResponse>(credential.UserId).Wait();
+
             CheckToken(result);
 
             return result;
@@ -216,8 +220,7 @@ namespace Jaldevo.GmailReceiver.OAuth
 
         internal static UserCredential ExchangeCodeForCredential(GoogleAuthorizationCodeFlow flow, string authCode, string redirectUrl)
         {
-            // The token is stored under the requested address, where LoadAndGetCredential finds it.
-            var userId = flow.LoginHint;
+            var userId = Guid.NewGuid().ToString();
 
             var exchangeTask = flow.ExchangeCodeForTokenAsync(userId, authCode, redirectUrl, CancellationToken.None);
             if (exchangeTask.Result == null)

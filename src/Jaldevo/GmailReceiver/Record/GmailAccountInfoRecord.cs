@@ -39,6 +39,7 @@ namespace Jaldevo.GmailReceiver.Record
         public static MailAccount? ToMailAccount(this GmailAccountInfoRecord record)
         {
             var ret = JsonHelper.DeserializeFromString<MailAccount>(record.Data!);
+            if (ret != null) ret.JaldevoId = record.JaldevoId;
             return ret;
         }
 
