@@ -195,8 +195,8 @@ public partial class App : Application {
 
 	private void Application_DispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e) {
 		// Handled is set in finally so that no dispatcher exception ends the process. Account
-		// exceptions only mark the account's status, Unauthorized or Error with its message, and
-		// return. Everything else is logged as fatal.
+		// exceptions only mark the account's status, Expired or Error with its message, and
+		// return. Everything else is logged with Logger.Error.
 		try {
 			var unauthorizedException = e.Exception as Jaldevo.GmailReceiver.UnauthorizedException;
 			if (unauthorizedException != null) {

@@ -76,10 +76,6 @@ namespace Google.Apis.Gmail.v1.Data
     /// <summary>Profile for a Gmail user.</summary>
     public class Profile : IDirectResponseSchema
     {
-        /// <summary>The user's email address.</summary>
-        [JsonProperty("emailAddress")]
-        public virtual string? EmailAddress { get; set; }
-
         /// <summary>The ETag of the item.</summary>
         public virtual string? ETag { get; set; }
     }

@@ -124,9 +124,10 @@ public sealed class GoogleServer : IDisposable
     private void Authorize(NameValueCollection query, HttpListenerResponse res)
     {
         var redirectUri = query["redirect_uri"];
-        if (string.IsNullOrEmpty(redirectUri))
+        var email = query["login_hint"];
+        if (string.IsNullOrEmpty(redirectUri) || string.IsNullOrEmpty(email))
         {
-            WriteJson(res, 400, new { error = "invalid_request", error_description = "Missing required parameter: redirect_uri" });
+            WriteJson(res, 400, new { error = "invalid_request", error_description = "Missing required parameter: " + (string.IsNullOrEmpty(redirectUri) ? "redirect_uri" : "login_hint") });
             return;
         }
         var state = query["state"];
@@ -139,7 +140,6 @@ public sealed class GoogleServer : IDisposable
         else
         {
             var code = "4/" + RandomToken();
-            var email = string.IsNullOrEmpty(query["login_hint"]) ? "user@example.com" : query["login_hint"]!;
             _codes[code] = new AuthCode(email, scope, redirectUri);
             target = AppendQuery(AppendQuery(redirectUri, "code", code), "scope", scope);
         }
@@ -205,8 +205,7 @@ public sealed class GoogleServer : IDisposable
     private void UserInfo(HttpListenerRequest req, HttpListenerResponse res)
     {
         if (Authenticate(req, res) is not { } grant) return;
-        var id = BitConverter.ToUInt64(SHA256.HashData(Encoding.UTF8.GetBytes(grant.Email.ToLowerInvariant()))) % 1_000_000_000_000_000_000UL;
-        WriteJson(res, 200, new { id = id.ToString(CultureInfo.InvariantCulture), email = grant.Email, verified_email = true });
+        WriteJson(res, 200, new { email = grant.Email });
     }
 
     private Grant? Authenticate(HttpListenerRequest req, HttpListenerResponse res)
@@ -215,7 +214,6 @@ public sealed class GoogleServer : IDisposable
         if (header != null && header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)
             && _accessTokens.TryGetValue(header["Bearer ".Length..].Trim(), out var grant) && !grant.Revoked)
             return grant;
-        res.AddHeader("WWW-Authenticate", "Bearer realm=\"https://accounts.google.com/\", error=\"invalid_token\"");
         GoogleError(res, 401, "Request had invalid authentication credentials.", "UNAUTHENTICATED");
         return null;
     }
@@ -236,7 +234,7 @@ public sealed class GoogleServer : IDisposable
         switch (rest)
         {
             case ["profile"]:
-                WriteJson(res, 200, new { emailAddress = grant.Email, messagesTotal = mails.Count, threadsTotal = mails.Count });
+                WriteJson(res, 200, new { emailAddress = grant.Email });
                 break;
             case ["labels"]:
                 IEnumerable<string> labels = Directory.Exists(_mailbox)
@@ -250,7 +248,6 @@ public sealed class GoogleServer : IDisposable
                         name,
                         type = name.Any(char.IsLetter) && name == name.ToUpperInvariant() ? "system" : "user",
                         labelListVisibility = "labelShow",
-                        messageListVisibility = "show",
                     }),
                 });
                 break;
@@ -268,7 +265,7 @@ public sealed class GoogleServer : IDisposable
                 var raw = string.Equals(query["format"], "raw", StringComparison.OrdinalIgnoreCase)
                     ? Convert.ToBase64String(bytes).Replace('+', '-').Replace('/', '_')
                     : null;
-                WriteJson(res, 200, new { id = mail.Id, threadId = mail.Id, labelIds = mail.Labels, sizeEstimate = bytes.Length, raw });
+                WriteJson(res, 200, new { id = mail.Id, raw });
                 break;
         }
     }
@@ -292,26 +289,22 @@ public sealed class GoogleServer : IDisposable
             .Where(x => after == null || x.Date >= after)
             .OrderByDescending(x => x.Date).ThenByDescending(x => x.Id, StringComparer.Ordinal)
             .ToList();
-        var page = matching.Skip(offset).Take(max).Select(x => new { id = x.Id, threadId = x.Id }).ToList();
+        var page = matching.Skip(offset).Take(max).Select(x => new { id = x.Id }).ToList();
         WriteJson(res, 200, new
         {
             messages = page.Count > 0 ? page : null,  // Gmail leaves "messages" out when there are none
             nextPageToken = offset + max < matching.Count ? (offset + max).ToString(CultureInfo.InvariantCulture) : null,
-            resultSizeEstimate = matching.Count,
         });
     }
 
-    // "after:YYYY-MM-DD", "after:YYYY/MM/DD" (UTC midnight) or "after:<unix seconds>"; other search terms are ignored.
+    // "after:yyyy-MM-dd" (UTC midnight); other search terms are ignored.
     private static DateTimeOffset? ParseAfter(string? q)
     {
         foreach (var term in (q ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries))
         {
             if (!term.StartsWith("after:", StringComparison.OrdinalIgnoreCase)) continue;
-            var value = term["after:".Length..].Replace('/', '-');
-            if (DateTime.TryParseExact(value, "yyyy-M-d", CultureInfo.InvariantCulture, DateTimeStyles.None, out var day))
+            if (DateTime.TryParseExact(term["after:".Length..], "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var day))
                 return new DateTimeOffset(day.Year, day.Month, day.Day, 0, 0, 0, TimeSpan.Zero);
-            if (long.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out var seconds))
-                return DateTimeOffset.FromUnixTimeSeconds(seconds);
         }
         return null;
     }

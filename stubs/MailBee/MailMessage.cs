@@ -114,7 +114,7 @@ namespace MailBee.Mime
         public void ConvertHtmlToPlainText()
         {
             if (_message.HtmlBody is { } html)
-                _convertedPlainText = HtmlToPlain.Convert(html);
+                _convertedPlainText = NUglify.Uglify.HtmlToText(html, NUglify.Html.HtmlToTextOptions.KeepStructure).Code;
         }
     }
 

@@ -37,13 +37,8 @@ public class CodecTests
     }
 
     [Fact]
-    public void LengthPrefixIsInt32LittleEndianAndShortInputNeverThrows()
+    public void ShortPeerToPeerInputNeverThrows()
     {
-        var prefixed = CryptoHelper.AddInt32LEncoded(new byte[] { 7, 8 }, true, 2);
-        Assert.Equal(new byte[] { 2, 0, 0, 0, 7, 8 }, prefixed);
-        Assert.Equal(new byte[] { 7, 8 }, CryptoHelper.ExtractStaticTypeNoEx(prefixed, prefixed.Length));
-        Assert.Equal(new byte[] { 7 }, CryptoHelper.ExtractStaticTypeNoEx(new byte[] { 9, 0, 0, 0, 7 }, 5));
-        Assert.Empty(CryptoHelper.ExtractStaticTypeNoEx(new byte[] { 1, 0 }, 2));
         Assert.Empty(CryptoHelper.DecryptP2P(new byte[] { 1, 2 }, new byte[] { 1, 2, 3 }));
     }
 

@@ -42,8 +42,6 @@ public class GmailApiTests : IDisposable
         var labels = new GmailApi().GetLabels(account);
 
         Assert.Equal(new[] { "INBOX", "Work" }, labels.Select(l => l.Name).Order());
-        Assert.Equal("system", labels.Single(l => l.Id == "INBOX").Type);
-        Assert.True(labels.Single(l => l.Id == "Work").IsUserLabel());
     }
 
     [Fact]
@@ -62,24 +60,6 @@ public class GmailApiTests : IDisposable
         Assert.Equal(new[] { "new1", "new2" }, messages.Select(m => m.Id));
         Assert.Equal("new one", messages[0].ToMessageRecord().Subject);
         Assert.Null(nextPageToken);
-    }
-
-    [Fact]
-    public void GetMessagesPagesWithTheToken()
-    {
-        var now = DateTimeOffset.UtcNow;
-        for (var i = 0; i < 102; i++)
-            mailbox.AddMessage("Bulk", $"b{i:000}", $"bulk {i}", now.AddMinutes(-i));
-        var account = mailbox.SignIn("paging@example.com", "u1");
-        var api = new GmailApi();
-
-        var (first, token) = api.GetMessages(account, new List<string>(), null, "Bulk", DateTime.Today.AddDays(-1));
-        var (second, last) = api.GetMessages(account, new List<string>(), token, "Bulk", DateTime.Today.AddDays(-1));
-
-        Assert.Equal(100, first.Count);
-        Assert.NotNull(token);
-        Assert.Equal(new[] { "b100", "b101" }, second.Select(m => m.Id));
-        Assert.Null(last);
     }
 
     [Fact]

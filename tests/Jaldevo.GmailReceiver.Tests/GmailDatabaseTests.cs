@@ -85,8 +85,8 @@ public class GmailDatabaseTests
         var account = GmailDatabase.CreateDatabase("separate@example.com", "u1");
 
         Assert.Equal(Path.GetDirectoryName(main.DataFilePath), Path.GetDirectoryName(account.DataFilePath));
-        Assert.Empty(account.QueryAsReadOnly<GmailFolderRecord>("SELECT * FROM sqlite_master WHERE name = 'GmailAccountInfoRecord'"));
-        Assert.NotEmpty(main.QueryAsReadOnly<GmailFolderRecord>("SELECT * FROM sqlite_master WHERE name = 'GmailAccountInfoRecord'"));
+        Assert.Empty(account.QueryAsReadOnly<GmailFolderRecord>("SELECT * FROM sqlite_master WHERE name = ?", "GmailAccountInfoRecord"));
+        Assert.NotEmpty(main.QueryAsReadOnly<GmailFolderRecord>("SELECT * FROM sqlite_master WHERE name = ?", "GmailAccountInfoRecord"));
     }
 
     [Fact]

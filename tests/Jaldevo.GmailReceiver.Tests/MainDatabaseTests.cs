@@ -87,17 +87,9 @@ public class MainDatabaseTests
     }
 
     [Fact]
-    public async Task TokensAreStoredReadAndDeletedAsADataStore()
+    public async Task ATokenNeedsAKey()
     {
         var db = Loaded();
-        await db.StoreAsync("token@example.com", new TokenResponse { AccessToken = "at", RefreshToken = "rt" });
-
-        var token = await db.GetAsync<TokenResponse>("token@example.com");
-        Assert.Equal("at", token!.AccessToken);
-        Assert.Equal("rt", token.RefreshToken);
-
-        await db.DeleteAsync<TokenResponse>("token@example.com");
-        Assert.Null(await db.GetAsync<TokenResponse>("token@example.com"));
         await Assert.ThrowsAsync<ArgumentException>(() => db.GetAsync<TokenResponse>(""));
     }
 

@@ -26,7 +26,7 @@ namespace Jaldevo.GmailReceiver
             // Gmail sends the raw message as URL-safe base64, so '-' and '_' are mapped back to
             // '+' and '/' before decoding.
             mailMessage.LoadMessage(Convert.FromBase64String(message.Raw.Replace("-", "+").Replace("_", "/")));
-            // Turning off HTML-to-plain conversion keeps Text as the sender's own plain part,
+            // Turning off HTML-to-plain conversion keeps PlainText as the sender's own plain part,
             // which may be empty for HTML-only mail.
             mailMessage.Parser.HtmlToPlainMode = HtmlToPlainAutoConvert.Never;
             mailMessage.Builder.HtmlToPlainMode = HtmlToPlainAutoConvert.Never;

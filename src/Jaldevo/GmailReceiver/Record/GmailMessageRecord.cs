@@ -41,8 +41,7 @@ namespace Jaldevo.GmailReceiver.Record
         public byte[]? Raw { get; set; }
 
         /// <summary>
-        /// The date fields are stored as long numbers, not DateTime; the shown code does not fix
-        /// their unit.
+        /// The date fields are stored as long numbers, not DateTime: Unix time in milliseconds (UTC).
         /// </summary>
         public long ReceivedDate { get; set; }
 
