@@ -190,9 +190,9 @@ public static class GeneralExtensions
             {
                 T i = iter.Current;
                 if (!equalsList.Contains(i))
-                    return false;
+                    return true;
             }
-        return true;
+        return false;
     }
 
     /// <summary>
@@ -233,7 +233,7 @@ public static class GeneralExtensions
     /// <returns>Default or First element</returns>
     public static T FirstOrDefault<T>(this IEnumerable<T> a)
     {
-        if (a.Count() != 1)
+        if (!a.Any())
             return default(T);
         else
             return a.First();

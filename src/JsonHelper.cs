@@ -7,6 +7,19 @@ public static class JsonHelper
 {
     public static bool IsEnabled { get; set; } = true;
 
+    // The JSON read back may name ("$type") only types of this library.
+    private static readonly Newtonsoft.Json.Serialization.ISerializationBinder OwnTypesBinder = new OwnTypesOnlyBinder();
+
+    private sealed class OwnTypesOnlyBinder : Newtonsoft.Json.Serialization.DefaultSerializationBinder
+    {
+        public override Type BindToType(string? assemblyName, string typeName)
+        {
+            if (assemblyName != typeof(JsonHelper).Assembly.GetName().Name)
+                throw new JsonSerializationException($"Type {typeName}, {assemblyName} is not allowed.");
+            return base.BindToType(assemblyName, typeName);
+        }
+    }
+
     public static string SerializeToString(object value, bool useRuntimeType = false, int? capacity = null)
     {
         var json = SerializeToBytes(value, useRuntimeType, capacity);
@@ -54,6 +67,7 @@ public static class JsonHelper
         {
             TypeNameHandling = TypeNameHandling.Auto,
             Formatting = IsEnabled ? Formatting.Indented : Formatting.None,
+            SerializationBinder = OwnTypesBinder,
         };
 
         return JsonConvert.DeserializeObject<T>(json, js);
@@ -72,6 +86,7 @@ public static class JsonHelper
         {
             TypeNameHandling = TypeNameHandling.Auto,
             Formatting = IsEnabled ? Formatting.Indented : Formatting.None,
+            SerializationBinder = OwnTypesBinder,
         };
 
         return (T?)js.Deserialize(sr, typeof(T));

@@ -125,7 +125,7 @@ public static class Logger
         if (logger == null) return;
 
         // ReSharper disable once ExplicitCallerInfoArgument
-        logger.Error(methodName + ":入る", null, sourceFile, methodName);
+        logger.Trace(methodName + ":入る", null, sourceFile, methodName);
     }
 
     public static void TraceValue(object parameter, [CallerFilePath] string? sourceFile = null, [CallerMemberName] string? methodName = null)
@@ -134,7 +134,7 @@ public static class Logger
         if (logger == null) return;
 
         // ReSharper disable once ExplicitCallerInfoArgument
-        logger.Error($"{methodName}：入る({parameter}）", null, sourceFile, methodName);
+        logger.Trace($"{methodName}：入る({parameter}）", null, sourceFile, methodName);
     }
 
     public static void Debug(string text, [CallerFilePath] string? sourceFile = null, [CallerMemberName] string? methodName = null)

@@ -49,10 +49,10 @@ public static class TimeConversions
             var timeZoneOffset = -hours + 8;
 
             // 将小时数转换为 TimeSpan
-            var hoursPart = (int)Math.Floor(timeZoneOffset);
-            // Floor is taken after the hour is floored, so the fraction is always in [0, 1) and
-            // minutes fall in 0..59.
-            var minutesPart = (int)Math.Floor((timeZoneOffset - hoursPart) * 60);
+            var hoursPart = (int)Math.Floor(Math.Abs(timeZoneOffset));
+            // Hours and minutes (0..59) are taken from the offset's size; a negative offset gets
+            // its sign back on both below.
+            var minutesPart = (int)Math.Floor((Math.Abs(timeZoneOffset) - hoursPart) * 60);
 
             // 检查并调整负数的表达方式
             if (timeZoneOffset < 0)

@@ -63,7 +63,7 @@ public class CodecTests
     }
 
     [Fact]
-    public void JsonKeepsRuntimeTypes()
+    public void JsonKeepsRuntimeTypesOfTheLibraryOnly()
     {
         var json = JsonHelper.SerializeToString(new Box { Content = new MailServer("imap.example.com", 993, true) });
         var box = JsonHelper.DeserializeFromString<Box>(json);
@@ -71,6 +71,8 @@ public class CodecTests
         var server = Assert.IsType<MailServer>(box!.Content);
         Assert.Equal(993, server.Port);
         Assert.Equal("imap.example.com", JsonHelper.DeserializeFromBytes<MailServer>(JsonHelper.SerializeToBytes(server, true))!.Server);
+        Assert.Throws<Newtonsoft.Json.JsonSerializationException>(() =>
+            JsonHelper.DeserializeFromString<Box>("{\"Content\":{\"$type\":\"System.Text.StringBuilder, System.Private.CoreLib\"}}"));
     }
 
     [Fact]

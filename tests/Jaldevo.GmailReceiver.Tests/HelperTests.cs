@@ -28,8 +28,10 @@ public class HelperTests
         Assert.Equal(~2, new List<int> { 1, 3, 5 }.BinarySearch(4));
         Assert.Equal(new[] { 1, 2 }, new[] { 1, 2, 3 }.WithoutLast());
         Assert.Equal(new[] { "a", "B" }, new[] { "a", "B", "A" }.DistinctWith((p, q) => string.Equals(p, q, StringComparison.OrdinalIgnoreCase)));
-        Assert.Equal(0, GeneralExtensions.FirstOrDefault(new[] { 1, 2 }));
-        Assert.Equal(7, GeneralExtensions.FirstOrDefault(new[] { 7 }));
+        Assert.Equal(1, GeneralExtensions.FirstOrDefault(new[] { 1, 2 }));
+        Assert.Equal(0, GeneralExtensions.FirstOrDefault(Array.Empty<int>()));
+        Assert.True(new[] { 1 }.HasMissingItem(new[] { 1, 2 }));
+        Assert.False(new[] { 1, 2 }.HasMissingItem(new[] { 2 }));
         Assert.True(GeneralExtensions.HasFlag((AttributeTargets)6, (AttributeTargets)3));
         Assert.False(GeneralExtensions.HasFlag(DayOfWeek.Tuesday, DayOfWeek.Monday));
         Assert.Throws<ArgumentException>(() => GeneralExtensions.HasFlag(DayOfWeek.Monday, AttributeTargets.All));
@@ -49,6 +51,7 @@ public class HelperTests
         Assert.Equal(utc, global::TimeConversions.UnixToUtcTime(global::TimeConversions.UtcTimeToUnix(utc)));
         Assert.Equal(1704164645000, global::TimeConversions.UtcTimeToUnix(utc));
         Assert.Equal(new TimeSpan(2, 30, 0), global::TimeConversions.DoubleToTimeSpan(5.5));
+        Assert.Equal(new TimeSpan(-1, -30, 0), global::TimeConversions.DoubleToTimeSpan(9.5));
         Assert.Equal(2.5, global::TimeConversions.TimeSpanToDouble(new TimeSpan(2, 30, 0)));
         Assert.Equal("-2:-30", global::TimeConversions.FormatTimeSpan(new TimeSpan(-2, -30, 0)));
     }

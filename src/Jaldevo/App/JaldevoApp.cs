@@ -100,8 +100,9 @@ namespace Jaldevo.App
                 }
                 else
                 {
-                    // Another instance holds the mutex, so the field is cleared and the check
-                    // below throws.
+                    // Another instance holds the mutex, so the handle is released, the field is
+                    // cleared and the check below throws.
+                    lockMutex.Dispose();
                     lockMutex = null;
                 }
             }

@@ -98,11 +98,14 @@ namespace Jaldevo.GmailReceiver
         /// </summary>
         public static void StopAllSynchronizer()
         {
-            // Iterates the shared dictionary without taking the lock that GetSynchronizer and
+            // Iterates the shared dictionary under the lock that GetSynchronizer and
             // RemoveSynchronizer use.
-            foreach (GmailMessageSynchronizer synchronizer in s_synchronizerList.Values)
+            lock (s_synchronizerList)
             {
-                synchronizer.StopSynchronize();
+                foreach (GmailMessageSynchronizer synchronizer in s_synchronizerList.Values)
+                {
+                    synchronizer.StopSynchronize();
+                }
             }
         }
 

@@ -94,10 +94,13 @@ namespace Jaldevo.GmailReceiver.App
                         // keeps this callback and the lock held.
                         dispatcher.Messages = readIsStream();
 
-                        // Handle the message on the UI thread.
-                        Application.Current.Dispatcher.Invoke(new Action(dispatcher.Dispatch));
-
+                        // Disconnected before the dispatch, so a failing dispatch leaves nothing
+                        // connected for the wait below.
                         _pipeServer.Disconnect();
+
+                        // Handle the message on the UI thread. Queued, not waited for: the UI
+                        // thread may be waiting for this lock in Close.
+                        Application.Current.Dispatcher.BeginInvoke(new Action(dispatcher.Dispatch));
                     }
                     finally
                     {

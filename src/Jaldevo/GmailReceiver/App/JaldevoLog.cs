@@ -40,13 +40,11 @@ namespace Jaldevo.GmailReceiver.App
         {
             var assemblyName = Path.GetFileNameWithoutExtension(Assembly.GetExecutingAssembly().Location);
 
-            Start(string.Concat(new[]
+            Start(Path.Combine(new[]
             {
                       Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)
-                   ,  "&quot;"
                    ,  assemblyName
-                   ,  @"\Jaldevo.GmailReceiver.log"";"
-                   ,  assemblyName + @"Jaldevo.GmailReceiver.4j.log4j"
+                   ,  "Jaldevo.GmailReceiver.log"
             }));
         }
 

@@ -47,8 +47,8 @@ namespace Jaldevo.GmailReceiver.Utils
             nint BuildAffinityMask()
             {
                 // Sets the low bits for the first N cores, e.g. 8 processors with Half gives N=4
-                // and mask (1<<4)-1 = 0x0F, cores 0 to 3.
-                int affinity = ((int)1 << CalculateCoreCount()) - 1;
+                // and mask 0x0F, cores 0 to 3; shifting the 64-bit mask right keeps N up to 64.
+                nint affinity = (nint)(ulong.MaxValue >> (64 - CalculateCoreCount()));
 
                 return affinity;
             }
