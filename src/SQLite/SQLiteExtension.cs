@@ -125,11 +125,12 @@ namespace SQLite
             var errorCode = SQLite3.ExtendedErrCode(con.Handle);
 
             // Both constraint kinds count as a duplicate, so a unique index hit is ignored just
-            // like a repeated key.
-            if (errorCode.HasFlag(SQLite3.ExtendedResult.ConstraintPrimaryKey))
+            // like a repeated key. The codes are compared whole: other constraint codes share
+            // their bits.
+            if (errorCode == SQLite3.ExtendedResult.ConstraintPrimaryKey)
                 return true;
 
-            return errorCode.HasFlag(SQLite3.ExtendedResult.ConstraintUnique);
+            return errorCode == SQLite3.ExtendedResult.ConstraintUnique;
         }
 
         public static IEnumerable<T> DeferredQuery<T>(this SQLiteConnection con, QueryBuilder queryBuilder) where T : new()

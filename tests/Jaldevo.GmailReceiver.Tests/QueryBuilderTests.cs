@@ -80,7 +80,7 @@ public class QueryBuilderTests : IDisposable
     }
 
     [Fact]
-    public void LikeEscapesPercentAndUnderscore()
+    public void LikeEscapesPercentAndUnderscoreAndSkipsABlankValue()
     {
         var percent = new QueryBuilder();
         percent.SetFrom(nameof(Item));
@@ -91,6 +91,11 @@ public class QueryBuilderTests : IDisposable
         underscore.SetFrom(nameof(Item));
         underscore.AddLikeCondition("Name", "file_", "", "%");
         Assert.Equal(new[] { 3 }, Ids(underscore));
+
+        var blank = new QueryBuilder();
+        blank.SetFrom(nameof(Item));
+        Assert.False(blank.AddNotLikeCondition("Name", null));
+        Assert.Equal(4, Ids(blank).Count);
     }
 
     [Fact]
@@ -119,6 +124,8 @@ public class QueryBuilderTests : IDisposable
         Assert.Equal(0, con.InsertOrIgnoreDuplication(new AutoItem { Name = "a" }));
         Assert.Equal(0, con.InsertOrIgnoreDuplication(new Item { Id = 1 }, typeof(Item)));
         Assert.Throws<SQLiteException>(() => con.InsertOrIgnoreDuplication(new Unmapped()));
+        con.Execute("CREATE TRIGGER NoEmptyName BEFORE INSERT ON AutoItem WHEN NEW.Name = '' BEGIN SELECT RAISE(ABORT, 'empty name'); END");
+        Assert.Throws<SQLiteException>(() => con.InsertOrIgnoreDuplication(new AutoItem { Name = "" }));
     }
 
     [Fact]

@@ -152,9 +152,9 @@ public class DatabaseConnector
     {
         lock (_connectionStack)
         {
-            // With the pool open the connection is reused and one waiter is woken; otherwise it is
-            // really closed.
-            if (_readConnectionLocked)
+            // With the pool open and not yet full the connection is reused and one waiter is
+            // woken; otherwise it is really closed.
+            if (_readConnectionLocked && _connectionStack.Count < _maxConnectionPoolSize)
             {
                 _connectionStack.Push(connection);
                 Monitor.Pulse(_connectionStack);

@@ -174,6 +174,11 @@ namespace Jaldevo.GmailReceiver.Database
         /// <returns>Successful</returns>
         public static bool AddLikeCondition(this BaseQueryBuilder queryBuilder, string field, object? param, string startWildCard = "%", string endWildCard = "%", string andOr = "and")
         {
+            // The value is checked before the wildcards go on, so a null or blank param adds no
+            // condition, as with the other helpers.
+            if (!IsValidValue(param))
+                return false;
+
             string escapedParamStr = param?.ToString() ?? string.Empty;
 
             // The escape character itself is doubled first; doing it after the % and _ steps would
@@ -186,9 +191,6 @@ namespace Jaldevo.GmailReceiver.Database
             // becomes "file\_1".
             escapedParamStr = escapedParamStr.Replace("_", $"{LikeEscape}_");
 
-            // The checked value always carries the wildcards, so with the default "%" a null or
-            // blank param still yields "%%" and the condition is added, matching every non-null
-            // row. Only empty wildcards with an empty value make this return false.
             return queryBuilder.AddValidCondition(
                 $"{field} like ? escape '{LikeEscape}'",
                 $"{startWildCard}{escapedParamStr}{endWildCard}",
@@ -207,16 +209,17 @@ namespace Jaldevo.GmailReceiver.Database
         /// <returns>Successful</returns>
         public static bool AddNotLikeCondition(this BaseQueryBuilder queryBuilder, string field, object? param, string startWildCard = "%", string endWildCard = "%", string andOr = "and")
         {
-            // Same escaping as AddLikeCondition, with the escape character doubled first so later
-            // steps do not get re-escaped.
+            // Same check and escaping as AddLikeCondition, with the escape character doubled first
+            // so later steps do not get re-escaped.
+            if (!IsValidValue(param))
+                return false;
+
             string escapedParamStr = param?.ToString() ?? string.Empty;
 
             escapedParamStr = escapedParamStr.Replace(LikeEscape.ToString(), $"{LikeEscape}{LikeEscape}");
             escapedParamStr = escapedParamStr.Replace("%", $"{LikeEscape}%");
             escapedParamStr = escapedParamStr.Replace("_", $"{LikeEscape}_");
 
-            // With default wildcards a blank param gives "%%", so this condition is still added
-            // and excludes every non-null row.
             return queryBuilder.AddValidCondition(
                 $"{field} not like ? escape '{LikeEscape}'",
                 $"{startWildCard}{escapedParamStr}{endWildCard}",
