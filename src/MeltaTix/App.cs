@@ -95,11 +95,10 @@ public partial class App : Application {
 			BringToFront();
 		}
 
-		// BreakLock is never dispatched here, and no command runs without parameters. Each case
-		// reads commandParams[1], so a single parameter throws IndexOutOfRange. The optional third
-		// parameter falls back to an empty string.
+		// BreakLock is never dispatched here, and no command runs without the two parameters that
+		// every case reads. The optional third parameter falls back to an empty string.
 		if (commandString != Jaldevo.App.CommandString.BreakLock
-				&& commandParams.Length > 0) {
+				&& commandParams.Length > 1) {
 			string? command = Environment.ExpandEnvironmentVariables(commandString);
 			if (command != null) {
 				switch (command) {

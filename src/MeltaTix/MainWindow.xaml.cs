@@ -30,6 +30,8 @@ namespace MeltaTix
         // The one WebView2 initialization, started by ContentRendered or the first navigation.
         private Task webviewInitialization;
         private (string, string)? currentTask;
+        // The id of the task that Window_Closing recorded as interrupted.
+        private string interruptedTaskId;
         private Timer processCheckTimer;
 
         private MainDatabase MainDatabase => MainDatabase.GetInstance();
@@ -200,6 +202,11 @@ namespace MeltaTix
                             AppDispatcher.InvokeAsync(async () => { await InitializeWebView(); this.oauthWebBrowser.Source = new Uri(requestUrl); }, DispatcherPriority.Send);
                         }, null);
 
+                        // As in AddNewAccount, another signed-in address is refused, so the record
+                        // keeps its own mailbox.
+                        if (!string.Equals(email, gmailAccount.Email))
+                            throw new Exception("認証されたメールアドレスが指定されたメールアドレスと一致しません。");
+
                         gmailAccount.DataFilePath = gmailAccountInfo.DbFilePath;
                         var newAccountInfo = gmailAccount.ToRecord();
                         // The previous row and status are kept, because the new record built from
@@ -291,7 +298,8 @@ namespace MeltaTix
                 // Runs on every close attempt, including the hide path, so an in-flight task
                 // interrupted by the user is recorded as an error rather than left without an
                 // outcome; currentTask is cleared in ExecuteTask's finally, so a finished task is
-                // not reported twice.
+                // not reported here, and ExecuteTask does not record a task reported here.
+                interruptedTaskId = currentTask.Value.Item2;
                 await SetCompletedTask(currentTask.Value.Item1, currentTask.Value.Item2, TaskResult.Error, "MeltaTixがユーザー操作によって終了されました。");
             }
         }
@@ -312,8 +320,9 @@ namespace MeltaTix
 
         /// <summary>
         /// Runs one task and records its outcome exactly once: Done on success, Error with the
-        /// exception message otherwise. Exceptions are swallowed here; the return value tells
-        /// callers whether to continue, as RefreshGmailToken does before restarting reception.
+        /// exception message otherwise, unless the window's closing recorded it first. Exceptions
+        /// are swallowed here; the return value tells callers whether to continue, as
+        /// RefreshGmailToken does before restarting reception.
         /// </summary>
         private async Task<bool> ExecuteTask(string email, string jaldevoId, string taskId, Func<Task> taskAction)
         {
@@ -322,7 +331,8 @@ namespace MeltaTix
             try
             {
                 await taskAction();
-                await SetCompletedTask(email, taskId, TaskResult.Done);
+                if (taskId != interruptedTaskId)
+                    await SetCompletedTask(email, taskId, TaskResult.Done);
                 return true;
             }
             catch (Exception ex)
@@ -331,7 +341,8 @@ namespace MeltaTix
                 // browser was showing.
                 this.TbProgress.Visibility = System.Windows.Visibility.Visible;
                 this.oauthWebBrowser.Visibility = System.Windows.Visibility.Hidden;
-                await SetCompletedTask(email, taskId, TaskResult.Error, ex.Message);
+                if (taskId != interruptedTaskId)
+                    await SetCompletedTask(email, taskId, TaskResult.Error, ex.Message);
             }
             finally
             {
