@@ -5,48 +5,47 @@ using Jaldevo.GmailReceiver;
 
 public sealed class ByteCodec
 {
-    public static readonly byte[] TrailerBytes;
+    public static readonly byte[] HeaderBytes;
 
     static ByteCodec()
     {
-        TrailerBytes = new byte[] { 0x1F, 0x8B };
+        HeaderBytes = new byte[] { 0x1F, 0x8B };
     }
 
     /// <summary>
-    /// Running sums modulo 0x3A over every byte; an empty buffer yields bl = 1 and ah = 0.
+    /// Running sums modulo 0x3A over every byte; an empty buffer yields low = 1 and high = 0.
     /// </summary>
     private static byte[] Hash(byte[] buffer) //生成哈希数据
     {
-        var ah = 0u;
-        var bl = 1u;
+        var high = 0u;
+        var low = 1u;
         var j = 0;
-        var binary = buffer;
-        while (j < binary.Length)
+        while (j < buffer.Length)
         {
-            bl = (bl + binary[j]) % 0x3A;
-            ah = (ah + bl) % 0x3A;
+            low = (low + buffer[j]) % 0x3A;
+            high = (high + low) % 0x3A;
             j++;
         }
 
-        // High word holds ah and low word holds bl, byte order reversed before output.
-        return BitConverter.GetBytes((ah << 16) | bl).Reverse().ToArray();
+        // The sum of sums goes in the high word and the byte sum in the low word, byte order reversed.
+        return BitConverter.GetBytes((high << 16) | low).Reverse().ToArray();
     }
 
     public static byte[] ZlibCompress(byte[] buffer, bool appendHash = false, int? capacity = null)
     {
         using var destination = new MemoryStream(capacity ?? buffer.Length);
 
-        var waitBuffer = CompressStream(buffer);
+        var chunk = CompressStream(buffer);
         // Two header bytes go before the deflate data; ZlibDecompress skips exactly this many.
-        destination.Write(TrailerBytes, 0, TrailerBytes.Length);
+        destination.Write(HeaderBytes, 0, HeaderBytes.Length);
 
-        destination.Write(waitBuffer, 0, waitBuffer.Length);
+        destination.Write(chunk, 0, chunk.Length);
 
         if (appendHash)
         {
             // The checksum covers the uncompressed input, not the compressed bytes.
-            waitBuffer = Hash(buffer);
-            destination.Write(waitBuffer, 0, waitBuffer.Length);
+            chunk = Hash(buffer);
+            destination.Write(chunk, 0, chunk.Length);
         }
 
 
@@ -57,10 +56,10 @@ public sealed class ByteCodec
     {
         using var destination = new MemoryStream(capacity ?? buffer.Length);
         // The DeflateStream must be disposed before ToArray so its final block is flushed.
-        using (var ttt = new MemoryStream(buffer))
-        using (var gzip = new DeflateStream(destination, CompressionMode.Compress))
+        using (var source = new MemoryStream(buffer))
+        using (var deflate = new DeflateStream(destination, CompressionMode.Compress))
         {
-            ttt.CopyTo(gzip);
+            source.CopyTo(deflate);
         }
         return destination.ToArray();
     }
@@ -70,9 +69,9 @@ public sealed class ByteCodec
         using var destination = new MemoryStream(capacity ?? buffer.Length);
         using var source = new MemoryStream(buffer);
         // Skips the header; a trailing checksum, if present, is not stripped here.
-        source.Position = TrailerBytes.Length;
-        using var gzip = new DeflateStream(source, CompressionMode.Decompress);
-        gzip.CopyTo(destination);
+        source.Position = HeaderBytes.Length;
+        using var deflate = new DeflateStream(source, CompressionMode.Decompress);
+        deflate.CopyTo(destination);
         return destination.ToArray();
     }
 }

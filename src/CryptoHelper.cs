@@ -10,18 +10,17 @@ public static partial class CryptoHelper
     /// </summary>
     public static byte[] Encrypt(byte[] val, ICryptoTransform encryptor, bool addlen = true, int? val_len = null)
     {
-        byte[] value_with_len_;
+        byte[] value_with_len;
         if (addlen)
         {
             // Prefixes the length, taking val_len over val.Length when supplied, so decryption
-            // with extracstatic can recover it.
-            value_with_len_ = AddInt32LEncoded(val, true, !val_len.HasValue ? val.Length : val_len.Value);
+            // with extractStatic can recover it.
+            value_with_len = AddInt32LEncoded(val, true, !val_len.HasValue ? val.Length : val_len.Value);
         }
         else 
         { 
-            value_with_len_ = val;
+            value_with_len = val;
         }
-        var value_with_len = value_with_len_;
         // val_len, when given, only presizes the buffer; the stream still grows to fit the written
         // bytes.
         using (var to_encrypt_stream = new MemoryStream(!val_len.HasValue ? value_with_len.Length : val_len.Value))
@@ -48,8 +47,7 @@ public static partial class CryptoHelper
         // The IV length of 33 must match the Take(33)/Skip(33) split in DecryptP2P; changing one
         // without the other misaligns every stored payload.
         var IV = GenerateNewIV(33);
-        var theIV = IV;
-        var encryptor = cryptoProvider(theIV);
+        var encryptor = cryptoProvider(IV);
         // Output layout is the 33 IV bytes followed by the ciphertext, so a 10-byte ciphertext
         // yields a 43-byte result.
         return IV.Concat(CryptoHelper.Encrypt(splitted_data, encryptor, addlen, val_len)).ToArray();
@@ -62,24 +60,24 @@ public static partial class CryptoHelper
     {
         return EncryptP2P(val, (IVs) => CryptoHelper.CreateRijndael(IVs).CreateEncryptor(), addlen, val_len);
     }
-    public static byte[] DecryptP2P(byte[] val, Func<byte[], ICryptoTransform> cryptoProvider, bool extracstatic = true, int? val_len = null)
+    public static byte[] DecryptP2P(byte[] val, Func<byte[], ICryptoTransform> cryptoProvider, bool extractStatic = true, int? val_len = null)
     {
         // Assumes the first 33 bytes are the IV written by EncryptP2P; a shorter input yields a
         // short IV and an empty ciphertext.
         var iv = val.Take(33).ToArray();
         var forstream = val.Skip(33).ToArray();
         var decryptor = cryptoProvider(iv);
-        return Decrypt(forstream, decryptor, extracstatic, val_len);
+        return Decrypt(forstream, decryptor, extractStatic, val_len);
     }
-    public static byte[] DecryptP2P(byte[] val, byte[] apw, bool extracstatic = true, int? val_len = null)
+    public static byte[] DecryptP2P(byte[] val, byte[] apw, bool extractStatic = true, int? val_len = null)
     {
-        return DecryptP2P(val,(IVs) => CreateRijndael(apw, IVs).CreateDecryptor(), extracstatic, val_len);
+        return DecryptP2P(val,(IVs) => CreateRijndael(apw, IVs).CreateDecryptor(), extractStatic, val_len);
     }
-    public static byte[] DecryptP2P(byte[] val, bool extracstatic = true, int? val_len = null)
+    public static byte[] DecryptP2P(byte[] val, bool extractStatic = true, int? val_len = null)
     {
-        return DecryptP2P(val, (IVs) => CreateRijndael(IVs).CreateDecryptor(), extracstatic, val_len);
+        return DecryptP2P(val, (IVs) => CreateRijndael(IVs).CreateDecryptor(), extractStatic, val_len);
     }
-    public static byte[] Decrypt(byte[] val, ICryptoTransform decryptor, bool extracstatic = true, int? val_len = null)
+    public static byte[] Decrypt(byte[] val, ICryptoTransform decryptor, bool extractStatic = true, int? val_len = null)
     {
         using (var decrypt_stream = new MemoryStream(!val_len.HasValue ? val.Length : val_len.Value))
         {
@@ -88,23 +86,22 @@ public static partial class CryptoHelper
                 decstream.Write(val, 0, val.Length);
             }
             var decrypted = decrypt_stream.ToArray();
-        if (extracstatic)
+        if (extractStatic)
         {
-            var to_not_static = decrypted;
             // Falls back to the full decrypted length when no val_len was passed.
-            return ExtractStaticTypeNoEx(to_not_static, !val_len.HasValue ? decrypted.Length : val_len.Value);
+            return ExtractStaticTypeNoEx(decrypted, !val_len.HasValue ? decrypted.Length : val_len.Value);
         }
         return decrypted;
         }
     }
-    public static byte[] Decrypt(byte[] val, byte[] key, byte[] iv, bool extracstatic = true, int? val_len = null)
+    public static byte[] Decrypt(byte[] val, byte[] key, byte[] iv, bool extractStatic = true, int? val_len = null)
     {
         var alg = CreateRijndael(key, iv);
-        return CryptoHelper.Decrypt(val, alg.CreateDecryptor(), extracstatic, val_len);
+        return CryptoHelper.Decrypt(val, alg.CreateDecryptor(), extractStatic, val_len);
     }
-    public static byte[] Decrypt(byte[] val, bool extracstatic = true, int? val_len = null)
+    public static byte[] Decrypt(byte[] val, bool extractStatic = true, int? val_len = null)
     {
         var alg = CreateRijndael();
-        return CryptoHelper.Decrypt(val, alg.CreateDecryptor(), extracstatic, val_len);
+        return CryptoHelper.Decrypt(val, alg.CreateDecryptor(), extractStatic, val_len);
     }
 }

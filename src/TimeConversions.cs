@@ -27,8 +27,8 @@ public static class TimeConversions
     [Obsolete("Use UnixToUtcTime instead.")]
     public static DateTime UnixToUtcTimeObsolete(long unixTime)
     {
-        var utcOffplus = DateTimeOffset.FromUnixTimeMilliseconds(unixTime);
-        return utcOffplus.UtcDateTime;
+        var time = DateTimeOffset.FromUnixTimeMilliseconds(unixTime);
+        return time.UtcDateTime;
     }
 
     /// <summary>
@@ -36,8 +36,8 @@ public static class TimeConversions
     /// </summary>
     public static DateTime UnixToUtcTime(long unixTime)
     {
-        var utcOffplus = DateTimeOffset.FromUnixTimeMilliseconds(unixTime);
-        return utcOffplus.UtcDateTime;
+        var time = DateTimeOffset.FromUnixTimeMilliseconds(unixTime);
+        return time.UtcDateTime;
     }
     /// <summary>
     /// Convert hours to UTC timezone.
@@ -69,16 +69,16 @@ public static class TimeConversions
             return new TimeSpan(hoursPart, minutesPart, 0);
         }
 
-    public static double TimeSpanToDouble(TimeSpan offplus)
+    public static double TimeSpanToDouble(TimeSpan offset)
     {
         // Adds back only the hours and minutes; seconds and days in the TimeSpan are dropped.
-        return offplus.Hours + offplus.Minutes / 60.0;
+        return offset.Hours + offset.Minutes / 60.0;
     }
 
-    public static string FormatTimeSpan(TimeSpan offplus)
+    public static string FormatTimeSpan(TimeSpan offset)
     {
         // Shows a sign on the hour always; minutes keep a minus sign for negative spans, e.g.
         // -2:-30.
-        return $"{offplus.Hours:+0;-0}:{offplus.Minutes:00}";
+        return $"{offset.Hours:+0;-0}:{offset.Minutes:00}";
     }
 }

@@ -48,7 +48,7 @@ public class CodecTests
         var data = Encoding.UTF8.GetBytes(string.Concat(Enumerable.Repeat("abc", 100)));
 
         var plain = ByteCodec.ZlibCompress(data);
-        Assert.Equal(ByteCodec.TrailerBytes, plain.Take(2));
+        Assert.Equal(ByteCodec.HeaderBytes, plain.Take(2));
         Assert.Equal(data, ByteCodec.ZlibDecompress(plain));
 
         var hashed = ByteCodec.ZlibCompress(data, true);
