@@ -213,7 +213,7 @@ namespace MeltaTix
                         // the re-authorized account would otherwise replace them.
                         newAccountInfo.RecordId = gmailAccountInfo.RecordId;
                         newAccountInfo.Status = gmailAccountInfo.Status;
-                        MainDatabase.UpdataAccountRecord(newAccountInfo);
+                        MainDatabase.UpdateAccountRecord(newAccountInfo);
                     });
 
                     this.TbProgress.Visibility = System.Windows.Visibility.Visible;

@@ -62,8 +62,8 @@ namespace SQLite
 
             (TableMapping, object?) ResolveTableMapping()
             {
-                var objentType = objType ?? obj.GetType();
-                var mapping = con.GetMapping(objentType, CreateFlags.None);
+                var mappedType = objType ?? obj.GetType();
+                var mapping = con.GetMapping(mappedType, CreateFlags.None);
                 var pk = mapping.PK;
                 return (mapping, pk != null ? pk.GetValue(obj) : null);
             }

@@ -31,7 +31,7 @@ public class MainDatabaseTests
         var changed = NewRecord("life@example.com", "u1");
         changed.RecordId = stored.RecordId;
         changed.DbFilePath = "/tmp/moved";
-        db.UpdataAccountRecord(changed);
+        db.UpdateAccountRecord(changed);
         db.UpdateAccountStatus("life@example.com", "u1", AccountStatus.Receiving);
         Assert.Equal("/tmp/moved", db.GetAccountRecord("life@example.com", "u1").DbFilePath);
         Assert.Equal(AccountStatus.Receiving, db.GetAccountStatus("life@example.com", "u1"));

@@ -19,7 +19,7 @@ public class DatabaseConnector
     private readonly int _maxConnectionPoolSize;
     private readonly int? _cacheSize;            // размер кэша БД в страницах
     private readonly string _key;
-    private bool _readConnectionLocked;
+    private bool _readConnectionsPrepared;
     private readonly object WriteConnectionLocker = new();
     private readonly Stack<ReadConnection> _connectionStack = new();
     #endregion FIELDS
@@ -83,7 +83,7 @@ public class DatabaseConnector
 
             // Once set, checkouts are allowed and returned connections go back to the stack
             // instead of being closed.
-            _readConnectionLocked = true;
+            _readConnectionsPrepared = true;
         }
     }
 
@@ -98,9 +98,9 @@ public class DatabaseConnector
         {
             // разрушаем все экземпляры подключения в стеке, если таковые есть
             while (_connectionStack.TryPop(out var cn))
-                cn.MarkReturned();
+                cn.Destroy();
 
-            _readConnectionLocked = false;
+            _readConnectionsPrepared = false;
             // Wakes every waiter so each rechecks the flag and gets the exception instead of
             // waiting forever.
             Monitor.PulseAll(_connectionStack);
@@ -131,7 +131,7 @@ public class DatabaseConnector
         lock (_connectionStack)
         {
             // если подготовка пулла не была выполнена - бросаем исключение:
-            if (!_readConnectionLocked)
+            if (!_readConnectionsPrepared)
                 throw new InvalidOperationException("The read connection pool wasn't prepared. Call the PrepareReadConnections method before this operation.");
 
             // пробуем взять подключение из стека
@@ -148,20 +148,20 @@ public class DatabaseConnector
     internal SQLiteConnection OpenConnection()
         => new SQLiteConnection(new SQLiteConnectionString(_dataFilePath, SQLiteOpenFlags.ReadOnly, true, _key));
 
-    private void Enqueue(ReadConnection connection)
+    private void ReturnToPool(ReadConnection connection)
     {
         lock (_connectionStack)
         {
             // With the pool open and not yet full the connection is reused and one waiter is
             // woken; otherwise it is really closed.
-            if (_readConnectionLocked && _connectionStack.Count < _maxConnectionPoolSize)
+            if (_readConnectionsPrepared && _connectionStack.Count < _maxConnectionPoolSize)
             {
                 _connectionStack.Push(connection);
                 Monitor.Pulse(_connectionStack);
                 return;
             }
 
-            connection.MarkReturned();
+            connection.Destroy();
             Monitor.PulseAll(_connectionStack);
         }
     }
@@ -174,7 +174,7 @@ public class DatabaseConnector
 
         try
         {
-            return Traced(new ExpiringConnection(this, _cacheSize, _key));
+            return Traced(new WriteConnection(this, _cacheSize, _key));
         }
         catch
         {
@@ -192,13 +192,13 @@ public class DatabaseConnector
         return connection;
     }
 
-    private void ReleaseWriteConnection(ExpiringConnection connection)
+    private void ReleaseWriteConnection(WriteConnection connection)
     {
         try
         {
             // Disposes the connection for real before the lock is freed, so the next writer never
             // overlaps an open one.
-            connection.MarkCancelled();
+            connection.Destroy();
         }
         finally
         {
@@ -230,27 +230,27 @@ public class DatabaseConnector
         #region METHODS
         protected override void Dispose(bool disposing)
         {
-            // An ordinary Dispose returns the connection to the pool; only MarkReturned sets the
+            // An ordinary Dispose returns the connection to the pool; only Destroy sets the
             // flag that closes the handle.
             if (_disposing)
                 base.Dispose(disposing);
             else
-                _dbConnector.Enqueue(this);
+                _dbConnector.ReturnToPool(this);
         }
 
-        internal void MarkReturned()
+        internal void Destroy()
         {
-            // Set before Dispose so the override reaches the base class instead of re-enqueueing.
+            // Set before Dispose so the override reaches the base class instead of returning it to the pool.
             _disposing = true;
             Dispose();
         }
         #endregion METHODS
     }
 
-    internal class ExpiringConnection : SQLiteConnection
+    internal class WriteConnection : SQLiteConnection
     {
         #region FIELDS
-        private readonly ILog _log = LogManager.GetLogger(typeof(ExpiringConnection));
+        private readonly ILog _log = LogManager.GetLogger(typeof(WriteConnection));
         private readonly DatabaseConnector _dbConnector;
         private bool _disposing;
         private readonly DateTime _createdAt = DateTime.Now;
@@ -263,7 +263,7 @@ public class DatabaseConnector
         /// <summary>
         /// Unlike ReadConnection this uses the default open flags, so it can write.
         /// </summary>
-        internal ExpiringConnection(DatabaseConnector dbConnector, int? cacheSize = null, string key = null)
+        internal WriteConnection(DatabaseConnector dbConnector, int? cacheSize = null, string key = null)
             : base(new SQLiteConnectionString(dbConnector._dataFilePath, true, key))
         {
             _dbConnector = dbConnector;
@@ -287,7 +287,7 @@ public class DatabaseConnector
                 _dbConnector.ReleaseWriteConnection(this);
         }
 
-        internal void MarkCancelled()
+        internal void Destroy()
         {
             _disposing = true;
             Dispose();

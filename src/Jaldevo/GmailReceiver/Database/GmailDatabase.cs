@@ -12,19 +12,19 @@ public class GmailDatabase : BaseDatabase
 
     public static GmailDatabase CreateDatabase(string email, string jaldevoId)
     {
-        var filename = AccountUtils.GetAccountKey(email, jaldevoId);
+        var accountKey = AccountUtils.GetAccountKey(email, jaldevoId);
 
         // The cache is keyed by the account key, not by the built path. A second
         // create for the same account throws even when its file was removed.
         lock (_databases)
         {
-            if (_databases.TryGetValue(filename, out var database))
+            if (_databases.TryGetValue(accountKey, out var database))
             {
                 throw new ReceiverException("database already exists");
             }
 
             database = new GmailDatabase(BuildDatabasePath());
-            _databases[filename] = database;
+            _databases[accountKey] = database;
             database.LogForDebug(true);
             database.Load();
             return database;
@@ -54,14 +54,14 @@ public class GmailDatabase : BaseDatabase
     {
         var email = mailAccount.Email;
         var jaldevoId = mailAccount.JaldevoId;
-        var filename = AccountUtils.GetAccountKey(email, jaldevoId);
+        var accountKey = AccountUtils.GetAccountKey(email, jaldevoId);
 
         lock (_databases)
         {
-            if (!_databases.TryGetValue(filename, out var database))
+            if (!_databases.TryGetValue(accountKey, out var database))
             {
                 database = new GmailDatabase(mailAccount.DataFilePath);
-                _databases[filename] = database;
+                _databases[accountKey] = database;
                 database.LogForDebug(true);
                 database.Load();
             }
@@ -72,13 +72,13 @@ public class GmailDatabase : BaseDatabase
 
     public static void RemoveDatabase(string email, string jaldevoId)
     {
-        var filename = AccountUtils.GetAccountKey(email, jaldevoId);
+        var accountKey = AccountUtils.GetAccountKey(email, jaldevoId);
 
         lock (_databases)
         {
             // The entry is removed even if Unload throws, so the next GetDatabase opens a fresh
             // instance.
-            if (_databases.TryGetValue(filename, out var database))
+            if (_databases.TryGetValue(accountKey, out var database))
             {
                 try
                 {
@@ -86,13 +86,13 @@ public class GmailDatabase : BaseDatabase
                 }
                 finally
                 {
-                    _databases.Remove(filename);
+                    _databases.Remove(accountKey);
                 }
             }
         }
     }
 
-    private GmailDatabase(string aFilename) : base(aFilename)
+    private GmailDatabase(string dataFilePath) : base(dataFilePath)
     {
     }
 

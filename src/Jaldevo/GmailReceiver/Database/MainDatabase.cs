@@ -18,7 +18,7 @@ namespace Jaldevo.GmailReceiver.Database
         // ===================================================================================
         #region Singleton
 
-        private static MainDatabase? _previousInstance;
+        private static MainDatabase? _instance;
         protected override int GetVersion() => 2;
 
         // Name of the main database, also its file name in the data folder.
@@ -29,8 +29,8 @@ namespace Jaldevo.GmailReceiver.Database
         public static MainDatabase GetInstance()
         {
             // Not thread-safe: two threads calling at once could each create an instance.
-            _previousInstance ??= new MainDatabase();
-            return _previousInstance;
+            _instance ??= new MainDatabase();
+            return _instance;
         }
 
         private MainDatabase()
@@ -124,7 +124,7 @@ namespace Jaldevo.GmailReceiver.Database
         {
             ExecuteAsync(con => con.Insert(record));
         }
-        public void UpdataAccountRecord(GmailAccountInfoRecord record)
+        public void UpdateAccountRecord(GmailAccountInfoRecord record)
         {
             ExecuteAsync(con => con.Update(record));
         }

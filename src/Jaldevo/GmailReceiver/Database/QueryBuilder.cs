@@ -118,9 +118,9 @@ public abstract class BaseQueryBuilder
             var sb = new StringBuilder($"WHERE {this.whereList[0].Condition} ");
             for (var i = 1; i < this.whereList.Count; i++)
             {
-                var back = this.whereList[i - 1];
+                var previous = this.whereList[i - 1];
                 var item = this.whereList[i];
-                if (back.IsBeginGroup())
+                if (previous.IsBeginGroup())
                 {
                     sb.Append($"{item.Condition} ");
                 }
