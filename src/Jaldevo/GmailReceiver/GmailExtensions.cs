@@ -47,9 +47,8 @@ namespace Jaldevo.GmailReceiver
             result.Raw = mailMessage.GetRawData();
             result.SendDate = ToUnixTimestamp();
 
-            var _dateReceived = mailMessage.DateReceived;
             // All timestamps are stored as Unix milliseconds in UTC.
-            result.ReceivedDate = TimeConversions.UtcTimeToUnix(_dateReceived.ToUniversalTime());
+            result.ReceivedDate = TimeConversions.UtcTimeToUnix(mailMessage.DateReceived.ToUniversalTime());
 
             result.Size = result.Raw.Length;
 

@@ -91,8 +91,7 @@ namespace Jaldevo.GmailReceiver.OAuth
             if (credTask.Result == null)
                 throw new MailLoginFailException(accountData.Email);
 
-            var credToken = credTask.Result;
-            return new UserCredential(flow, accountData.Email, credToken);
+            return new UserCredential(flow, accountData.Email, credTask.Result);
         }
 
         public void RevokeToken(MailAccount accountData)
@@ -227,13 +226,10 @@ namespace Jaldevo.GmailReceiver.OAuth
             {
                 var aggregateException = exchangeTask.Exception;
                 var exc = aggregateException?.InnerException;
-                var message = (aggregateException == null) ? null : exc?.Message;
-                throw new AuthenticationException(message ?? "Failed to exchange a code to an access token.", exc);
+                throw new AuthenticationException(exc?.Message ?? "Failed to exchange a code to an access token.", exc);
             }
 
-            var tokenResponse = exchangeTask.Result;
-
-            return new UserCredential(flow, userId, tokenResponse);
+            return new UserCredential(flow, userId, exchangeTask.Result);
         }        
 
         internal static Userinfo GetUserInfo(UserCredential credential)
