@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Type = Jaldevo.GmailReceiver.Types;
 
 namespace Jaldevo.GmailReceiver
 {
@@ -113,7 +112,7 @@ namespace Jaldevo.GmailReceiver
 
         #region フィールド
 
-        private Type.MailAccount _account;
+        private MailAccount _account;
 
         /// <summary>
         /// Gmailメールデータベース
@@ -185,8 +184,8 @@ namespace Jaldevo.GmailReceiver
                 {
                     // The "PageToken" property row holds the sync start time as Unix-time text. It
                     // is written once on first start and overwritten on every later start.
-                    var pageTokenStr = conn.Table<GmailPropertyRecord>().Where((prop) => prop.Name == kLastPageToken).FirstOrDefault();
-                    if (pageTokenStr == null)
+                    var pageTokenRecord = conn.Table<GmailPropertyRecord>().Where((prop) => prop.Name == kLastPageToken).FirstOrDefault();
+                    if (pageTokenRecord == null)
                         conn.Execute("INSERT INTO GmailPropertyRecord (Name, Value) VALUES (?, ?);", kLastPageToken, TimeConversions.UtcTimeToUnix(startTime.ToUniversalTime()).Int64ToString());
                     else
                         conn.Execute("UPDATE GmailPropertyRecord SET Value = ? WHERE Name = ?;", TimeConversions.UtcTimeToUnix(startTime.ToUniversalTime()).Int64ToString(), kLastPageToken);

@@ -92,7 +92,7 @@ namespace Jaldevo.GmailReceiver.App
 
                         // Reads until the client closes its end, so a client that never closes
                         // keeps this callback and the lock held.
-                        dispatcher.Messages = readIsStream();
+                        dispatcher.Messages = readMessages();
 
                         // Disconnected before the dispatch, so a failing dispatch leaves nothing
                         // connected for the wait below.
@@ -116,7 +116,7 @@ namespace Jaldevo.GmailReceiver.App
         /// Returns one entry per line, without line terminators; an empty connection yields an
         /// empty list.
         /// </summary>
-        private IEnumerable<string> readIsStream()
+        private IEnumerable<string> readMessages()
         {
             var result = new List<string>();
 

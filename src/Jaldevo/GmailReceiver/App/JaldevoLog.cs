@@ -168,6 +168,6 @@ namespace Jaldevo.GmailReceiver.App
             // spaces, keeping each entry one readable block.
             return string.Format("{0}[{1}] {2}", logType, fileName, text.Replace('\r', ' ').Replace("\n", "\n    ").Replace('\t', ' '));
         }
-        #endregion - Public Methods -
+        #endregion - Private Methods -
     }
 }

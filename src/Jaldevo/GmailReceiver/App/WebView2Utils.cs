@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using log4net;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using Jaldevo.GmailReceiver.App;
 using Jaldevo.GmailReceiver.App.Util;
 using Registry = JaldevoSeal.Utils.Registry;
 
@@ -13,7 +12,7 @@ namespace Jaldevo.GmailReceiver.App
 
     public static class WebView2Utils
     {
-        public const int LimitedMajorVersion = 109;
+        public const int MinimumMajorVersion = 109;
 
         /// <summary>
         /// Create a WebView2 Environment and disable the browser features the window does not need
@@ -44,7 +43,7 @@ namespace Jaldevo.GmailReceiver.App
         {
             try
             {
-                return Microsoft.Web.WebView2.Core.CoreWebView2Environment.GetAvailableBrowserVersionString();
+                return CoreWebView2Environment.GetAvailableBrowserVersionString();
             }
             catch (Exception ex)
             {
@@ -60,14 +59,14 @@ namespace Jaldevo.GmailReceiver.App
         {
             try
             {
-                var version = WebView2Utils.BuildClientLabel();
+                var version = BuildClientLabel();
 
                 if (version.NOTNULLOrEmpty())
                 {
                     // The major version is the text before the first dot, so "109.0.1518.78" gives
                     // 109 and passes. The "EMPTY" placeholder has no dot, so IndexOf returns -1
                     // and Substring throws, which the catch turns into false.
-                    return int.Parse(version.Substring(0, version.IndexOf("."))) >= WebView2Utils.LimitedMajorVersion;
+                    return int.Parse(version.Substring(0, version.IndexOf("."))) >= MinimumMajorVersion;
                 }
             }
             catch (Exception ex)

@@ -12,29 +12,27 @@ namespace Jaldevo.GmailReceiver.Common
         {
             var seSection = ConfigSectionGetter.GetSeSection();
 
-            using var localMachine = Registry.CurrentUser.CreateSubKey(seSection.RegKeyPath);
-            var tmpGuid = (string)localMachine.GetValue(seSection.Key, string.Empty);
-            if (string.IsNullOrEmpty(tmpGuid))
+            using var seKey = Registry.CurrentUser.CreateSubKey(seSection.RegKeyPath);
+            var guid = (string)seKey.GetValue(seSection.Key, string.Empty);
+            if (string.IsNullOrEmpty(guid))
             {
-                tmpGuid = Guid.NewGuid().ToString();
-                localMachine.SetValue(seSection.Key, tmpGuid);
+                guid = Guid.NewGuid().ToString();
+                seKey.SetValue(seSection.Key, guid);
             }
 
-            var encryptedPassword = SeConverter.HighSpeedEncrypt(rawPassword, GetKey(tmpGuid));
-            return encryptedPassword;
+            return SeConverter.HighSpeedEncrypt(rawPassword, GetKey(guid));
         }
 
         public static string Decrypt(string encryptedPassword)
         {
             var seSection = ConfigSectionGetter.GetSeSection();
 
-            using var localMachine = Registry.CurrentUser.CreateSubKey(seSection.RegKeyPath);
-            var tmpGuid = (string)localMachine.GetValue(seSection.Key, string.Empty);
+            using var seKey = Registry.CurrentUser.CreateSubKey(seSection.RegKeyPath);
+            var guid = (string)seKey.GetValue(seSection.Key, string.Empty);
 
             try
             {
-                var rawPassword = SeConverter.HighSpeedDecrypt(encryptedPassword.FromUrlSafeBase64String(), GetKey(tmpGuid));
-                return rawPassword;
+                return SeConverter.HighSpeedDecrypt(encryptedPassword.FromUrlSafeBase64String(), GetKey(guid));
             }
             catch
             {

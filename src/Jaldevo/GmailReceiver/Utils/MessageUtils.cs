@@ -6,7 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using Type = Jaldevo.GmailReceiver.Types;
+using Jaldevo.GmailReceiver.Types;
 
 namespace Jaldevo.GmailReceiver.Utils
 {
@@ -249,7 +249,7 @@ namespace Jaldevo.GmailReceiver.Utils
         /// </summary>
         /// <param name="outgoingServer">SMTPサーバ</param>
         /// <returns>暗号化方式</returns>
-        public static SslStartupMode BuildSmtpSslMode(Type::MailServer outgoingServer)
+        public static SslStartupMode BuildSmtpSslMode(MailServer outgoingServer)
         {
             // When both kinds are available, an implicit SSL connection wins over STARTTLS.
             if (outgoingServer.IsSslConnection)

@@ -81,12 +81,12 @@ namespace Jaldevo.GmailReceiver.Utils
         private static ProcessThread? GetThread()
         {
             // Returns null when no thread in the process snapshot carries the current native id.
-            var cts = Process.GetCurrentProcess().Threads;
+            var threads = Process.GetCurrentProcess().Threads;
             int id = (int)GetCurrentThreadId();
 
-            return cts
+            return threads
                 .OfType<ProcessThread>()
-                .FirstOrDefault(xt => xt.Id == id);
+                .FirstOrDefault(thread => thread.Id == id);
         }
 
         /// <summary>
