@@ -79,7 +79,7 @@ public partial class App : Application {
 			for (int index = 0; index < receivedStrings.Count(); index++) {
 				string commandLine = receivedStrings.ElementAt(index);
 				if (!string.IsNullOrEmpty(commandLine)) {
-					await CommandString(
+					await ExecuteCommand(
 						commandLine,
 						receivedStrings.ToArray().Skip(1).ToArray()
 					);
@@ -88,7 +88,7 @@ public partial class App : Application {
 		}
 	}
 
-	private async Task CommandString(string commandString, string[] commandParams) {
+	private async Task ExecuteCommand(string commandString, string[] commandParams) {
 		// OpenMainWindow is checked before the parameter guard, so it also works when no
 		// parameters follow it.
 		if (string.Equals(Environment.ExpandEnvironmentVariables(commandString), Jaldevo.App.CommandString.OpenMainWindow)) {
@@ -166,7 +166,7 @@ public partial class App : Application {
 	#region Log
 	private void InitializeLog() {
 		if (!Logger.IsConfigured) {
-			Jaldevo.GmailReceiver.App.JaldevoLog log = JaldevoLog.GetInstance();
+			JaldevoLog log = JaldevoLog.GetInstance();
 			string logFilePath = Path.Combine(FileUtils.GetJaldevoAppDataDirectory(true), Consts.Folder.Log, Consts.AppName + Consts.File.LogExtension);
 			log.Start(logFilePath);
 			Logger.SetLogger(log);
@@ -231,14 +231,14 @@ public partial class App : Application {
 
 		// Any architecture other than X86, ARM64 included, uses the x64 build.
 		string sqliteArch = RuntimeInformation.ProcessArchitecture == System.Runtime.InteropServices.Architecture.X86 ? "x86" : "x64";
-		string bundleProvider = $"jaldevo_gmailreceiver_sqlite3_{sqliteArch}.dll";
-		string resourceName = $"$_x86_x64_comprehensive_resources_{bundleProvider}";
+		string dllFileName = $"jaldevo_gmailreceiver_sqlite3_{sqliteArch}.dll";
+		string resourceName = $"$_x86_x64_comprehensive_resources_{dllFileName}";
 
 		// This stream is null when no resource with this name is embedded, and CopyTo then throws.
 		using var res = asm.GetManifestResourceStream(resourceName);
 
 		string appFolder = JaldevoApp.GetDefaultInstallationDirectoryPath();
-		string destPath = Path.Combine(appFolder, bundleProvider);
+		string destPath = Path.Combine(appFolder, dllFileName);
 
 		// An existing DLL is never overwritten, so a stale or partial file from an earlier run
 		// stays in use. The resource name is built from the process architecture, giving for
@@ -260,13 +260,13 @@ public partial class App : Application {
 		MainDatabase mainDatabase = MainDatabase.GetInstance();
 
 		// Notification account
-		List<string> notificationEmails = mainDatabase.GetAllAccounts().Select(a => a.DbFilePath).ToList();
+		List<string> notificationDatabasePaths = mainDatabase.GetAllAccounts().Select(a => a.DbFilePath).ToList();
 
 		// Notification database
 		foreach (string file in System.IO.Directory.GetFiles(FileUtils.GetJaldevoAppDataDirectory(false), "*")
 			.Where(f => f.EndsWith(Consts.File.NotificationDatabase, StringComparison.OrdinalIgnoreCase))) {
 			// Exist notification database which doesn't exist MeltaTix account.
-			if (!string.Equals(file, mainDatabase.DataFilePath) && !notificationEmails.Contains(file)) {
+			if (!string.Equals(file, mainDatabase.DataFilePath) && !notificationDatabasePaths.Contains(file)) {
 				RemoveStaleFile(file);
 			}
 		}

@@ -55,8 +55,8 @@ namespace MeltaTix
         private void ProcessCheckTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             var sessionId = Process.GetCurrentProcess().SessionId;
-            var parentProcess = Process.GetProcessesByName("Jaldevo.GmailReceiver").Any(p => p.SessionId == sessionId);
-            if (!parentProcess)
+            var parentProcessRunning = Process.GetProcessesByName("Jaldevo.GmailReceiver").Any(p => p.SessionId == sessionId);
+            if (!parentProcessRunning)
             {
                 // Stopped before exiting so later ticks, which run on thread-pool threads, do not
                 // queue Exit again.
@@ -85,8 +85,8 @@ namespace MeltaTix
                     await Task.Run(() =>
                     {
                         var gmailFolders = new GmailApi().GetLabels(gmailAccount);
-                        var gmailMain = GmailDatabase.GetDatabase(gmailAccount);
-                        gmailMain.InsertFolders(gmailFolders.Select(l => l.ToFolderRecord()).ToList());
+                        var gmailDatabase = GmailDatabase.GetDatabase(gmailAccount);
+                        gmailDatabase.InsertFolders(gmailFolders.Select(l => l.ToFolderRecord()).ToList());
                         MainDatabase.UpdateAccountStatus(gmailAccount.Email, jaldevoId, AccountStatus.Idle, "");
                     });
 
@@ -105,7 +105,7 @@ namespace MeltaTix
         private async Task<MailAccount> AddNewAccount(string email, string jaldevoId)
         {
             var api = new GmailApi();
-            var gmailAccount = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 // Duplicate check runs before the sign-in flow so the user is not asked to
                 // authorize an address that would be rejected anyway.
@@ -125,15 +125,13 @@ namespace MeltaTix
                 if (!string.Equals(email, account.Email))
                     throw new Exception("認証されたメールアドレスが指定されたメールアドレスと一致しません。");
 
-                var gmailMain = GmailDatabase.CreateDatabase(email, jaldevoId);
+                var gmailDatabase = GmailDatabase.CreateDatabase(email, jaldevoId);
                 // The message store's path is copied onto the account before insertion so the stored
                 // account record points to its store.
-                account.DataFilePath = gmailMain.DataFilePath;
+                account.DataFilePath = gmailDatabase.DataFilePath;
                 MainDatabase.InsertAccountRecord(account.ToRecord());
                 return account;
             });
-
-            return gmailAccount;
         }
 
         public async Task DeleteAccount(string email, string jaldevoId, string taskId)
@@ -169,12 +167,12 @@ namespace MeltaTix
 
             await Task.Run(() =>
             {
-                var gmailMain = GmailDatabase.GetDatabase(MainDatabase.GetAccountRecord(email, jaldevoId).ToMailAccount());
-                var gmailFolders = gmailMain.GetFolderRecords();
+                var gmailDatabase = GmailDatabase.GetDatabase(MainDatabase.GetAccountRecord(email, jaldevoId).ToMailAccount());
+                var gmailFolders = gmailDatabase.GetFolderRecords();
                 // Every folder is rewritten: listed ids become receive targets and all others stop
                 // being targets.
                 gmailFolders.ForEach(f => f.Receivable = folderIdList.Contains(f.RecordId));
-                gmailMain.UpdateFolders(gmailFolders);
+                gmailDatabase.UpdateFolders(gmailFolders);
             });
         }
 
@@ -237,9 +235,9 @@ namespace MeltaTix
                 await Task.Run(() =>
                 {
                     var gmailAccount = MainDatabase.GetAccountRecord(email, jaldevoId).ToMailAccount();
-                    var gmailMain = GmailDatabase.GetDatabase(gmailAccount);
+                    var gmailDatabase = GmailDatabase.GetDatabase(gmailAccount);
                     var gmailFolders = new GmailApi().GetLabels(gmailAccount);
-                    gmailMain.SyncFolders(gmailFolders.Select(l => l.ToFolderRecord()).ToList());
+                    gmailDatabase.SyncFolders(gmailFolders.Select(l => l.ToFolderRecord()).ToList());
                 }
                 );
             });
