@@ -303,9 +303,8 @@ public class DatabaseConnector
                     return;
 
                 LogHoldingTime();
-                CancellationToken token = Token;
                 // Blocks until disposal; the finally then logs the total hold time.
-                token.WaitHandle.WaitOne();
+                Token.WaitHandle.WaitOne();
             }
             catch
             {
@@ -325,9 +324,7 @@ public class DatabaseConnector
             if (!(elapsed > _holdWarningTime))
                 return;
 
-            CancellationToken token = Token;
-
-            if (token.IsCancellationRequested)
+            if (Token.IsCancellationRequested)
                 _log.Warn($"The write connection was held for {elapsed.TotalSeconds} s. Database: {DatabasePath}");
             else
                 _log.Warn($"The write connection is still held after {elapsed.TotalSeconds} s. Database: {DatabasePath}");

@@ -48,9 +48,7 @@ namespace Jaldevo.GmailReceiver.Utils
             {
                 // Sets the low bits for the first N cores, e.g. 8 processors with Half gives N=4
                 // and mask 0x0F, cores 0 to 3; shifting the 64-bit mask right keeps N up to 64.
-                nint affinity = (nint)(ulong.MaxValue >> (64 - CalculateCoreCount()));
-
-                return affinity;
+                return (nint)(ulong.MaxValue >> (64 - CalculateCoreCount()));
             }
 
             int CalculateCoreCount()
